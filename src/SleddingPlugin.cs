@@ -50,6 +50,6 @@ namespace Sledding
             Dev.SelfTest.TryStart(gameObject);
         }
 
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(PluginGuid);
     }
 }

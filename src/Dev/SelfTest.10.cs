@@ -51,7 +51,7 @@ namespace Sledding.Dev
             yield break;
         }
 
-        private Sled Spawn(string id, Vector3 pos, float yaw)
+        private Sled Spawn(string id, Vector3 pos, float yaw = 0f)
         {
             GameObject go = Instantiate(ZNetScene.instance.GetPrefab("sled_" + id), pos, Quaternion.Euler(0, yaw, 0));
             var creator = Game.instance.GetPlayerProfile().GetPlayerID(); // a test sled has to count as built by the player
@@ -63,7 +63,7 @@ namespace Sledding.Dev
             return go.GetComponent<Sled>();
         }
         // Sits the player down on the given seat and waits until the move has happened.
-        private System.Collections.IEnumerator Sit(Player p, Sled s, int seat)
+        private System.Collections.IEnumerator Sit(Player p, Sled s, int seat = 0)
         {
             s.RequestSeat(p, seat);
             // The 2 s cap keeps a refused seat from hanging the test. Callers check IsAttached

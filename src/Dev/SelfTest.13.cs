@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Jotunn.Managers;
-using Sledding.Commands;
 using Sledding.Core;
 using Sledding.Gameplay;
 using Sledding.Track;
@@ -40,7 +39,7 @@ public partial class SelfTest : MonoBehaviour
             all.Add(first);
         }
         foreach (KitPiece k in all)
-            yield return StartCoroutine(Banks(k));
+            yield return StartCoroutine(Banks(new[] { k }));
         foreach (KitPiece k in all.Where(k => k.Shape.Turn != 0))
         {
             Part(k, -1, "sledkit_wall_60");
@@ -68,7 +67,7 @@ public partial class SelfTest : MonoBehaviour
             }
         }
         // where the wall ends, the lip on it has to come down with it: to the bank, not to the wall
-        Vector2 capTop = KitModel.Top(KitKind.Bank, 90);
+        Vector2 capTop = KitModel.Top(KitKind.Bank, 90, Vector2.zero);
         _report.Add(string.Format("stackend: lip found {0}, its top near the end {1:0.00} m over the plate (bank top {2:0.00})",
             liped != null, rim, capTop.y));
         // The lip may stand up to 0.35 m above the bank top at the wall's end.

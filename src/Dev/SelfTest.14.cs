@@ -132,7 +132,7 @@ namespace Sledding.Dev
         };
 
         /// <summary>True if the part is selected, or nothing is selected at all.</summary>
-        static bool IsSelected(string part, ref dp options) { return string.IsNullOrEmpty(options.only) || options.only.Contains(part); }
+        static bool IsSelected(string part, ref string only) { return string.IsNullOrEmpty(only) || only.Contains(part); }
 
         /// <summary>A short "kind/id/A0/U0/side/level/Du" string describing a kit piece.</summary>
         internal static string Describe(KitPiece k)
@@ -150,7 +150,10 @@ namespace Sledding.Dev
         }
 
         /// <summary>As <see cref="IsSelected" />, for the other set of options.</summary>
-        static bool IsToolSelected(string part, ref ce options) { return string.IsNullOrEmpty(options.only) || options.only.Contains(part); }
+        bool IsToolSelected(string part) { return string.IsNullOrEmpty(only) || only.Contains(part); }
+
+        /// <summary>The parts of the kit scene to run (SLED_SELFTEST_KIT); empty runs them all.</summary>
+        string only = "";
 
         /// <summary>Instantiates a run piece without initialising its network view.</summary>
         internal static GameObject SpawnRun(string id, Vector3 pos, Quaternion rot)

@@ -7,10 +7,8 @@ using System.Linq;
 using BepInEx;
 using Sledding.Core;
 using Sledding.Gameplay;
-using Sledding.Patch;
 using Sledding.Track;
 using Sledding.Track.Kit;
-using Sledding.UI;
 using UnityEngine;
 
 namespace Sledding.Dev

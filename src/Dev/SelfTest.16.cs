@@ -24,9 +24,9 @@ namespace Sledding.Dev
             yield return StartCoroutine(this.Travel(p, new Vector3(-170f, 0f, 36f)));
             Vector3 c = FlatSpot(new Vector3(-170f, 0f, 42f), 14f, 0.8f);
             this.ClearArea(c, 80f);
-            StraightDown[] pieces = null;
+            GameObject[] pieces = null;
             yield return StartCoroutine(this.LayClear(new string[] { "triple_straight_0", "triple_start", "triple_straight_0" }, c - Vector3.forward * 10f, 0f,
-                (between, eaves, box) => pieces = box.Select(g => g.GetComponent<StraightDown>()).ToArray()));
+                (between, eaves, box) => pieces = box.ToArray()));
             // The middle piece is the start arch.
             SledGate start = pieces[1].GetComponent<SledGate>();
             this.Name(pieces[1], "Shadow");
@@ -177,7 +177,7 @@ namespace Sledding.Dev
             Sled.TestMove = Vector3.zero;
             // Up to 20 seconds for the bob to reach a level plate.
             float finish = Time.time + 20f;
-            while (bob != null && Time.time < finish && !(bob.CurrentRun != null && System.Linq.Enumerable.Any(flat, q => bob.CurrentRun == q))) yield return null;
+            while (bob != null && Time.time < finish && !(bob.CurrentRun != null && System.Linq.Enumerable.Any(flat, q => bob.CurrentRun.m_kit == q))) yield return null;
             List<Frame> frames = new List<Frame>();
             // Speed is read once, on arrival, so the line after recording reports the arrival
             // speed, not the speed during recording.

@@ -100,8 +100,8 @@ namespace Sledding.Dev
 
             // A pad bends to the floor it is laid on, so one in the loop lies along its
             // curve and one on a straight plate stays flat under the sled.
-            Check(Has(pads[1]) && !Has(pads[0]),
-                $"kit loop: a pad laid in the loop bends along it, one on a straight plate stays flat (loop {Has(pads[1])}, straight {Has(pads[0])})");
+            Check(HasBentMesh(pads[1]) && !HasBentMesh(pads[0]),
+                $"kit loop: a pad laid in the loop bends along it, one on a straight plate stays flat (loop {HasBentMesh(pads[1])}, straight {HasBentMesh(pads[0])})");
             yield return StartCoroutine(MainShot("kit_loop_pad", Look(pieces[pieces.IndexOf(bottom) + 1].World(0.5f, 0, 0), 60f, 7f, 2f)));
             yield return StartCoroutine(MainShot("kit_loop", Look(top.transform.position + Vector3.down * 4f, 90f, 22f, 4f)));
 

@@ -19,11 +19,11 @@ namespace Sledding.Dev
             only = Var("KIT");
             var clip = Physics.GetIgnoreLayerCollision(LayerMask.NameToLayer("vehicle"), LayerMask.NameToLayer("piece_nonsolid"));
             Check(clip, $"kit: sleds pass through the layer of the side parts' backs (vehicle/piece_nonsolid ignored: {clip})");
-            if (Seg("run")) yield return StartCoroutine(Safe(KitRun(p, spot)));
-            if (Seg("loop")) yield return StartCoroutine(Safe(KitLoop(p, spot)));
-            if (Seg("jitter")) yield return StartCoroutine(Safe(KitJitter(p, spot)));
-            if (Seg("persist")) yield return StartCoroutine(Safe(KitPersist(p, spot)));
-            if (Seg("show")) yield return StartCoroutine(Safe(KitShow(p, spot)));
+            if (IsToolSelected("run")) yield return StartCoroutine(Safe(KitRun(p, spot)));
+            if (IsToolSelected("loop")) yield return StartCoroutine(Safe(KitLoop(p, spot)));
+            if (IsToolSelected("jitter")) yield return StartCoroutine(Safe(KitJitter(p, spot)));
+            if (IsToolSelected("persist")) yield return StartCoroutine(Safe(KitPersist(p, spot)));
+            if (IsToolSelected("show")) yield return StartCoroutine(Safe(KitShow(p, spot)));
             // The grand segment runs only when "grand" is named in the KIT selection.
             if (only.Contains("grand")) yield return StartCoroutine(Safe(KitGrand(p, spot)));
         }
@@ -168,6 +168,37 @@ namespace Sledding.Dev
 
             var ahead = lip + plate.transform.right * 1.2f + Vector3.up * 0.2f + plate.transform.forward * 3.4f;
             yield return StartCoroutine(MainShot("kitturn_lip_end", new Pose(ahead, Quaternion.LookRotation(lip - ahead))));
+        }
+
+        // The hammer's ghost held at a point for some frames, the way a player holds it there: standing 2 m off, the
+        // camera looking down at the point, the wheel turned to a step and a snap point chosen (-1: none). Reports where the
+        // ghost stood, its yaw and the most it moved in a frame over the last half of the frames.
+        IEnumerator Ghost(Vector3 aim, int rotation, int snapPoint, int frames, Action<Vector3, float, float> report)
+        {
+            var p = Player.m_localPlayer;
+            var back = Vector3.ProjectOnPlane(p.transform.position - aim, Vector3.up);
+            back = back.sqrMagnitude > 0.01f ? back.normalized : Vector3.back;
+            Stand(p, aim + back * 2f);
+            // Set once: the hammer may turn the wheel itself while the ghost is held.
+            p.m_placeRotation = rotation;
+            p.m_manualSnapPoint = snapPoint;
+            var cam = GameCamera.instance != null ? GameCamera.instance.transform : Utils.GetMainCamera()?.transform;
+            Vector3 last = Vector3.zero;
+            float most = 0f;
+            for (int i = 0; i < frames; i++)
+            {
+                var eye = aim + back * 1.5f + Vector3.up * 3f;
+                if (cam != null) cam.SetPositionAndRotation(eye, Quaternion.LookRotation(aim - eye));
+                p.SetLookDir(aim - eye);
+                yield return null;
+                var g = p.m_placementGhost;
+                // No ghost counts as a metre's jump, so it never passes for still.
+                if (g == null) { most = 1f; continue; }
+                if (i >= frames / 2) most = Mathf.Max(most, Vector3.Distance(g.transform.position, last));
+                last = g.transform.position;
+            }
+            var ghost = p.m_placementGhost;
+            report(ghost != null ? ghost.transform.position : last, ghost != null ? ghost.transform.eulerAngles.y : 0f, most);
         }
     }
 }

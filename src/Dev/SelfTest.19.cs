@@ -75,8 +75,10 @@ namespace Sledding.Dev
                 }
                 else
                 {
-                    line.Add(new Way(at, yaw));
-                    at += Quaternion.Euler(0, yaw, 0) * Vector3.forward * TrackSpec.PieceLength;
+                    // The piece is laid, and the next one starts at its end.
+                    Lay(new[] { id }, at, yaw, line);
+                    var laid = _built[_built.Count - 1].GetComponent<SledTrack>();
+                    at = laid.transform.TransformPoint(laid.m_endPos);
                 }
             }
             Add("entry_" + entry);
@@ -210,11 +212,11 @@ namespace Sledding.Dev
             // Nine rows of three plates, 4 m apart, covering x from -4 to 4 and z from -4 to 28.
             for (int d = -4; d < 32; d += 4)
                 for (int s = -1; s <= 1; s++)
-                    PutDown("sledrun_plate_0", start + new Vector3(s * 4, 0, d));
-            PutDown("sledprop_bumper", start + new Vector3(-4, 0, 12));
-            PutDown("sledpad_slush", start + new Vector3(0, 0.01f, 6));
-            var wall = PutDown("sledprop_wall", start + new Vector3(0, 0, 22));
-            var spinner = PutDown("sledprop_spinner", start + new Vector3(4, 0, 12));
+                    AddPart("sledrun_plate_0", start + new Vector3(s * 4, 0, d));
+            AddPart("sledprop_bumper", start + new Vector3(-4, 0, 12));
+            AddPart("sledpad_slush", start + new Vector3(0, 0.01f, 6));
+            var wall = AddPart("sledprop_wall", start + new Vector3(0, 0, 22));
+            var spinner = AddPart("sledprop_spinner", start + new Vector3(4, 0, 12));
             yield return new WaitForSeconds(1.5f);
             yield return StartCoroutine(MainShot("race_obstacles",
                 Look(start + new Vector3(0, 0, 14), 200, 18, 9)));

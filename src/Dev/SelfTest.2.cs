@@ -108,7 +108,7 @@ namespace Sledding.Dev
             // The ids are taken now because the components themselves go away when the pieces
             // unload.
             var ids = new[] { start, plate, wedge, bank, wall }.Select(k => k.GetComponent<ZNetView>().GetZDO().m_uid).ToList();
-            var before = new[] { start, plate, wedge, bank, wall }.Select(jo).ToList();
+            var before = new[] { start, plate, wedge, bank, wall }.Select(Describe).ToList();
 
             var home = p.transform.position;
             yield return Travel(p, home + new Vector3(600f, 0f, 0f));
@@ -120,7 +120,7 @@ namespace Sledding.Dev
             yield return new WaitForSeconds(2.0f);
             // A piece that doesn't come back is passed as null, so `after` stays the same length
             // and order as `before`.
-            var after = ids.Select(id => { var o = ZNetScene.instance.FindInstance(id); return jo(o != null ? o.GetComponent<KitPiece>() : null); }).ToList();
+            var after = ids.Select(id => { var o = ZNetScene.instance.FindInstance(id); return Describe(o != null ? o.GetComponent<KitPiece>() : null); }).ToList();
             _report.Add("kit persist: unloaded while away " + unloaded + "; before " + string.Join(" ", before) + "; after " + string.Join(" ", after));
             Check(unloaded && before.SequenceEqual(after), "kit persist: kit pieces keep their shape, slope, place and stack when unloaded and loaded again");
             // Reloaded instances are new objects, so they're added to _built again for ClearRun.
@@ -255,7 +255,7 @@ namespace Sledding.Dev
             var toboggan = Spawn("wood", line[4].P + Vector3.up * 0.3f, Yaw(line[4].F));
             yield return Board(p, toboggan);
             RideResult small = default;
-            yield return RideLine(p, toboggan, line, _ => 0f, 60f, x => small = x, label: "show small");
+            yield return RideLine(p, toboggan, line, _ => 0f, 60f, x => small = x, trace: "show small");
             // Each plate gives 16 line points, so index / 4 is 4 per plate. Here 14 plates come
             // before the straw, giving 224 / 4 = 56.
             float straw0 = line.FindIndex(w => w.Straw) * (1f / 4f);
@@ -339,7 +339,7 @@ namespace Sledding.Dev
             var sled = Spawn("bob", line[4].P + Vector3.up * 0.3f, Yaw(line[4].F));
             yield return Board(p, sled);
             RideResult result = default;
-            yield return RideLine(p, sled, line, _ => 0f, 60f, x => result = x, label: "show mixed");
+            yield return RideLine(p, sled, line, _ => 0f, 60f, x => result = x, trace: "show mixed");
             float straw = line.FindIndex(w => w.Straw) * (1f / 4f);
             _report.Add("kit show mixed: bob rode " + result.End.ToString("0") + " m (straw from " + straw.ToString("0") + "), top " + (result.Top * 3.6f).ToString("0")
                 + " km/h, in the air " + result.Air.ToString("0.0") + " s, seated " + result.Seated + ", whole " + result.Whole);

@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Jotunn.Managers;
 using Sledding.Gameplay;
-using Sledding.Race;
 using Sledding.Track;
 using Sledding.Visual;
 using System;
@@ -26,33 +25,33 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(Travel(p, cx + new Vector3(0, 0, -6)));
         ClearArea(cx, 90);
         var only = Var("RACE");
-        if (Has("join", ref only))
+        if (IsSelected("join", ref only))
             yield return StartCoroutine(Safe(JoinChecks(cx + new Vector3(30, 2, 30))));
-        if (Has("lanes", ref only))
+        if (IsSelected("lanes", ref only))
             yield return StartCoroutine(Safe(LaneRides(p, cx)));
-        if (Has("wide", ref only))
+        if (IsSelected("wide", ref only))
             yield return StartCoroutine(Safe(WideRide(p, cx)));
-        if (Has("pads", ref only))
+        if (IsSelected("pads", ref only))
             yield return StartCoroutine(Safe(PadRides(p, cx)));
-        if (Has("field", ref only))
+        if (IsSelected("field", ref only))
             yield return StartCoroutine(Safe(FieldRide(p, cx)));
-        if (Has("curves", ref only))
+        if (IsSelected("curves", ref only))
             yield return StartCoroutine(Safe(CurveRides(p, cx)));
         if (Var("RACE").Contains("walls"))
             yield return StartCoroutine(Safe(WallRow(p, cx)));
-        if (Has("air", ref only))
+        if (IsSelected("air", ref only))
             yield return StartCoroutine(Safe(AirScene(p, cx)));
-        if (Has("obstacles", ref only))
+        if (IsSelected("obstacles", ref only))
             yield return StartCoroutine(Safe(ObstacleScene(p, cx)));
-        if (Has("timing", ref only))
+        if (IsSelected("timing", ref only))
             yield return StartCoroutine(Safe(TimedTrack(p, cx)));
-        if (Has("together", ref only))
+        if (IsSelected("together", ref only))
             yield return StartCoroutine(Safe(RaceTogether(p, cx)));
-        if (Has("bob", ref only))
+        if (IsSelected("bob", ref only))
             yield return StartCoroutine(Safe(BobShow(p, cx)));
-        if (Has("laps", ref only))
+        if (IsSelected("laps", ref only))
             yield return StartCoroutine(Safe(LapRace(p, cx)));
-        if (Has("portal", ref only))
+        if (IsSelected("portal", ref only))
             yield return StartCoroutine(Safe(PortalRide(p, cx)));
     }
 

@@ -40,8 +40,8 @@ namespace Sledding.Dev
             List<KitPiece> inner = made.Where(k => k.IsFloor && Vector3.Dot(k.transform.position - lastPos, p.transform.right) < -4f && Vector3.Distance(k.transform.position - lastPos, p.transform.right * Vector3.Dot(k.transform.position - lastPos, p.transform.right)) < 0.5f).OrderBy(k => k.U0).ToList();
             // Index 1 needs at least two plates in each list. A short lane throws here, before the
             // check below can report it.
-            AddLine(way, inner[1], inner[1].EdgeU(-1) + 1f);
-            AddLine(way, lane[1], lane[1].EdgeU(-1) + 1f);
+            AddLine(way, inner[1], inner[1].EdgeU(-1, 0f) + 1f);
+            AddLine(way, lane[1], lane[1].EdgeU(-1, 0f) + 1f);
             Check(lane.Count == 4 && startGate != null, $"kit show big: a four-lane start block ({lane.Count} lanes, start gate {startGate != null})");
             string[] rows = new string[] { "down10", "down10", "straight", "straight", "straight", "up10" };
             for (int i = 0; i < rows.Length; i++)
@@ -51,7 +51,7 @@ namespace Sledding.Dev
                 // RowPlate moves each lane to its plate in the new row, so lane keeps four entries
                 // in order.
                 lane = lane.Select(RowPlate).ToList();
-                AddLine(way, lane[1], lane[1].EdgeU(-1) + 1f);
+                AddLine(way, lane[1], lane[1].EdgeU(-1, 0f) + 1f);
             }
             KitGate checkpoint = this.KitGateAt("sledkit_gate_checkpoint", lane[1]);
             this.Pad("sledpad_boost", lane[1], 0.3f);
@@ -61,12 +61,12 @@ namespace Sledding.Dev
             this.Part(left[1], 1, "sledkit_divider");
             this.Part(left[0], -1, "sledkit_bank");
             this.Part(left[3], 1, "sledkit_bank");
-            AddLine(way, left[1], left[1].EdgeU(-1) + 1f);
+            AddLine(way, left[1], left[1].EdgeU(-1, 0f) + 1f);
             List<KitPiece> row = new List<KitPiece> { left[1], left[2] };
             row = this.Row(row, "straight");
             yield return this.StartCoroutine(this.Banks(row));
             this.Part(row[0], 1, "sledkit_divider");
-            AddLine(way, row[0], row[0].EdgeU(-1) + 1f);
+            AddLine(way, row[0], row[0].EdgeU(-1, 0f) + 1f);
             List<KitPiece[]> curve = new List<KitPiece[]>();
             for (int i = 0; i < 4; i++)
             {
@@ -80,19 +80,19 @@ namespace Sledding.Dev
                     this.Part(row[1], 1, "sledkit_wall_75");
                     this.Part(row[1], 1, "sledkit_wall_60");
                 }
-                AddLine(way, row[0], row[0].EdgeU(-1) + 1f);
+                AddLine(way, row[0], row[0].EdgeU(-1, 0f) + 1f);
             }
             List<KitPiece> right = new List<KitPiece> { null, this.Next(row[0], "straight"), this.Next(row[1], "straight"), null };
             right[0] = this.Beside(right[1], -1, "sledkit_wedge_out_left");
             right[3] = this.Beside(right[2], 1, "sledkit_wedge_out_right");
             this.Part(right[0], -1, "sledkit_bank");
             this.Part(right[3], 1, "sledkit_bank");
-            AddLine(way, right[1], right[1].EdgeU(-1) + 1f);
+            AddLine(way, right[1], right[1].EdgeU(-1, 0f) + 1f);
             List<KitPiece> outer = new List<KitPiece> { null, this.Next(right[1], "straight"), this.Next(right[2], "straight"), null };
             outer[0] = this.Beside(outer[1], -1, "sledkit_straight");
             outer[3] = this.Beside(outer[2], 1, "sledkit_straight");
             yield return this.StartCoroutine(this.Banks(outer));
-            AddLine(way, outer[1], outer[1].EdgeU(-1) + 1f);
+            AddLine(way, outer[1], outer[1].EdgeU(-1, 0f) + 1f);
             KitGate finish = this.KitGateAt("sledkit_gate_finish", outer[1]);
             for (int i = 0; i < 4; i++)
             {
@@ -101,7 +101,7 @@ namespace Sledding.Dev
                 List<KitPiece> swing = outer.Select(o => o == null ? null : this.NextSlot(o, row[0].transform.position)).ToList();
                 yield return this.StartCoroutine(this.Banks(swing));
                 outer = swing;
-                AddLine(way, outer[1], outer[1].EdgeU(-1) + 1f, true);
+                AddLine(way, outer[1], outer[1].EdgeU(-1, 0f) + 1f, true);
             }
             if (startGate != null) this.Name(startGate.gameObject, "Big");
             this.Name(checkpoint.gameObject, "Big");
@@ -146,6 +146,15 @@ namespace Sledding.Dev
                 if ((gate.transform.position - at).sqrMagnitude < 22500f) this._built.Add(gate.gameObject);
             }
             this.ClearRun();
+        }
+
+        // The straw plate in the slot at a plate's open end: the end away from where the run came from.
+        private KitPiece NextSlot(KitPiece t, Vector3 from)
+        {
+            Vector3 At(float s) => t.World(s, MidU(t, s), 0f);
+            float e = (At(1f) - from).sqrMagnitude >= (At(0f) - from).sqrMagnitude ? 1f : 0f;
+            // Aimed 0.4 m past the middle of that end, along the plate.
+            return Kit("sledkit_straw", At(e) + (At(e) - At(Mathf.Abs(e - 0.05f))).normalized * 0.4f);
         }
 
         private IEnumerator StillScene(Player p)

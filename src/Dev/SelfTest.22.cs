@@ -213,6 +213,19 @@ namespace Sledding.Dev
             public Vector3 F;
             public bool Straw;
             public float Half;
+
+            /// <summary>A point at a place, facing along a yaw.</summary>
+            public Way(Vector3 p, float yaw) : this() { P = p; F = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward; }
+        }
+
+        // A curve wall set on a run piece and fitted to one of its sides, as the hammer fits it; listed with the others.
+        private void Wallify(GameObject piece, int side, List<CurveWall> walls)
+        {
+            var go = Place(ZNetScene.instance.GetPrefab(CurveWall.Prefab), piece.transform.position, piece.transform.rotation);
+            _built.Add(go);
+            var wall = go.GetComponent<CurveWall>();
+            wall.Fit(piece.GetComponent<SledTrack>(), side);
+            walls.Add(wall);
         }
     }
 }

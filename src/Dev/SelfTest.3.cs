@@ -11,7 +11,6 @@ using UnityEngine;
 using Sledding.Core;
 using Sledding.Track;
 using Sledding.Gameplay;
-using Sledding.UI;
 using Kit = Sledding.Track.Kit;
 using ItemManager = Jotunn.Managers.ItemManager;
 using ItemConfig = Jotunn.Configs.ItemConfig;
@@ -436,9 +435,9 @@ namespace Sledding.Dev
 
             // A plate counts as under the ground when the ground at its middle is more than 0.1 m
             // above it.
-            int floors = Kit.KitPiece.Built.Count(k => k != null && k.IsFloor
+            int floors = Kit::KitPiece.Built.Count(k => k != null && k.IsFloor
                 && ZoneSystem.instance.GetGroundHeight(k.Middle) > k.Middle.y + 0.1f);
-            _report.Add(string.Format("play: {0} kit pieces built, {1} plates under the ground", Kit.KitPiece.Built.Count, floors));
+            _report.Add(string.Format("play: {0} kit pieces built, {1} plates under the ground", Kit::KitPiece.Built.Count, floors));
             yield return MainShot("play_overview", Look(c + new Vector3(-30, 0, -20), 200, 110, 70));
 
             Stand(p, c + new Vector3(-20, 0, -26));

@@ -5,7 +5,6 @@ using System.Linq;
 using Jotunn.Managers;
 using Sledding.Core;
 using Sledding.Gameplay;
-using Sledding.Item;
 using Sledding.Track;
 using Sledding.Track.Kit;
 using UnityEngine;
@@ -77,6 +76,90 @@ namespace Sledding.Dev
             // Twenty ids after two opening straights make 22 plates. The finish straight and four
             // straw plates bring the total to 27.
             _report.Add($"play serpentine: {all.Count + 5} plates, start at {at:0}");
+        }
+
+        /// <summary>
+        /// The grand tour, south from where its map pin stands: two straights with the start
+        /// gate, a gentle drop through swings both ways with a wall and a lip round every
+        /// outside, a checkpoint, a boost pad, the finish gate and a board, then four plates
+        /// of straw. In play it is left standing with two sleds parked at the start; otherwise
+        /// a bob rides it down to the straw.
+        /// </summary>
+        IEnumerator KitGrand(Player p, Vector3 c)
+        {
+            TrackBed.Suppress = true;
+            p.m_noPlacementCost = true;
+            Vector3 at = c + new Vector3(10f, 0f, -95f);
+            at.y = GroundTop(c, new Rect(-5f, -215f, 30f, 125f)) + 18f;
+            KitPiece t = Kit("sledkit_straight", at, 180f, true);
+            var lineUp = t;
+            var all = new List<KitPiece> { t };
+            var line = new List<Way>();
+            AddLine(line, t, 0f);
+            t = Next(t, "straight");
+            all.Add(t);
+            AddLine(line, t, 0f);
+            var gates = new List<KitGate> { KitGateAt("sledkit_gate_start", t) };
+            KitPiece checkAt = null, boostAt = null;
+            foreach (string id in new[] {
+                "down10", "straight", "left22", "left22", "straight",
+                "right22", "right22", "right22", "right22", "straight",
+                "left22", "left22", "straight", "straight", "straight", "straight",
+                "right22", "right22", "left22", "left22", "straight", "up10" })
+            {
+                t = Next(t, id);
+                if (t == null)
+                    break;
+                all.Add(t);
+                AddLine(line, t, 0f);
+                // The first and third of the four straights after the swings.
+                if (all.Count == 15) checkAt = t;
+                if (all.Count == 17) boostAt = t;
+            }
+            foreach (KitPiece k in all)
+                yield return StartCoroutine(Banks(new[] { k }));
+            foreach (KitPiece k in all.Where(k => k.Shape.Turn != 0))
+            {
+                int sign = k.Shape.Turn > 0 ? -1 : 1;
+                Part(k, sign, "sledkit_wall_75");
+                Part(k, sign, "sledkit_lip");
+            }
+            if (checkAt != null) gates.Add(KitGateAt("sledkit_gate_checkpoint", checkAt));
+            if (boostAt != null) Pad("sledpad_boost", boostAt, 0.4f);
+            t = Next(t, "straight");
+            AddLine(line, t, 0f);
+            yield return StartCoroutine(Banks(new[] { t }));
+            gates.Add(KitGateAt("sledkit_gate_finish", t));
+            BoardBeside(t, +1, "Grand Tour");
+            foreach (var g in gates)
+                Name(g.gameObject, "Grand Tour");
+            for (int i = 0; i < 4; i++)
+            {
+                t = NextPiece(t, "sledkit_straw");
+                AddLine(line, t, 0f, true);
+                yield return StartCoroutine(Banks(new[] { t }));
+            }
+            yield return new WaitForSeconds(1f);
+            _report.Add($"kit grand: {all.Count + 5} plates, start at {at:0}");
+            if (_play)
+            {
+                ParkOn(lineUp, new[] { "bob", "great" });
+                TrackBed.Suppress = false;
+                yield break;
+            }
+            var bob = Spawn("bob", line[4].P + Vector3.up * 0.3f, Yaw(line[4].F));
+            yield return StartCoroutine(Board(p, bob));
+            RideResult r = default;
+            yield return StartCoroutine(RideLine(p, bob, line, _ => 0f, 60f, x => r = x, trace: "kit grand"));
+            float straw = line.FindIndex(w => w.Straw) * 0.25f;
+            float secs = bob != null ? bob.LastRunSeconds : 0f;
+            _report.Add($"kit grand: bob rode {r.End:0} m (straw from {straw:0}), top {r.Top * 3.6f:0} km/h, timed {secs:0.00} s, seated {r.Seated}, whole {r.Whole}");
+            Check(r.Seated && r.Whole && r.End >= straw - 6f && secs > 2f,
+                $"kit grand: a bob rides the grand tour through its gates down to the straw ({r.Top * 3.6f:0} km/h, {secs:0.00} s)");
+            yield return StartCoroutine(StandUp(p));
+            Kill(bob);
+            ClearRun();
+            TrackBed.Suppress = false;
         }
 
         /// <summary>
@@ -447,10 +530,10 @@ namespace Sledding.Dev
 
             // The piece is held slightly off the end and turned 90 degrees. It only passes if
             // Align moves and turns it onto the end within half a degree.
-            GameObject held = jr("curve_left_10",
+            GameObject held = SpawnRun("curve_left_10",
                 run.End.position + new Vector3(0.4f, 0.1f, 0.3f), Quaternion.Euler(0f, 90f, 0f));
             bool moved = TrackPlacement.Align(held.transform);
-            Check(moved && js(held.transform.position, run.End.position)
+            Check(moved && Close(held.transform.position, run.End.position)
                 && Quaternion.Angle(held.transform.rotation, run.End.rotation) < 0.5f,
                 $"join: a piece held at a run's end joins it, going on down " +
                 $"({Vector3.Distance(held.transform.position, run.End.position):0.000} m off)");
@@ -459,12 +542,12 @@ namespace Sledding.Dev
             Vector3 start = first.transform.position;
             // The piece is held behind the start, facing back. Its end, not its start, must meet
             // the run's start, with its end yaw matching the run.
-            held = jr("dip_20_10", start - first.transform.forward * 1.5f + Vector3.up * 0.6f,
+            held = SpawnRun("dip_20_10", start - first.transform.forward * 1.5f + Vector3.up * 0.6f,
                 Quaternion.Euler(0f, 200f, 0f));
             moved = TrackPlacement.Align(held.transform);
             var heldTrack = held.GetComponent<SledTrack>();
             Vector3 heldEnd = held.transform.TransformPoint(heldTrack.m_endPos);
-            Check(moved && js(heldEnd, start)
+            Check(moved && Close(heldEnd, start)
                 && Quaternion.Angle(held.transform.rotation * Quaternion.Euler(0f, heldTrack.m_endYaw, 0f),
                     first.transform.rotation) < 0.5f,
                 $"join: a piece held before a run's start joins it with its end, built back up the run " +
@@ -477,10 +560,10 @@ namespace Sledding.Dev
                 run.End.position, run.End.rotation);
             _built.Add(second);
             yield return null;
-            held = jr("straight_0", run.End.position + new Vector3(0.2f, 0.1f, 0.2f), run.End.rotation);
+            held = SpawnRun("straight_0", run.End.position + new Vector3(0.2f, 0.1f, 0.2f), run.End.rotation);
             moved = TrackPlacement.Align(held.transform);
-            Check(!js(held.transform.position, run.End.position)
-                && !js(held.transform.TransformPoint(held.GetComponent<SledTrack>().m_endPos), run.End.position),
+            Check(!Close(held.transform.position, run.End.position)
+                && !Close(held.transform.TransformPoint(held.GetComponent<SledTrack>().m_endPos), run.End.position),
                 $"join: where two pieces already meet a third does not join (moved {moved}, now " +
                 $"{Vector3.Distance(held.transform.position, run.End.position):0.00} m from the joint)");
             Destroy(held);
@@ -496,12 +579,12 @@ namespace Sledding.Dev
             yield return null;
             // The piece is held turned round; it must still land with its start on the run's end
             // and its end on the third's start.
-            held = jr("straight_10", run.End.position + run.End.rotation * new Vector3(0.3f, 0f, 1.2f),
+            held = SpawnRun("straight_10", run.End.position + run.End.rotation * new Vector3(0.3f, 0f, 1.2f),
                 run.End.rotation * Quaternion.Euler(0f, 180f, 0f));
             moved = TrackPlacement.Align(held.transform);
             heldTrack = held.GetComponent<SledTrack>();
-            Check(moved && js(held.transform.position, run.End.position)
-                && js(held.transform.TransformPoint(heldTrack.m_endPos), third.transform.position),
+            Check(moved && Close(held.transform.position, run.End.position)
+                && Close(held.transform.TransformPoint(heldTrack.m_endPos), third.transform.position),
                 $"join: a new piece fills the gap of one taken out " +
                 $"({Vector3.Distance(held.transform.position, run.End.position):0.000} m off at its start, " +
                 $"{Vector3.Distance(held.transform.TransformPoint(heldTrack.m_endPos), third.transform.position):0.000} m at its end)");
@@ -518,17 +601,17 @@ namespace Sledding.Dev
                 // Each lane end is the fork's end moved across by the lane offset. The check
                 // expects three offsets.
                 Vector3 laneEnd = forkEnd.position + forkEnd.rotation * new Vector3(offset, 0f, 0f);
-                held = jr("straight_0", laneEnd + new Vector3(0.3f, 0.1f, 0.4f), forkEnd.rotation);
-                if (TrackPlacement.Align(held.transform) && js(held.transform.position, laneEnd))
+                held = SpawnRun("straight_0", laneEnd + new Vector3(0.3f, 0.1f, 0.4f), forkEnd.rotation);
+                if (TrackPlacement.Align(held.transform) && Close(held.transform.position, laneEnd))
                     lanes++;
                 Destroy(held);
             }
-            held = jr("triple_straight_0", forkEnd.position + new Vector3(1.2f, 0.1f, 0.6f), forkEnd.rotation);
-            bool triple = TrackPlacement.Align(held.transform) && js(held.transform.position, forkEnd.position);
+            held = SpawnRun("triple_straight_0", forkEnd.position + new Vector3(1.2f, 0.1f, 0.6f), forkEnd.rotation);
+            bool triple = TrackPlacement.Align(held.transform) && Close(held.transform.position, forkEnd.position);
             Destroy(held);
-            held = jr("wide_straight_0", forkEnd.position + new Vector3(0.2f, 0.1f, 0.4f), forkEnd.rotation);
+            held = SpawnRun("wide_straight_0", forkEnd.position + new Vector3(0.2f, 0.1f, 0.4f), forkEnd.rotation);
             // Passes if Align fails or the wide run lands off the fork's end.
-            bool wideApart = !TrackPlacement.Align(held.transform) || !js(held.transform.position, forkEnd.position);
+            bool wideApart = !TrackPlacement.Align(held.transform) || !Close(held.transform.position, forkEnd.position);
             Destroy(held);
             Check(lanes == 3 && triple && wideApart,
                 $"join: a single run joins each of a fork's three lanes ({lanes}/3), three lanes join its end " +

@@ -43,7 +43,7 @@ namespace Sledding.Dev
                         if (dist < b) return laneU * Mathf.SmoothStep(0, 1, (dist - a) / (b - a));
                         if (dist > g) return laneU * Mathf.SmoothStep(1, 0, (dist - g) / (e - g));
                         return laneU; }, 60f, x => r = x,
-                    inRun: idx => idx > lanesFrom + 8 && idx < lanesTo,
+                    laneCheck: idx => idx > lanesFrom + 8 && idx < lanesTo,
                     trace: Var("TRACE") == "1" ? "lane " + laneU : null));
                 // FindIndex gives the first way with straw. Its index times 0.25 is the distance
                 // the ride must come within 4 m of.

@@ -17,14 +17,14 @@ namespace Sledding.Dev
             // one level.
             o.y = HighestGround(o, -8f, 40f, 6f) + 0.4f;
             ClearArea(o + Vector3.forward * 12f, 30f);
-            for (int z = -8; z < 12; z += 4) jt("sledrun_plate_0", o + new Vector3(0, 0, z));
+            for (int z = -8; z < 12; z += 4) AddPart("sledrun_plate_0", o + new Vector3(0, 0, z));
             // The platform rows run z 12 to 36 and x -4, 0 and 4, straight after the ground row
             // that ends at z 8.
             for (int z = 12; z < 40; z += 4) // a platform four metres high for it to land on, three plates wide
-                for (int x = -1; x <= 1; x++) jt("sledrun_plate_0", o + new Vector3(x * 4f, 4f, z));
-            jt("sledpad_bounce2", o + new Vector3(0, 0.01f, 1));
+                for (int x = -1; x <= 1; x++) AddPart("sledrun_plate_0", o + new Vector3(x * 4f, 4f, z));
+            AddPart("sledpad_bounce2", o + new Vector3(0, 0.01f, 1));
             // Nine landing pads, three across and three along, on the platform top.
-            foreach (var z in new[] {12f, 18f, 24f}) foreach (var x in new[] {-3.6f, 0f, 3.6f}) jt("sledpad_landing", o + new Vector3(x, 4.01f, z));
+            foreach (var z in new[] {12f, 18f, 24f}) foreach (var x in new[] {-3.6f, 0f, 3.6f}) AddPart("sledpad_landing", o + new Vector3(x, 4.01f, z));
 
             yield return new WaitForSeconds(1.5f);
             yield return StartCoroutine(MainShot("race_air", Look(o + new Vector3(0, 3f, 10f), 260f, 16f, 6f)));
@@ -92,8 +92,8 @@ namespace Sledding.Dev
             // ground with a landing pad 5 m past it.
             foreach (var go in _built.ToList()) if (go != null && go.name.StartsWith("sledpad_"))
                 { go.GetComponent<ZNetView>().Destroy(); _built.Remove(go); }
-            jt("sledpad_bounce", o + new Vector3(0f, 0.01f, -4f));
-            jt("sledpad_landing", o + new Vector3(0f, 0.01f, 1f));
+            AddPart("sledpad_bounce", o + new Vector3(0f, 0.01f, -4f));
+            AddPart("sledpad_landing", o + new Vector3(0f, 0.01f, 1f));
             yield return new WaitForSeconds(0.5f);
 
             // a jump pad throws the sled about 6m up, and a landing pad catches it

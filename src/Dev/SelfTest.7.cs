@@ -8,7 +8,6 @@ using Jotunn.Managers;
 using Sledding.Core;
 using Sledding.Gameplay;
 using Sledding.Track;
-using Sledding.Tuning;
 using UnityEngine;
 
 namespace Sledding.Dev
@@ -144,7 +143,7 @@ namespace Sledding.Dev
             }
 
             // The course on a flat spot near x -170, z 42, cleared 50 m around.
-            Vector3 c = FlatSpot(new Vector3(-170f, 0f, 42f), 14f);
+            Vector3 c = FlatSpot(new Vector3(-170f, 0f, 42f), 14f, 0.8f);
             yield return StartCoroutine(Travel(p, c + new Vector3(0f, 0f, 6f)));
             ClearArea(c, 50f);
             _report.Add($"ramps: course at ({c.x:0},{c.y:0.0},{c.z:0})");

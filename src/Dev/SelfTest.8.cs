@@ -122,7 +122,7 @@ public partial class SelfTest : MonoBehaviour
             kitIds.Add(e.Prefab);
             // Section and straw floors stand alone; every other kind is fitted onto a host
             // straight.
-            bool floor = e.Kind == KitKind.Section || e.Kind == KitKind.Straw;
+            bool floor = e.Kind == KitKind.Floor || e.Kind == KitKind.Straw;
             KitPiece host = null, host2 = null;
             GameObject go;
             if (floor)
@@ -486,6 +486,13 @@ public partial class SelfTest : MonoBehaviour
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, EncodePng(copy));
         Destroy(copy);
+    }
+
+    // The icons of the player's skills, the sledding skill's among them, saved to look at side by side.
+    void SaveSkillIcons(Player p)
+    {
+        foreach (var d in p.GetSkills().m_skills.Where(d => d.m_icon != null))
+            SavePng(d.m_icon.texture, Path.Combine(_out, "icons", "skill_" + d.m_skill + ".png"));
     }
 
     static byte[] EncodePng(Texture2D tex)

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Sledding.Config;
 using Sledding.Core;
 using Sledding.Gameplay;
 using UnityEngine;

@@ -16,7 +16,8 @@ public class SledProp : MonoBehaviour
         Pole,
         Bumper,
         Wall,
-        Spinner
+        Spinner,
+        Decor
     }
 
     public Kind m_kind;

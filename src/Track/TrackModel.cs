@@ -31,7 +31,7 @@ namespace Sledding.Track
         public float EndYaw;
         public float GateZ = -1f;
         public readonly List<(Vector3 A, Vector3 B, float R)> Logs = new();
-        public readonly List<(Vector3 P, float Yaw, Gauge G, bool End)> Joints = new();
+        public readonly List<(Vector3 Pos, float Yaw, Gauge Gauge, bool FirstEnd)> Joints = new();
 
         private readonly TrackSpec _spec;
         private readonly int _n;

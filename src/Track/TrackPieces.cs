@@ -166,12 +166,12 @@ namespace Sledding.Track
         private static string DescriptionOf(TrackSpec s)
         {
             // Broad pieces with the same gauge at both ends share a "wide" or "triple" text.
-            if (s.In == s.Out && s.IsBroad && (s.Kind == TrackKind.Plain || s.Kind == TrackKind.Crest
+            if (s.In == s.Out && s.IsBroad && (s.Kind == TrackKind.Straight || s.Kind == TrackKind.Crest
                 || s.Kind == TrackKind.Dip || s.Kind == TrackKind.Curve))
                 return s.In == Gauge.Triple ? "triple" : "wide";
             // Slopes that are never above zero and somewhere below it get the "up" text. For
             // example, 0 and -0.2 gives "up", while -0.1 and 0.1 falls through to the kind name.
-            if ((s.Kind == TrackKind.Plain || s.Kind == TrackKind.Crest || s.Kind == TrackKind.Dip)
+            if ((s.Kind == TrackKind.Straight || s.Kind == TrackKind.Crest || s.Kind == TrackKind.Dip)
                 && System.Math.Max(s.Slope0, s.Slope1) <= 0f && System.Math.Min(s.Slope0, s.Slope1) < 0f)
                 return "up";
             // For example, Curve gives "$sledrun_desc_curve".

@@ -269,6 +269,7 @@ namespace Sledding.Track.Kit
                     custom.Piece.m_craftingStation = null;
                 }
 
+                KitPieces.Prefabs.Add(piece);
                 PieceManager.Instance.AddPiece(custom);
             }
         }

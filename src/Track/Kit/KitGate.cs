@@ -288,6 +288,7 @@ namespace Sledding.Track.Kit
                 cp.Piece.m_icon = Pieces.RenderIcon(model, Quaternion.Euler(14f, 0f, 0f) * Quaternion.Euler(0f, 200f, 0f));
                 // A blank station means the piece can be built without any crafting station.
                 if (string.IsNullOrWhiteSpace(station)) cp.Piece.m_craftingStation = null;
+                KitPieces.Prefabs.Add(prefab);
                 PieceManager.Instance.AddPiece(cp);
             }
         }

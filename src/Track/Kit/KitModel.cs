@@ -29,8 +29,8 @@ namespace Sledding.Track.Kit
         private const float WallThick = 0.08f;  // a wall's thickness behind its face
 
         // Resolution scales with the geometry.
-        public static int Steps(KitShape s) => 8 + (int)(Mathf.Abs(s.Bend) / 5f) + (int)(Mathf.Abs(s.Turn) / 5f);
-        private static Vector3 V(KitVec v) => new Vector3(v.X, v.Y, v.Z);
+        public static int Steps(KitShape s) => 8 + (int)(Mathf.Abs((float)s.Bend) / 5f) + (int)(Mathf.Abs((float)s.Turn) / 5f);
+        private static Vector3 V(KitVec v) => new Vector3((float)v.X, (float)v.Y, (float)v.Z);
 
         // A section of floor: the snow deck, its wood sides, underside and end caps, plus its collider.
         public const float SideRamp = 1.5f;     // a side's profile ramps in over this many metres at each end

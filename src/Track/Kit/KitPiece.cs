@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Sledding.Track.Kit
 {
-    public enum KitKind { Straight, Banked, High, Wall, Divider, Straw }
+    public enum KitKind { Floor, Bank, Lip, Wall, Divider, Straw }
 
     public class KitPiece : MonoBehaviour, IPlaced
     {
@@ -48,7 +48,7 @@ namespace Sledding.Track.Kit
             public float At;
         }
 
-        public bool IsFloor => m_kind == KitKind.Straight || m_kind == KitKind.Straw;
+        public bool IsFloor => m_kind == KitKind.Floor || m_kind == KitKind.Straw;
         public bool IsSide => !IsFloor;
 
         public void OnPlaced()
@@ -347,8 +347,8 @@ namespace Sledding.Track.Kit
             {
                 // The spec is cached until Set clears it.
                 if (m_spec != null) return m_spec;
-                TrackKind kind = m_kind == KitKind.Straw ? TrackKind.Straw
-                    : Shape.Turn != 0 ? TrackKind.Bend : TrackKind.Straight;
+                TrackKind kind = m_kind == KitKind.Straw ? TrackKind.Brake
+                    : Shape.Turn != 0 ? TrackKind.Curve : TrackKind.Straight;
                 m_spec = new TrackSpec
                 {
                     Id = "kit:" + m_kind + ":" + Shape.Id + ":" + A0 + ":" + U0 + ":" + m_width,

@@ -69,16 +69,30 @@ namespace Sledding.Track.Kit
             PrefabManager.OnVanillaPrefabsAvailable += Add;
             //the station setting moves the kit pieces to another crafting station
             Cfg.TrackStation.SettingChanged += (_, __) => ApplyConfig();
+            // the gates, portals and start blocks follow their recipes too, also when synchronized
+            Cfg.TrackRecipe.SettingChanged += (_, __) => ApplyConfig();
+            Cfg.PortalRecipe.SettingChanged += (_, __) => ApplyConfig();
+            SynchronizationManager.OnConfigurationSynchronized += (_, __) => ApplyConfig();
         }
 
-        //registered kit prefabs, updated when the station setting changes
-        static readonly List<GameObject> Prefabs = new List<GameObject>();
+        //registered kit prefabs, gates and start blocks, updated when a setting changes
+        internal static readonly List<GameObject> Prefabs = new List<GameObject>();
 
         public static void ApplyConfig()
         {
             foreach (var p in Prefabs)
                 if (p != null)
-                    Pieces.Apply(p, p.GetComponent<KitPiece>().IsFloor ? PlateRecipe : SideRecipe, Cfg.TrackStation.Value);
+                    Pieces.Apply(p, RecipeOf(p), Cfg.TrackStation.Value);
+        }
+
+        // A start block's cost is its own (null leaves it); gates and portals take their settings.
+        static string RecipeOf(GameObject p)
+        {
+            var k = p.GetComponent<KitPiece>();
+            if (k != null) return k.IsFloor ? PlateRecipe : SideRecipe;
+            var g = p.GetComponent<KitGate>();
+            if (g == null) return null;
+            return g.m_kind == KitGate.Kind.PortalIn || g.m_kind == KitGate.Kind.PortalOut ? Cfg.PortalRecipe.Value : Cfg.TrackRecipe.Value;
         }
 
         static void Add()

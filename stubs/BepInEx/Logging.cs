@@ -1,0 +1,29 @@
+// Stand-in for BepInEx (BepInEx.Logging): log sources whose lines are kept in Logger.Lines.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+
+    public static class Logger
+    {
+        /// <summary>Every line logged, as "[Level:Source] text".</summary>
+        public static List<string> Lines { get; } = new();
+        public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    }
+
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public void Log(LogLevel level, object data) { lock (Logger.Lines) Logger.Lines.Add($"[{level}:{SourceName}] {data}"); }
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}
