@@ -12,6 +12,8 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
+
+    public class CanvasGroup : Behaviour { public float alpha = 1f; }
 }
 
 namespace UnityEngine.EventSystems

@@ -114,8 +114,6 @@ public class GameCamera : MonoBehaviour
 public class Hud : MonoBehaviour
 {
     public static Hud instance;
-    /// <summary>The loading screen's fade; stands in for UnityEngine.CanvasGroup, which the engine stand-in lacks (delete this line once it has one).</summary>
-    public class CanvasGroup : MonoBehaviour { public float alpha = 1f; }
     public CanvasGroup m_loadingScreen;
     public GameObject m_loadingProgress, m_sleepingProgress, m_teleportingProgress, m_pieceSelectionWindow;
     public bool m_userHidden;

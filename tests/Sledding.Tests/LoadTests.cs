@@ -19,5 +19,29 @@ namespace Sledding.Tests
             Assert.Contains("Game.Start", patched);
             Assert.Contains("ZNet.Awake", patched);
         }
+
+        [Fact]
+        public void SelfTestStartsOnlyWithAFolderAndASaveDir()
+        {
+            Host.Start();
+            var host = new UnityEngine.GameObject("selftest host");
+            try
+            {
+                System.Environment.SetEnvironmentVariable("SLED_SELFTEST", null);
+                Dev.SelfTest.TryStart(host);
+                Assert.Null(host.GetComponent<Dev.SelfTest>());
+
+                int logged = BepInEx.Logging.Logger.Lines.Count;
+                System.Environment.SetEnvironmentVariable("SLED_SELFTEST", System.IO.Path.GetTempPath());
+                Dev.SelfTest.TryStart(host);
+                Assert.Null(host.GetComponent<Dev.SelfTest>());
+                Assert.Contains(BepInEx.Logging.Logger.Lines.Skip(logged), l => l.Contains("not starting"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("SLED_SELFTEST", null);
+                UnityEngine.Object.Destroy(host);
+            }
+        }
     }
 }
