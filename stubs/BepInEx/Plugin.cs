@@ -44,7 +44,7 @@ namespace BepInEx
             if (l.type != GetType()) return;
             Bootstrap.Chainloader.s_loading = default;
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Location = Path.Combine(l.folder, GetType().Assembly.GetName().Name + ".dll"), Instance = this };
+            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Instance = this };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(l.folder, "config", meta.GUID + ".cfg"), true);
         }
@@ -58,7 +58,7 @@ namespace BepInEx.Bootstrap
         internal static (Type type, string folder) s_loading;
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
-        /// <summary>Host call: loads one plug-in as the chain loader does, its files in <paramref name="folder"/>.</summary>
+        /// <summary>Host call: loads one plug-in (from its assembly's place) as the chain loader does, its config in <paramref name="folder"/>.</summary>
         public static BaseUnityPlugin LoadPlugin(Type pluginType, string folder)
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin))

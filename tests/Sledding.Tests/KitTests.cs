@@ -64,11 +64,13 @@ namespace Sledding.Tests
             Engine.Advance(0.2f);
             o.WriteLine($"block {blk != null} now {blk == null} built {KitPiece.Built.Count - before} gates {Object.FindObjectsByType<KitGate>(FindObjectsSortMode.None).Length}");
             var gate = Build(p, "sledkit_gate_finish", b.GetComponent<KitPiece>().World(0.5f, 0, 0));
+            o.WriteLine(string.Join("|", p.m_messages.TakeLast(3)) + " " + p.m_placementStatus);
             o.WriteLine($"gate {gate?.transform.position} {gate?.GetComponent<ZNetView>().GetZDO().GetFloat("kg_half")} {gate?.GetComponent<ZNetView>().GetZDO().GetString("kg_lanes")}");
             var pad = Object.Instantiate(Prefab("sledpad_boost"), c.GetComponent<KitPiece>().World(0.3f, 0, 0), c.transform.rotation);
             Engine.Advance(0.8f);
             o.WriteLine($"pad {string.Join(",", pad.GetComponentsInChildren<MeshFilter>().Select(m => m.sharedMesh?.name))}");
             var sled = Object.Instantiate(Prefab("sled_wood"), a.GetComponent<KitPiece>().World(0.2f, 0, 0.1f), a.transform.rotation).GetComponent<Sled>();
+            sled.GetComponent<Rigidbody>().linearVelocity = a.transform.forward * 5f;
             for (int i = 0; i < 20; i++) { Engine.Advance(0.2f); o.WriteLine($"{sled.transform.position} v {sled.Speed} run {sled.CurrentRun?.m_kit?.name}"); }
         }
     }

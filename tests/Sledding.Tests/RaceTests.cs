@@ -23,7 +23,7 @@ namespace Sledding.Tests
             {
                 Assert.True(p.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>()));
                 var go = p.PlaceAt(pos, rot);
-                Assert.NotNull(go);
+                Assert.True(go != null, prefab + " " + p.m_placementStatus + " " + string.Join("/", p.m_messages.TakeLast(3)));
                 return go;
             }
             finally { p.m_noPlacementCost = free; }

@@ -36,7 +36,7 @@ namespace Sledding.Tests
             Sled s = Ride(p, new Vector3(X0 + 100, 1.1f, 1), Quaternion.identity);
             o.WriteLine($"rider {s.HasRider} attached {p.IsAttached()}");
             var rb = s.GetComponent<Rigidbody>();
-            rb.linearVelocity = new Vector3(3f, 0, 6f);
+            rb.linearVelocity = new Vector3(12f, 0, 6f);
             for (int i = 0; i < 20; i++) { Engine.Advance(0.1f); o.WriteLine($"{s.transform.position} v {rb.linearVelocity} run {s.CurrentRun?.Spec?.Id}"); }
         }
     }
