@@ -40,7 +40,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t)
         {
             if (!Alive(obj)) return;
-            if (obj is GameObject || obj is Component) Engine.s_destroyQueue.Add((obj, Time.time + t));
+            if (obj is GameObject || obj is Component) Engine.s_destroyQueue.Add((obj, Time.timeAsDouble + t)); // double: a float time can round past the frame and put off the end-of-frame destroy
             else obj.m_dead = true;
         }
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);

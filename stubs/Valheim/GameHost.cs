@@ -307,6 +307,7 @@ public static class GameHost
         impact.m_hitEffect = Fx(hit);
         impact.m_destroyEffect = Fx(dust, broke);
         go.AddComponent<LODGroup>();
+        go.AddComponent<LineRenderer>().enabled = false; // the cart's rope line (Vagon draws it to the puller)
         go.AddComponent<DisableInPlacementGhost>().m_components = new Behaviour[0];
         return go;
     }
