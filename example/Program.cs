@@ -23,7 +23,7 @@ class Program
         foreach (var tab in hammer.m_pieces.Select(p => p.GetComponent<Piece>())
                      .Where(p => p.name.StartsWith("sled"))
                      .GroupBy(p => p.m_category))
-            System.Console.WriteLine($"hammer tab {hammer.m_categoryLabels[hammer.m_categories.IndexOf(tab.Key)]}: {tab.Count()} pieces: {string.Join(" ", tab.Select(p => p.name))}");
+            System.Console.WriteLine($"hammer tab {Localization.instance.Localize(hammer.m_categoryLabels[hammer.m_categories.IndexOf(tab.Key)])}: {tab.Count()} pieces: {string.Join(" ", tab.Select(p => p.name))}");
         Skills.SkillType skill = Sledding.Gameplay.SleddingSkill.Type;
         System.Console.WriteLine($"skill: {Localization.instance.Localize("$sled_skill")} ({(int)skill}), level {player.GetSkills().GetSkillLevel(skill)}");
         var texts = LocalizationManager.Instance.GetLocalization();
