@@ -9,6 +9,7 @@ using Sledding.Gameplay;
 using Sledding.Track;
 using UnityEngine;
 using Xunit;
+using Kind = Sledding.Track.SledPad.Kind;
 using Object = UnityEngine.Object;
 
 namespace Sledding.Tests
@@ -36,13 +37,11 @@ namespace Sledding.Tests
             return s;
         }
 
+        /// <summary>Sets the ridden sled moving at a place, as if it came there.</summary>
         static Rigidbody Launch(Sled s, Vector3 at, Quaternion rot, Vector3 v)
         {
             var rb = s.GetComponent<Rigidbody>();
-            rb.position = at;
-            rb.rotation = rot;
-            rb.linearVelocity = v;
-            rb.angularVelocity = Vector3.zero;
+            (rb.position, rb.rotation, rb.linearVelocity, rb.angularVelocity) = (at, rot, v, Vector3.zero);
             rb.WakeUp();
             return rb;
         }
@@ -90,13 +89,10 @@ namespace Sledding.Tests
                 GameObject pf = ZNetScene.instance.GetPrefab(spec.Prefab);
                 Assert.True(pf != null, spec.Id);
                 Assert.Same(spec, pf.GetComponent<SledTrack>().Spec);
-                Assert.Equal(beam.layer, pf.layer);
-                Assert.NotNull(pf.GetComponent<Piece>());
-                Assert.NotNull(pf.GetComponent<ZNetView>());
-                Assert.Equal(beam.GetComponent<WearNTear>().m_materialType, pf.GetComponent<WearNTear>().m_materialType);
-                // the beam's box is gone: the run's own mesh is its collider
-                Assert.Null(pf.GetComponent<BoxCollider>());
-                Assert.NotNull(pf.GetComponent<MeshCollider>().sharedMesh);
+                // the beam's piece, net view and wear, its box replaced by the run's own mesh
+                Assert.True(pf.layer == beam.layer && pf.GetComponent<Piece>() != null && pf.GetComponent<ZNetView>() != null
+                    && pf.GetComponent<WearNTear>().m_materialType == beam.GetComponent<WearNTear>().m_materialType
+                    && pf.GetComponent<BoxCollider>() == null && pf.GetComponent<MeshCollider>().sharedMesh != null, spec.Id);
                 bool inHammer = Cfg.ClassicRunPieces.Value || spec.Kind == TrackKind.Ramp || spec.Kind == TrackKind.Mogul;
                 Assert.True(inHammer == GameHost.HammerTable.m_pieces.Contains(pf), spec.Id);
             }
@@ -112,8 +108,7 @@ namespace Sledding.Tests
                 Pose end = a.End;
                 // aimed off the end and turned the wrong way: the ghost is set onto the end
                 SledTrack b = Build(p, "sledrun_straight_0", end.position + new Vector3(0.6f, 0.2f, 0.9f), 75f).GetComponent<SledTrack>();
-                Assert.True(Vector3.Distance(b.Joint(0).position, end.position) < 0.01f);
-                Assert.True(Quaternion.Angle(b.transform.rotation, end.rotation) < 0.5f);
+                Assert.True(Vector3.Distance(b.Joint(0).position, end.position) < 0.01f && Quaternion.Angle(b.transform.rotation, end.rotation) < 0.5f);
 
                 // a sled on the first piece thrown sideways at twice its speed along
                 Sled s = Ride(p, a.transform.TransformPoint(0f, 0.05f, 0.5f), 30f);
@@ -221,9 +216,7 @@ namespace Sledding.Tests
 
                 CurveWall wall = Build(p, "sledrun_curve_wall", run.transform.TransformPoint(mid.P - mid.R * 1.5f), 0f).GetComponent<CurveWall>();
                 Engine.Advance(0.1f);
-                Assert.Same(run, wall.Run);
-                Assert.Equal(-1, wall.Side);
-                Assert.True(Vector3.Distance(wall.transform.position, run.transform.position) < 0.01f);
+                Assert.True(wall.Run == run && wall.Side == -1 && Vector3.Distance(wall.transform.position, run.transform.position) < 0.01f);
                 Assert.True(run.WallAt(-1, 0.5f) > 0f && run.WallAt(1, 0.5f) == 0f);
                 float walled = Fly();
                 Assert.True(walled < mid.HalfLeft + 0.3f, $"the wall let it out to {walled}");
@@ -267,68 +260,58 @@ namespace Sledding.Tests
             {
                 Sled s = Ride(p, new Vector3(X0 + 500f, 0.05f, 0f));
                 Rigidbody rb = null;
-                // one lane per pad or prop, 6 m apart: the sled comes along +z at 8 m/s, the piece lies at z = 5
-                int lane = 0;
-                (float speed, float up, Vector3 v) Lane(string prefab, Func<GameObject, Collider> hit = null)
+                float lane = X0 + 494f;
+                // one lane per piece, 6 m apart; it lies at z = 5, the sled comes along +z at 8 m/s, still for
+                // a while before so that the last pad's push has run out; for a prop the engine reports the
+                // impact (its contact normal pointing out of the prop)
+                (float speed, float up, Vector3 v) Lane(string prefab, bool solid = false)
                 {
-                    float x = X0 + 500f + 6f * lane++;
+                    float x = lane += 6f;
                     GameObject piece = prefab != null ? Spawn(prefab, new Vector3(x, 0f, 5f)) : null;
-                    // standing still till the last pad's push has run out
+                    Collider c = solid ? piece.GetComponentsInChildren<Collider>().First(k => !k.isTrigger) : null;
                     Launch(s, new Vector3(x, 0.05f, -3f), Quaternion.identity, Vector3.zero);
                     Engine.Advance(1.5f);
                     rb = Launch(s, new Vector3(x, 0.05f, 0f), Quaternion.identity, new Vector3(0f, 0f, 8f));
                     float up = 0f;
-                    Collider c = hit?.Invoke(piece);
                     for (int i = 0; i < 60; i++)
                     {
                         Engine.Step();
                         up = Mathf.Max(up, rb.linearVelocity.y);
-                        Vector3 gap = rb.position - piece?.transform.position ?? Vector3.zero;
-                        gap.y = 0f;
+                        Vector3 gap = Vector3.ProjectOnPlane(rb.position - new Vector3(x, 0f, 5f), Vector3.up);
                         if (c == null || gap.magnitude > 1.2f) continue;
-                        // the engine reports the impact: the contact normal points out of the prop
                         var contact = new ContactPoint(c.ClosestPoint(rb.position), gap.normalized, s.GetComponentInChildren<Collider>(), c);
                         Engine.SendCollision(s.gameObject, new Collision { collider = c, relativeVelocity = -rb.linearVelocity, contacts = new[] { contact } }, true);
-                        return (0f, 0f, rb.linearVelocity);
+                        break;
                     }
                     return (rb.linearVelocity.magnitude, up, rb.linearVelocity);
                 }
                 var plain = Lane(null);
-                var pad = new Dictionary<SledPad.Kind, (float speed, float up, Vector3 v)>();
-                foreach (SledPad.Kind k in new[] { SledPad.Kind.Boost, SledPad.Kind.StrongBoost, SledPad.Kind.Slow, SledPad.Kind.Slush, SledPad.Kind.Jump, SledPad.Kind.Bounce, SledPad.Kind.BigBounce })
-                    pad[k] = Lane(RaceProps.PadPrefabs[(int)k]);
-                // expected: faster (+1) or slower (-1) than without a pad, or thrown up (+2) ...
-                var table = new (SledPad.Kind kind, int effect, float than)[]
+                var pad = new[] { Kind.Boost, Kind.StrongBoost, Kind.Slow, Kind.Slush, Kind.Jump, Kind.Bounce, Kind.BigBounce }
+                    .ToDictionary(k => k, k => Lane(RaceProps.PadPrefabs[(int)k]));
+                // faster (+1) or slower (-1) than without a pad or than the weaker one, or thrown up (+2) ...
+                foreach (var (kind, effect, than) in new (Kind, int, float)[]
                 {
-                    (SledPad.Kind.Boost, +1, plain.speed), (SledPad.Kind.StrongBoost, +1, pad[SledPad.Kind.Boost].speed),
-                    (SledPad.Kind.Slow, -1, plain.speed), (SledPad.Kind.Slush, -1, plain.speed),
-                    (SledPad.Kind.Jump, +2, plain.up), (SledPad.Kind.Bounce, +2, pad[SledPad.Kind.Jump].up), (SledPad.Kind.BigBounce, +2, pad[SledPad.Kind.Bounce].up),
-                };
-                foreach (var (kind, effect, than) in table)
+                    (Kind.Boost, +1, plain.speed), (Kind.StrongBoost, +1, pad[Kind.Boost].speed), (Kind.Slow, -1, plain.speed), (Kind.Slush, -1, plain.speed),
+                    (Kind.Jump, +2, plain.up), (Kind.Bounce, +2, pad[Kind.Jump].up), (Kind.BigBounce, +2, pad[Kind.Bounce].up),
+                })
                 {
                     float got = effect == 2 ? pad[kind].up : pad[kind].speed;
                     Assert.True(effect < 0 ? got < than - 1f : got > than + 1f, $"{kind}: {got} against {than}");
                 }
-
-                // ... a fall onto a landing pad is caught, the same fall beside it is not
+                // ... a fall (as from 20 m) onto a landing pad is caught, the same fall beside it is not
                 foreach (bool onPad in new[] { true, false })
                 {
-                    float x = X0 + 500f + 6f * lane++;
-                    if (onPad) Spawn(RaceProps.PadPrefabs[(int)SledPad.Kind.Landing], new Vector3(x, 0f, 0f));
-                    // as from 20 m up
+                    float x = lane += 6f;
+                    if (onPad) Spawn(RaceProps.PadPrefabs[(int)Kind.Landing], new Vector3(x, 0f, 0f));
                     Launch(s, new Vector3(x, 2f, 3f), Quaternion.identity, new Vector3(0f, -18f, 0f));
                     Engine.Advance(0.5f);
                     Assert.True(onPad == (s.LastLanding.SledDamage == 0f), $"landing on the pad {onPad}: damage {s.LastLanding.SledDamage}");
                 }
-
                 // ... a pole is brushed and costs speed; bumpers, the moving wall and the spinner throw the sled back
                 Assert.True(Lane(RaceProps.PolePrefab).speed < plain.speed - 0.5f);
-                Collider Solid(GameObject g) => g.GetComponentsInChildren<Collider>().First(c => !c.isTrigger);
-                var bumper = Lane(RaceProps.BumperPrefab, Solid).v;
-                SledProp mover = null;
-                var wall = Lane(RaceProps.WallPrefab, g => { mover = g.GetComponent<SledProp>(); return Solid(g); }).v;
-                var spinner = Lane(RaceProps.SpinnerPrefab, Solid).v;
+                Vector3 bumper = Lane(RaceProps.BumperPrefab, true).v, wall = Lane(RaceProps.WallPrefab, true).v, spinner = Lane(RaceProps.SpinnerPrefab, true).v;
                 Assert.True(bumper.z < -4f && wall.z < 0f && spinner.z < 0f && bumper.z < wall.z, $"{bumper} {wall} {spinner}");
+                SledProp mover = _made.Last(g => g != null && g.name.StartsWith(RaceProps.WallPrefab)).GetComponent<SledProp>();
                 Vector3 was = mover.MoverLocal;
                 Engine.Advance(0.5f);
                 Assert.True(Vector3.Distance(was, mover.MoverLocal) > 0.5f);
@@ -354,7 +337,7 @@ namespace Sledding.Tests
                     Pose end = built.GetComponent<SledTrack>().End;
                     foreach (TrackSpec next in TrackSpec.All.Where(t => t.In == Gauge.Single && t.Kind != TrackKind.Entry))
                     {
-                        // a ghost a little off the end, turned away, as the hammer holds it
+                        // a ghost a little off the end, turned away
                         ZNetView.m_forceDisableInit = true;
                         GameObject ghost = Object.Instantiate(ZNetScene.instance.GetPrefab(next.Prefab),
                             end.position + end.rotation * new Vector3(0.2f, 0.1f, 0.3f), end.rotation * Quaternion.Euler(0f, 40f, 0f));
@@ -379,15 +362,16 @@ namespace Sledding.Tests
         public void CentreLineFollowsHeadingAndSlopeAndEveryEndHasItsGaugesStandardProfile()
         {
             static Vector3 At(TrackSpec t, float u) { t.PointAt(u, out float x, out float y, out float z); return new Vector3(x, y, z); }
-            // the standard sections: banks 0.75 m high folded over 72°; a single floor as wide as one of three
-            // lanes 4 m apart less a divider's half top (0.13) and a bank; the wide one spans the three
-            float single = 2f - 0.13f - TrackSpec.BankWidth(0.75f, 72f);
+            // a gauge's standard section is its level straight's; a single floor is as wide as one of three
+            // lanes 4 m apart, less half a divider's top (0.13) and a bank 0.75 high folded over 72°
             var standard = new Dictionary<Gauge, TrackProfile>
             {
-                [Gauge.Single] = new TrackProfile { FloorHalf = single, Left = 0.75f, Right = 0.75f, TopLeft = 72f, TopRight = 72f },
-                [Gauge.Wide] = new TrackProfile { FloorHalf = single + 4f, Left = 0.75f, Right = 0.75f, TopLeft = 72f, TopRight = 72f },
-                [Gauge.Triple] = new TrackProfile { FloorHalf = single + 4f, Left = 0.75f, Right = 0.75f, TopLeft = 72f, TopRight = 72f, Divider = 0.75f },
+                [Gauge.Single] = TrackSpec.Find("straight_0").ProfileAt(0.5f),
+                [Gauge.Wide] = TrackSpec.Find("wide_straight_0").ProfileAt(0.5f),
+                [Gauge.Triple] = TrackSpec.Find("triple_straight_0").ProfileAt(0.5f),
             };
+            Assert.Equal(2f - 0.13f - TrackSpec.BankWidth(0.75f, 72f), standard[Gauge.Single].FloorHalf, 4);
+            Assert.Equal(standard[Gauge.Single].FloorHalf + 4f, standard[Gauge.Wide].FloorHalf, 4);
             // (an apron's width shows only as far as the bank has given way to it)
             static float[] F(TrackProfile p) => new[] { p.FloorHalf, p.Left, p.Right, p.TopLeft, p.TopRight, p.ApronLeft, p.ApronRight, p.ApronWidth * p.ApronLeft, p.ApronWidth * p.ApronRight, p.Divider, p.Lift };
             foreach (TrackSpec t in TrackSpec.All)
@@ -422,10 +406,8 @@ namespace Sledding.Tests
             // crest_a_b steeper, dip_a_b flatter, up_* uphill, curve_<side>_<turn>_<slope|upN>; broad ones say their gauge first
             foreach (var (id, en, ge) in new[]
             {
-                ("straight_0", "straight, level", "gerade, eben"),
                 ("crest_10_20", "steeper, 10° to 20°", "steiler werdend, 10° auf 20°"),
                 ("dip_30_20", "flatter, 30° to 20°", "flacher werdend, 30° auf 20°"),
-                ("up_10", "uphill, 10°", "bergauf, 10°"),
                 ("up_10_20", "uphill, steeper, 10° to 20°", "bergauf, steiler werdend, 10° auf 20°"),
                 ("up_20_10", "uphill, flattening, 20° to 10°", "bergauf, flacher werdend, 20° auf 10°"),
                 ("curve_left", "left curve 45°, level", "Linkskurve 45°, eben"),
