@@ -32,7 +32,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -50,7 +49,6 @@ namespace BepInEx.Configuration
             var v = (T)value;
             return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
         }
-        public override bool IsValid(object value) => Equals(Clamp(value), value);
         public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
     }
 

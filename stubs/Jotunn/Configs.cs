@@ -26,7 +26,6 @@ namespace Jotunn.Configs
         public int Amount = 1;
         public int AmountPerLevel;
         public bool Recover = true;
-        public RequirementConfig() { }
         public RequirementConfig(string item, int amount = 1, int amountPerLevel = 0, bool recover = false)
         {
             Item = item; Amount = amount; AmountPerLevel = amountPerLevel; Recover = recover;
@@ -103,8 +102,8 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod = 2 }
+    public enum VersionStrictness { None, Minor = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

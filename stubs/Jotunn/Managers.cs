@@ -174,8 +174,6 @@ namespace Jotunn.Managers
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public bool InitialSynchronization { get; set; }
-        public HashSet<string> UpdatedPluginGUIDs { get; set; } = new();
     }
 
     public static class SynchronizationManager
@@ -216,6 +214,5 @@ namespace Jotunn.Managers
     /// <summary>Named by the self test only.</summary>
     public class ItemManager
     {
-        public static ItemManager Instance { get; } = new ItemManager();
     }
 }

@@ -31,10 +31,6 @@ namespace UnityEngine
             set { var s = new int[Math.Max(1, value)][]; for (int i = 0; i < s.Length; i++) s[i] = i < _sub.Length ? _sub[i] : new int[0]; _sub = s; }
         }
         public Vector3[] vertices { get => (Vector3[])_v.Clone(); set => _v = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])_n.Clone(); set => _n = (Vector3[])value.Clone(); }
-        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])_t.Clone(); set => _t = (Vector4[])value.Clone(); }
-        public Color[] colors { get => (Color[])_c.Clone(); set => _c = (Color[])value.Clone(); }
         public int[] triangles
         {
             get { var l = new List<int>(); foreach (var s in _sub) l.AddRange(s); return l.ToArray(); }
@@ -43,9 +39,6 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> v) => _v = v.ToArray();
         public void SetNormals(List<Vector3> n) => _n = n.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) _uv = uvs.ToArray(); }
-        public void SetColors(List<Color> c) => _c = c.ToArray();
-        public int[] GetTriangles(int submesh) => (int[])_sub[submesh].Clone();
-        public void SetTriangles(int[] t, int submesh, bool calculateBounds = true) => SetTriangles(new List<int>(t), submesh, calculateBounds);
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true)
         {
             foreach (int i in t) if (i < 0 || i >= _v.Length) throw new ArgumentException("Mesh.SetTriangles: triangle index out of bounds");
@@ -53,9 +46,6 @@ namespace UnityEngine
             var s = (int[][])_sub.Clone(); s[submesh] = t.ToArray(); _sub = s;
             if (calculateBounds) RecalculateBounds();
         }
-        public void Clear() { _v = _n = new Vector3[0]; _uv = new Vector2[0]; _t = new Vector4[0]; _c = new Color[0]; _sub = new[] { new int[0] }; bounds = default; }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
         public void RecalculateBounds()
         {
             if (_v.Length == 0) { bounds = default; return; }
@@ -193,39 +183,28 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int id) => shader != null && shader.props.Contains(id);
         T Get<T>(int id, T def) => _p.TryGetValue(id, out var v) && v is T t ? t : def;
-        public void SetColor(string name, Color c) => SetColor(Shader.PropertyToID(name), c);
         public void SetColor(int id, Color c) => P[id] = c;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => Get(id, id == ColorId ? Color.white : new Color(0, 0, 0, 0));
         public void SetFloat(string name, float f) => SetFloat(Shader.PropertyToID(name), f);
         public void SetFloat(int id, float f) => P[id] = f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => Get(id, 0f);
-        public void SetInt(string name, int i) => SetFloat(name, i);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 v) => P[Shader.PropertyToID(name)] = v;
-        public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
         public void SetTexture(string name, Texture t) => SetTexture(Shader.PropertyToID(name), t);
         public void SetTexture(int id, Texture t) => P[id] = t;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id, null);
         public void EnableKeyword(string k) => K.Add(k);
         public void DisableKeyword(string k) => K.Remove(k);
-        public bool IsKeywordEnabled(string k) => _k.Contains(k);
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAFloat = 20 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -238,16 +217,13 @@ namespace UnityEngine
             base.width = width; base.height = height; this.format = format; name = "";
             px = new Color[width * height];
         }
-        public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = Fit(c); }
-        public Color[] GetPixels() => (Color[])px.Clone();
         public Color32[] GetPixels32() => Array.ConvertAll(px, c => (Color32)c);
         public void SetPixels(Color[] c)
         {
             if (c.Length != px.Length) throw new ArgumentException("Texture2D.SetPixels: array size does not match the texture");
             for (int i = 0; i < c.Length; i++) px[i] = Fit(c[i]);
         }
-        public void SetPixels32(Color32[] c) => SetPixels(Array.ConvertAll(c, x => (Color)x));
         // An 8-bit format stores each channel clamped to [0, 1] in steps of 1/255; RGB24 has no alpha.
         Color Fit(Color c)
         {
@@ -284,8 +260,6 @@ namespace UnityEngine
         }
         public static RenderTexture GetTemporary(int width, int height, int depth = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depth, format);
         public static void ReleaseTemporary(RenderTexture rt) { }
-        public void Release() { }
-        public bool Create() => true;
     }
 
     public static class Graphics
@@ -353,17 +327,11 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] d, int offsetSamples)
         {
             Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -376,23 +344,11 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
         public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
-        public Color Evaluate(float t)
-        {
-            var ck = colorKeys; var ak = alphaKeys;
-            Color c = ck[0].color; float a = ak[0].alpha;
-            for (int i = 0; i < ck.Length; i++)
-                if (t >= ck[i].time) c = i + 1 < ck.Length && t < ck[i + 1].time ? Color.Lerp(ck[i].color, ck[i + 1].color, (t - ck[i].time) / (ck[i + 1].time - ck[i].time)) : ck[i].color;
-            for (int i = 0; i < ak.Length; i++)
-                if (t >= ak[i].time) a = i + 1 < ak.Length && t < ak[i + 1].time ? Mathf.Lerp(ak[i].alpha, ak[i + 1].alpha, (t - ak[i].time) / (ak[i + 1].time - ak[i].time)) : ak[i].alpha;
-            c.a = a;
-            return c;
-        }
     }
 
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
@@ -401,24 +357,10 @@ namespace UnityEngine
     {
         public Keyframe[] keys { get; set; }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public int length => keys.Length;
         public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
         {
             float s = t1 != t0 ? (v1 - v0) / (t1 - t0) : 0f;
             return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
-        }
-        public static AnimationCurve Constant(float t0, float t1, float v) => new AnimationCurve(new Keyframe(t0, v), new Keyframe(t1, v));
-        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public float Evaluate(float t)
-        {
-            var k = keys;
-            if (k == null || k.Length == 0) return 0f;
-            if (t <= k[0].time) return k[0].value;
-            if (t >= k[k.Length - 1].time) return k[k.Length - 1].value;
-            int i = 0; while (t > k[i + 1].time) i++;
-            Keyframe a = k[i], b = k[i + 1];
-            float dt = b.time - a.time, u = (t - a.time) / dt, u2 = u * u, u3 = u2 * u;
-            return (2 * u3 - 3 * u2 + 1) * a.value + (u3 - 2 * u2 + u) * dt * a.outTangent + (-2 * u3 + 3 * u2) * b.value + (u3 - u2) * dt * b.inTangent;
         }
     }
 }

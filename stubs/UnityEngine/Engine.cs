@@ -15,18 +15,11 @@ namespace UnityEngine
         public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float unscaledTime => (float)s_unscaled;
-        public static double unscaledTimeAsDouble => s_unscaled;
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float realtimeSinceStartup => (float)s_unscaled;
-        public static double realtimeSinceStartupAsDouble => s_unscaled;
-        public static float timeSinceLevelLoad => (float)s_time;
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_inFixed;
     }
 
     /// <summary>The host's own frame loop (not Unity API).</summary>

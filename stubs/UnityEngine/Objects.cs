@@ -6,10 +6,9 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
     {
@@ -62,9 +61,6 @@ namespace UnityEngine
                 if (o is T t && (inactive == FindObjectsInactive.Include || (o is GameObject g ? g.activeInHierarchy : o is Component c && c.m_go != null && c.m_go.activeInHierarchy))) r.Add(t);
             return r.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object { var a = FindObjectsByType<T>(FindObjectsSortMode.None); return a.Length > 0 ? a[0] : null; }
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         internal static List<Object> All()
         {
@@ -73,16 +69,9 @@ namespace UnityEngine
         }
 
         // ---- cloning
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -176,22 +165,18 @@ namespace UnityEngine
         [NonSerialized] internal string m_tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
             var t = new Transform { m_go = this };
             m_comps.Add(t);
         }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var c in components) AddComponent(c); }
 
         public Transform transform => (Transform)m_comps[0];
-        public GameObject gameObject => this;
         public string tag { get => m_tag; set => m_tag = value; }
         public bool CompareTag(string t) => m_tag == t;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !m_dead && (transform.m_parent == null || transform.m_parent.m_go.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -255,17 +240,12 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in m_comps) if (!c.m_dead && c is T t) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in m_comps) if (!c.m_dead && type.IsInstanceOfType(c)) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public Component[] GetComponents(Type type) => m_comps.FindAll(c => !c.m_dead && type.IsInstanceOfType(c)).ToArray();
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in m_comps) if (!c.m_dead && c is T t) results.Add(t); }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, includeInactive, true); return l.Count > 0 ? l[0] : default; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(l, includeInactive, false); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, includeInactive, false); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         internal bool Collect<T>(List<T> l, bool inactive, bool first)
         {
             if (!inactive && !activeInHierarchy) return false;
@@ -280,25 +260,6 @@ namespace UnityEngine
                 if (includeInactive || t.m_go.activeInHierarchy) { var r = t.m_go.GetComponent<T>(); if (r != null) return r; }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (var t = transform; t != null; t = t.m_parent)
-                if (includeInactive || t.m_go.activeInHierarchy) l.AddRange(t.m_go.GetComponents<T>());
-            return l.ToArray();
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in m_comps.ToArray()) if (c is MonoBehaviour mb && !mb.m_dead) mb.Message(methodName, value);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var o in All())
-                if (o is GameObject g && g.activeInHierarchy && (g.m_name == name || (name.Contains('/') && g.transform.Path().EndsWith(name)))) return g;
-            return null;
-        }
     }
 
     public class Component : Object
@@ -306,24 +267,13 @@ namespace UnityEngine
         [NonSerialized] internal GameObject m_go;
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.CompareTag(t);
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
-        public Component[] GetComponents(Type type) => m_go.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => m_go.GetComponents(results);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_go.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_go.GetComponentsInChildren(false, results);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_go.SendMessage(methodName, value, options);
 
         internal void DestroyComponent()
         {
@@ -368,8 +318,6 @@ namespace UnityEngine
         public bool MoveNext() => keepWaiting;
         public void Reset() { }
     }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_f; public WaitUntil(Func<bool> predicate) { m_f = predicate; } public override bool keepWaiting => !m_f(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_f; public WaitWhile(Func<bool> predicate) { m_f = predicate; } public override bool keepWaiting => m_f(); }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -404,7 +352,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool m_awoken, m_started;
-        public bool useGUILayout { get; set; } = true;
 
         internal void DoAwake()
         {
@@ -446,24 +393,15 @@ namespace UnityEngine
             c.Run();
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)FindMethod(GetType(), methodName)?.Invoke(this, null));
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_done = true; Engine.s_coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Engine.s_coroutines.ToArray()) if (c.m_owner == (object)this && c.m_stack.Contains(routine)) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in Engine.s_coroutines.ToArray()) if (c.m_owner == (object)this) StopCoroutine(c); }
 
         public void Invoke(string methodName, float time) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, at = Time.timeAsDouble + time, repeat = -1 });
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.s_invokes.Add(new Engine.Invocation { owner = this, method = methodName, at = Time.timeAsDouble + time, repeat = repeatRate });
-        public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.owner == (object)this);
-        public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.owner == (object)this && i.method == methodName);
-        public bool IsInvoking() => Engine.s_invokes.Exists(i => i.owner == (object)this);
-        public bool IsInvoking(string methodName) => Engine.s_invokes.Exists(i => i.owner == (object)this && i.method == methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { var l = new List<T>(); foreach (var o in Object.All()) if (o is T t) l.Add(t); return l.ToArray(); }
-        public static Object[] FindObjectsOfTypeAll(Type type) { var l = new List<Object>(); foreach (var o in Object.All()) if (type.IsInstanceOfType(o)) l.Add(o); return l.ToArray(); }
-        public static T Load<T>(string path) where T : Object => null;
     }
 }

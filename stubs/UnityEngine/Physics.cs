@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
+    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2 }
 
     public struct Ray
     {
@@ -24,18 +24,11 @@ namespace UnityEngine
         public float distance { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
         public int triangleIndex { get; set; }
-        public Vector2 textureCoord { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public struct LayerMask
     {
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
-        public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
         static readonly string[] s_names = new string[32];
         static LayerMask()
         {
@@ -56,7 +49,6 @@ namespace UnityEngine
     {
         public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
         public PhysicsMaterialCombine frictionCombine, bounceCombine;
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
 
@@ -75,18 +67,12 @@ namespace UnityEngine
     /// <summary>An impact as the engine reports it; the host builds it and hands it to Engine.SendCollision.</summary>
     public class Collision
     {
-        Rigidbody m_rb;
         public Collider collider { get; set; }
-        public Rigidbody rigidbody { get => m_rb != null ? m_rb : collider?.attachedRigidbody; set => m_rb = value; }
-        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider?.gameObject;
-        public Transform transform => gameObject?.transform;
         public Vector3 relativeVelocity { get; set; }
         public Vector3 impulse { get; set; }
         public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
         public int contactCount => contacts.Length;
         public ContactPoint GetContact(int index) => contacts[index];
-        public int GetContacts(ContactPoint[] into) { int n = Math.Min(into.Length, contacts.Length); Array.Copy(contacts, into, n); return n; }
-        public int GetContacts(List<ContactPoint> into) { into.Clear(); into.AddRange(contacts); return contacts.Length; }
     }
 
     public class Collider : Component
@@ -95,11 +81,7 @@ namespace UnityEngine
         bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger;
-        public float contactOffset = 0.01f;
         public PhysicsMaterial sharedMaterial;
-        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
-        public LayerMask excludeLayers, includeLayers;
-        public bool providesContacts;
         public Collider() { s_all.Add(this); }
         public Rigidbody attachedRigidbody => m_go?.GetComponentInParent<Rigidbody>(true);
         /// <summary>World-space axis-aligned bounds.</summary>
@@ -108,7 +90,6 @@ namespace UnityEngine
         public virtual bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
         /// <summary>The point of the collider nearest to position (position itself when inside).</summary>
         public virtual Vector3 ClosestPoint(Vector3 position) => position;
-        public Vector3 ClosestPointOnBounds(Vector3 position) { var b = bounds; return Vector3.Max(b.min, Vector3.Min(b.max, position)); }
         internal bool Usable => !m_dead && m_enabled && m_go != null && m_go.activeInHierarchy;
         internal virtual bool OverlapSphere(Vector3 c, float r) => (ClosestPoint(c) - c).sqrMagnitude <= r * r;
 
@@ -336,10 +317,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true, queriesHitBackfaces, autoSyncTransforms;
-        public static float sleepThreshold = 0.005f, defaultContactOffset = 0.01f, bounceThreshold = 2f, defaultMaxAngularSpeed = 7f, defaultMaxDepenetrationVelocity = 10f;
+        public static bool queriesHitTriggers = true, queriesHitBackfaces;
+        public static float sleepThreshold = 0.005f, defaultContactOffset = 0.01f, bounceThreshold = 2f, defaultMaxAngularSpeed = 7f;
         public static int defaultSolverIterations = 6, defaultSolverVelocityIterations = 1;
         static readonly HashSet<(int, int)> s_ignore = new();
         static readonly bool[,] s_ignoreLayer = new bool[32, 32];
@@ -349,7 +330,6 @@ namespace UnityEngine
             gravity = new Vector3(0f, -9.81f, 0f); queriesHitTriggers = true; queriesHitBackfaces = false;
             s_ignore.Clear(); Array.Clear(s_ignoreLayer);
         }
-        public static void SyncTransforms() { }
 
         static (int, int) Key(Collider a, Collider b) => a.m_id < b.m_id ? (a.m_id, b.m_id) : (b.m_id, a.m_id);
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -358,7 +338,6 @@ namespace UnityEngine
             if (ignore) s_ignore.Add(Key(collider1, collider2)); else s_ignore.Remove(Key(collider1, collider2));
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && s_ignore.Contains(Key(collider1, collider2));
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { s_ignoreLayer[layer1, layer2] = s_ignoreLayer[layer2, layer1] = ignore; }
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_ignoreLayer[layer1, layer2];
 
         // The colliders a query sees.
@@ -401,30 +380,14 @@ namespace UnityEngine
             hitInfo = h.Count > 0 ? h[0] : default;
             return h.Count > 0;
         }
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var h = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, true);
-            int n = Math.Min(h.Count, results.Length); h.CopyTo(0, results, 0, n); return n;
-        }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var r = new List<Collider>();
             foreach (var c in Candidates(layerMask, queryTriggerInteraction)) if (c.OverlapSphere(position, radius)) r.Add(c);
             return r.ToArray();
-        }
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var a = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(a.Length, results.Length); Array.Copy(a, results, n); return n;
         }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {

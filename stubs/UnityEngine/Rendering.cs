@@ -4,19 +4,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum ShaderPropertyType { Color, Float = 2, Range, Texture }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum LineTextureMode { Stretch, Tile, DistributeByPoint, RepeatPerSegment }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum MotionVectorGenerationMode { Camera, Object }
+    public enum LineTextureMode { Stretch, Tile }
+    public enum LightType { Spot, Point = 2 }
+    public enum LightShadows { None }
 
     /// <summary>Level-of-detail switch; the cart carries one, the sled removes it.</summary>
     public class LODGroup : Component { }
@@ -24,13 +24,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        // Unity hands out an own copy of a shared mesh on first access.
-        public Mesh mesh
-        {
-            get { if (sharedMesh != null && !owned) { sharedMesh = Instantiate(sharedMesh); owned = true; } return sharedMesh; }
-            set { sharedMesh = value; owned = true; }
-        }
-        bool owned;
     }
 
     public class Renderer : Component
@@ -41,8 +34,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public int sortingOrder { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial
         {
             get => mats.Length > 0 ? mats[0] : null;
@@ -97,22 +88,16 @@ namespace UnityEngine
     {
         Vector3[] pts = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public LineTextureMode textureMode { get; set; }
         public int positionCount
         {
             get => pts.Length;
             set { var p = new Vector3[Math.Max(0, value)]; Array.Copy(pts, p, Math.Min(pts.Length, p.Length)); pts = p; }
         }
-        public void SetPosition(int i, Vector3 p) { var a = (Vector3[])pts.Clone(); a[i] = p; pts = a; }
-        public Vector3 GetPosition(int i) => pts[i];
         public void SetPositions(Vector3[] p) { var a = (Vector3[])pts.Clone(); Array.Copy(p, a, Math.Min(p.Length, a.Length)); pts = a; }
-        public int GetPositions(Vector3[] p) { int n = Math.Min(p.Length, pts.Length); Array.Copy(pts, p, n); return n; }
         internal override Bounds LocalBounds(out bool world)
         {
             world = useWorldSpace;
@@ -124,17 +109,16 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4 }
+    public enum ParticleSystemRenderMode { Billboard }
+    public enum ParticleSystemSortMode { None, Distance }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
-        public Mesh mesh { get; set; }
         internal override Bounds LocalBounds(out bool world) { world = false; return default; }
     }
 
@@ -150,12 +134,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
-            public float Evaluate(float time, float lerp = 1f) => mode switch
-            {
-                ParticleSystemCurveMode.Curve => curve != null ? curve.Evaluate(time) * curveMultiplier : 0f,
-                ParticleSystemCurveMode.TwoConstants => Mathf.Lerp(constantMin, constantMax, lerp),
-                _ => constantMax
-            };
             public static implicit operator MinMaxCurve(float f) => new MinMaxCurve(f);
         }
         public struct MinMaxGradient
@@ -169,17 +147,15 @@ namespace UnityEngine
         }
         public struct EmitParams
         {
-            public Vector3 position, velocity;
+            public Vector3 position;
             public bool applyShapeToPosition;
-            public float startSize, startLifetime;
-            public Color32 startColor;
         }
         // Module values live on the system itself, so a cloned system has its own copy.
         internal struct Data
         {
-            public bool loop, playOnAwake, emission, shapeOn, colorOn, sizeOn, limitOn;
-            public float duration, gravityModifierMultiplier, angle, radius, drag, limit;
-            public MinMaxCurve startLifetime, startSpeed, startSize, startRotation, gravityModifier, rateOverTime, rateOverDistance, size;
+            public bool loop, playOnAwake, colorOn, sizeOn, limitOn;
+            public float duration, angle, radius, drag, limit;
+            public MinMaxCurve startLifetime, startSpeed, startSize, startRotation, gravityModifier, rateOverTime, size;
             public MinMaxGradient startColor, colorOverLifetime;
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemShapeType shapeType;
@@ -187,26 +163,19 @@ namespace UnityEngine
         }
         internal Data d = new Data
         {
-            loop = true, playOnAwake = true, emission = true, shapeOn = true, duration = 5f, startLifetime = 5f, startSpeed = 5f, startSize = 1f,
+            loop = true, playOnAwake = true, duration = 5f, startLifetime = 5f, startSpeed = 5f, startSize = 1f,
             startColor = Color.white, maxParticles = 1000, rateOverTime = 10f, shapeType = ParticleSystemShapeType.Cone, angle = 25f, radius = 1f, limit = 1f
         };
-        bool playing, emitting;
         // Unity adds a ParticleSystemRenderer with every ParticleSystem.
         void Ensure() { if (m_go != null && GetComponent<ParticleSystemRenderer>() == null) m_go.AddComponent<ParticleSystemRenderer>(); }
         public int particleCount { get; private set; }
-        public bool isPlaying => playing;
-        public bool isEmitting => emitting;
-        public bool isStopped => !playing;
-        public void Play(bool withChildren = true) { Ensure(); playing = emitting = true; ForChildren(withChildren, p => p.Play(false)); }
+        public void Play(bool withChildren = true) { Ensure(); ForChildren(withChildren, p => p.Play(false)); }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior how = ParticleSystemStopBehavior.StopEmitting)
         {
-            Ensure(); emitting = false;
-            if (how == ParticleSystemStopBehavior.StopEmittingAndClear) { particleCount = 0; playing = false; }
-            else playing = particleCount > 0;
+            Ensure();
+            if (how == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
             ForChildren(withChildren, p => p.Stop(false, how));
         }
-        public void Pause(bool withChildren = true) { playing = false; ForChildren(withChildren, p => p.Pause(false)); }
-        public void Clear(bool withChildren = true) { particleCount = 0; ForChildren(withChildren, p => p.Clear(false)); }
         public void Emit(int count) => particleCount = Math.Min(d.maxParticles, particleCount + Math.Max(0, count));
         public void Emit(EmitParams p, int count) => Emit(count);
         void ForChildren(bool on, Action<ParticleSystem> a)
@@ -240,14 +209,11 @@ namespace UnityEngine
         public struct EmissionModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.d.emission; set => s.d.emission = value; }
             public MinMaxCurve rateOverTime { get => s.d.rateOverTime; set => s.d.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => s.d.rateOverDistance; set => s.d.rateOverDistance = value; }
         }
         public struct ShapeModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.d.shapeOn; set => s.d.shapeOn = value; }
             public ParticleSystemShapeType shapeType { get => s.d.shapeType; set => s.d.shapeType = value; }
             public float angle { get => s.d.angle; set => s.d.angle = value; }
             public float radius { get => s.d.radius; set => s.d.radius = value; }
@@ -273,21 +239,13 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public class Camera : Behaviour
     {
         public static Camera main { get { foreach (var c in FindObjectsByType<Camera>(FindObjectsSortMode.None)) if (c.CompareTag("MainCamera")) return c; return null; } }
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float aspect => (float)pixelWidth / pixelHeight;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public RenderTexture targetTexture { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; }
-        public int cullingMask { get; set; } = -1;
         // Perspective projection: pixels from the bottom left, z the distance along the view.
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -295,13 +253,6 @@ namespace UnityEngine
             float f = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), z = v.z == 0f ? 1e-6f : v.z;
             return new Vector3((v.x * f / aspect / z + 1f) * 0.5f * pixelWidth, (v.y * f / z + 1f) * 0.5f * pixelHeight, v.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 s)
-        {
-            float f = 1f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float x = (s.x / pixelWidth * 2f - 1f) * aspect / f * s.z, y = (s.y / pixelHeight * 2f - 1f) / f * s.z;
-            return transform.TransformPoint(new Vector3(x, y, s.z));
-        }
-        public void Render() { }
     }
 
     public class Light : Behaviour
@@ -310,7 +261,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
     }
 }

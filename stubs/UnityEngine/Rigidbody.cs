@@ -5,13 +5,12 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousSpeculative = 3 }
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112
     }
 
     public class Rigidbody : Component
@@ -22,13 +21,12 @@ namespace UnityEngine
         public Vector3 linearVelocity { get => m_v; set { m_v = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
         public Vector3 angularVelocity { get => m_w; set { m_w = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
         public float linearDamping, angularDamping = 0.05f;
-        public bool useGravity = true, isKinematic, detectCollisions = true, automaticCenterOfMass = true, automaticInertiaTensor = true;
+        public bool useGravity = true, isKinematic, automaticCenterOfMass = true, automaticInertiaTensor = true;
         public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
         public float maxAngularVelocity = 7f, maxLinearVelocity = 1e16f, maxDepenetrationVelocity = 1e10f, sleepThreshold = 0.005f;
-        public int solverIterations = 6, solverVelocityIterations = 1;
-        public LayerMask excludeLayers, includeLayers;
+        public int solverIterations = 6;
         Vector3 m_com, m_inertia = Vector3.one;
         Quaternion m_inertiaRot = Quaternion.identity;
         [NonSerialized] Vector3 m_acc, m_dv, m_angAcc, m_dw;
@@ -39,9 +37,6 @@ namespace UnityEngine
 
         public Rigidbody() { s_all.Add(this); }
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -89,8 +84,6 @@ namespace UnityEngine
             set { m_inertia = value; automaticInertiaTensor = false; }
         }
         public Quaternion inertiaTensorRotation { get => m_inertiaRot; set => m_inertiaRot = value; }
-        public void ResetCenterOfMass() => automaticCenterOfMass = true;
-        public void ResetInertiaTensor() { automaticInertiaTensor = true; m_inertiaRot = Quaternion.identity; }
 
         // I_world^-1 * v
         Vector3 InvInertia(Vector3 v)
@@ -114,8 +107,6 @@ namespace UnityEngine
                 default: m_dv += force; break;
             }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.rotation * force, mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
@@ -128,15 +119,12 @@ namespace UnityEngine
                 default: m_dw += torque; break;
             }
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.rotation * torque, mode);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 
         public void MovePosition(Vector3 position) { m_movePos = position; WakeUp(); }
         public void MoveRotation(Quaternion rot) { m_moveRot = rot; WakeUp(); }
@@ -185,9 +173,8 @@ namespace UnityEngine
     }
 
     public enum ConfigurableJointMotion { Locked, Limited, Free }
-    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+    public struct SoftJointLimit { public float limit, contactDistance; }
     public struct SoftJointLimitSpring { public float spring, damper; }
-    public struct JointDrive { public float positionSpring, positionDamper, maximumForce; public bool useAcceleration; }
 
     public class Joint : Component
     {
@@ -195,17 +182,14 @@ namespace UnityEngine
         public Joint() { s_all.Add(this); }
         public Rigidbody connectedBody;
         public Vector3 anchor, connectedAnchor, axis = Vector3.right;
-        public bool autoConfigureConnectedAnchor = true, enableCollision, enablePreprocessing = true;
-        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity, connectedMassScale = 1f, massScale = 1f;
+        public bool autoConfigureConnectedAnchor = true, enableCollision;
+        public float connectedMassScale = 1f;
     }
-    public class FixedJoint : Joint { }
     public class ConfigurableJoint : Joint
     {
         public ConfigurableJointMotion xMotion, yMotion, zMotion, angularXMotion, angularYMotion, angularZMotion;
         public SoftJointLimit linearLimit;
         public SoftJointLimitSpring linearLimitSpring;
-        public JointDrive xDrive, yDrive, zDrive;
-        public Vector3 secondaryAxis = Vector3.up;
 
         // The limited linear motion as a soft rope: beyond the limit a spring-damper pulls both ends together.
         internal void Pull()

@@ -5,15 +5,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform m_parent;
         [NonSerialized] internal readonly List<Transform> m_children = new();
         [NonSerialized] internal Vector3 m_lp, m_ls = Vector3.one;
         [NonSerialized] internal Quaternion m_lr = Quaternion.identity;
-        public bool hasChanged { get; set; }
 
         internal Transform() { }
 
@@ -29,7 +26,6 @@ namespace UnityEngine
             m_parent = p;
             p?.m_children.Add(this);
         }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -67,11 +63,8 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Matrix4x4 localToWorldMatrix => m_parent == null ? Matrix4x4.TRS(m_lp, m_lr, m_ls) : m_parent.localToWorldMatrix * Matrix4x4.TRS(m_lp, m_lr, m_ls);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_lp = p; m_lr = r; }
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
         // Each level applies its own TRS: the composition of the parents' matrices.
         public Vector3 TransformPoint(Vector3 p) { var q = m_lr * Vector3.Scale(m_ls, p) + m_lp; return m_parent == null ? q : m_parent.TransformPoint(q); }
@@ -81,7 +74,6 @@ namespace UnityEngine
             if (m_parent != null) p = m_parent.InverseTransformPoint(p);
             return Unscale(Quaternion.Inverse(m_lr) * (p - m_lp));
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v) { var q = m_lr * Vector3.Scale(m_ls, v); return m_parent == null ? q : m_parent.TransformVector(q); }
         public Vector3 InverseTransformVector(Vector3 v)
         {
@@ -90,37 +82,7 @@ namespace UnityEngine
         }
         Vector3 Unscale(Vector3 v) => new Vector3(Div(v.x, m_ls.x), Div(v.y, m_ls.y), Div(v.z, m_ls.z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-
-        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) m_lr = m_lr * q; else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) m_lr = m_lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
 
         public Transform Find(string n)
         {
@@ -134,13 +96,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_parent) if (t == p) return true; return false; }
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetSiblingIndex(int i) { if (m_parent == null) return; var l = m_parent.m_children; l.Remove(this); l.Insert(Math.Clamp(i, 0, l.Count), this); }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
-        internal string Path() => m_parent == null ? m_go.name : m_parent.Path() + "/" + m_go.name;
     }
 }

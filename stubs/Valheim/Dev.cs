@@ -5,9 +5,8 @@ using UnityEngine;
 public class World
 {
     public string m_name, m_seedName;
-    public int m_seed;
     public FileHelpers.FileSource m_fileSource;
-    public World(string name, string seed) { m_name = name; m_seedName = seed; m_seed = seed.GetStableHashCode(); }
+    public World(string name, string seed) { m_name = name; m_seedName = seed; }
     public void SaveWorldFWLData(DateTime now) { }
 }
 

@@ -76,7 +76,6 @@ public static class GameHost
         }
         GameObject hammer = Item("Hammer", "$item_hammer", 2f, 1, "");
         ItemDrop.ItemData.SharedData hs = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
-        hs.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         hs.m_buildPieces = HammerTable;
         db.m_items.Add(hammer);
         foreach (var kv in en) Localization.instance.AddWord("English", kv.Key, kv.Value);

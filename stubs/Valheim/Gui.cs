@@ -37,7 +37,6 @@ public static class Utils
     }
     public static string s_saveDataPath = "";
     public static void SetSaveDataPath(string path) => s_saveDataPath = path;
-    public static string GetSaveDataPath(FileHelpers.FileSource fileSource) => s_saveDataPath;
 }
 
 public static class FileHelpers
@@ -54,7 +53,6 @@ public class PlayerProfile
     private long m_playerID = 1L;
     public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto) { m_filename = filename; m_fileSource = fileSource; }
     public void SetName(string name) => m_playerName = name;
-    public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
     public bool Save() => true;
 }
@@ -77,7 +75,6 @@ public class Game : MonoBehaviour
 
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) => s_profile = new PlayerProfile(filename, fileSource);
     public PlayerProfile GetPlayerProfile() => s_profile;
-    public static bool IsPaused() => false;
 }
 
 /// <summary>Places the main camera behind the local player's head, looking where the player looks.</summary>
@@ -85,12 +82,10 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 8f, m_smoothness = 0.1f, m_raycastWidth = 0.35f;
-    public Camera m_camera;
 
     private void Awake()
     {
         instance = this;
-        m_camera = GetComponent<Camera>();
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -108,7 +103,6 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 GetCameraBaseOffset(Player player) => player.GetHeadPoint() - player.transform.position;
 
-    public static bool InFreeFly() => false;
 }
 
 public class Hud : MonoBehaviour
@@ -144,7 +138,6 @@ public class Hud : MonoBehaviour
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow.activeSelf;
     public void TogglePieceSelection() => m_pieceSelectionWindow.SetActive(!m_pieceSelectionWindow.activeSelf);
-    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 }
 
 /// <summary>Shows messages; they are kept readable in m_messages.</summary>
@@ -177,15 +170,12 @@ public class Localization
     private static readonly Regex s_word = new Regex(@"\$([A-Za-z0-9_]+)");
 
     public static void Reset() => s_instance = new Localization();
-    public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) => m_language = language;
     public List<string> GetLanguages() => m_translations.Keys.ToList();
 
     private Dictionary<string, string> Words(string language) =>
         m_translations.TryGetValue(language, out var w) ? w : m_translations[language] = new Dictionary<string, string>();
 
     /// <summary>Adds a word to the language in use.</summary>
-    public void AddWord(string key, string text) => Words(m_language)[key.TrimStart('$')] = text;
     public void AddWord(string language, string key, string text) => Words(language)[key.TrimStart('$')] = text;
 
     public string Localize(string text)
@@ -194,12 +184,6 @@ public class Localization
         return s_word.Replace(text, m => Translate(m.Groups[1].Value));
     }
 
-    public string Localize(string text, params string[] words)
-    {
-        string s = Localize(text);
-        for (int i = 0; i < words.Length; i++) s = s.Replace("$" + (i + 1), Localize(words[i]));
-        return s;
-    }
 
     public string Translate(string word)
     {
@@ -226,7 +210,6 @@ public static class ZInput
     public static void Hold(string name, bool held) => Input.Hold(Key(name), held);
     public static bool GetButton(string name) => Key(name) != KeyCode.None && Input.GetKey(Key(name));
     public static bool GetButtonDown(string name) => Key(name) != KeyCode.None && Input.GetKeyDown(Key(name));
-    public static bool GetButtonUp(string name) => Key(name) != KeyCode.None && Input.GetKeyUp(Key(name));
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool IsGamepadActive() => false;
@@ -270,7 +253,6 @@ public class TextInput : MonoBehaviour
         m_queuedSign = null;
         if (sign != null) sign.SetText(m_charLimit > 0 && text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
     }
-    public void Hide() { s_visible = false; m_queuedSign = null; }
 }
 
 public class Console : MonoBehaviour

@@ -24,8 +24,6 @@ public static class ZDOVars
 {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
 }
 
@@ -33,9 +31,7 @@ public static class ZDOVars
 public class ZDO
 {
     public ZDOID m_uid;
-    public bool Persistent = true;
     public bool Distant;
-    public int Type;
     internal int m_prefab;
     internal long m_owner;
     internal Vector3 m_position;
@@ -48,13 +44,10 @@ public class ZDO
     public bool HasOwner() => m_owner != 0L;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public void SetOwnerInternal(long uid) => m_owner = uid;
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     private void Put(int hash, object v) => m_values[hash] = v;
     private T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
@@ -65,18 +58,8 @@ public class ZDO
     public void Set(string name, long value) => Put(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => Put(hash, value);
     public void Set(string name, float value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, bool value) => Put(hash, value);
     public void Set(string name, bool value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, string value) => Put(hash, value);
     public void Set(string name, string value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) => Put(hash, value);
-    public void Set(string name, Vector3 value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, Quaternion value) => Put(hash, value);
-    public void Set(string name, Quaternion value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(string name, byte[] value) => Put(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Put(name.GetStableHashCode(), value);
-    public void Set(int hash, ZDOID value) => Put(hash, value);
 
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public int GetInt(string name, int def = 0) => Get(name.GetStableHashCode(), def);
@@ -84,16 +67,8 @@ public class ZDO
     public long GetLong(string name, long def = 0L) => Get(name.GetStableHashCode(), def);
     public float GetFloat(int hash, float def = 0f) => Get(hash, def);
     public float GetFloat(string name, float def = 0f) => Get(name.GetStableHashCode(), def);
-    public bool GetBool(int hash, bool def = false) => Get(hash, def);
     public bool GetBool(string name, bool def = false) => Get(name.GetStableHashCode(), def);
-    public string GetString(int hash, string def = "") => Get(hash, def);
     public string GetString(string name, string def = "") => Get(name.GetStableHashCode(), def);
-    public Vector3 GetVec3(int hash, Vector3 def) => Get(hash, def);
-    public Vector3 GetVec3(string name, Vector3 def) => Get(name.GetStableHashCode(), def);
-    public Quaternion GetQuaternion(int hash, Quaternion def) => Get(hash, def);
-    public Quaternion GetQuaternion(string name, Quaternion def) => Get(name.GetStableHashCode(), def);
-    public byte[] GetByteArray(string name, byte[] def = null) => Get(name.GetStableHashCode(), def);
-    public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public override string ToString() => "ZDO " + m_uid;
 }
 
@@ -147,9 +122,7 @@ public class ZNetView : MonoBehaviour
         else
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-            m_zdo.Persistent = m_persistent;
             m_zdo.Distant = m_distant;
-            m_zdo.Type = m_type;
             m_zdo.m_rotation = transform.rotation;
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);
@@ -163,10 +136,8 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
-    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; }
 
     /// <summary>Destroys the object and its ZDO, as the owner does.</summary>
     public void Destroy()
@@ -182,7 +153,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
     public void Register<T, U, V, B, A>(string name, Action<long, T, U, V, B, A> f) => Add(name, f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sends an RPC to the object's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters)
@@ -215,13 +185,11 @@ public class ZRoutedRpc
     public long GetServerPeerID() => m_id;
 
     private void Add(string name, Delegate d) => m_functions[name.GetStableHashCode()] = d;
-    public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
 
-    public void InvokeRoutedRPC(string method, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), method, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string method, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, method, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string method, params object[] parameters)
@@ -284,12 +252,10 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => s_isServer;
-    public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => s_isServer ? null : m_peers.FirstOrDefault();
     public DateTime GetTime() => m_start.AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => (GetTime() - DateTime.MinValue).TotalSeconds;
-    public long GetUID() => ZDOMan.GetSessionID();
     public static void ResetServerHost() { }
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world) => s_isServer = server;
 }
@@ -326,7 +292,6 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; zdo.m_created = true; }
     internal void RemoveInstance(ZDO zdo, ZNetView view) { if (m_instances.TryGetValue(zdo, out ZNetView v) && v == view) m_instances.Remove(zdo); }
@@ -338,7 +303,6 @@ public class ZNetScene : MonoBehaviour
         return v != null ? v.gameObject : null;
     }
 
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
 
     /// <summary>Destroys an object and its ZDO.</summary>
     public void Destroy(GameObject go)

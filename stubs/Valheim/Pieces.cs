@@ -23,12 +23,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
         [Serializable]
         public class SharedData
         {
             public string m_name = "", m_description = "";
-            public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public float m_weight = 1f;
             public int m_maxStackSize = 1, m_maxQuality = 1;
@@ -41,8 +39,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public GameObject m_dropPrefab;
         public ItemData Clone() { var c = (ItemData)MemberwiseClone(); c.m_equipped = false; return c; }
         public float GetWeight() => m_shared.m_weight * m_stack;
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
-        public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon;
     }
 
     public ItemData m_itemData = new ItemData();
@@ -185,8 +181,6 @@ public class PieceTable : MonoBehaviour
         if (m_useCategories && !all.Any(p => p.m_category == m_selectedCategory) && all.Count > 0) m_selectedCategory = all[0].m_category;
     }
 
-    public void SetCategory(int index) { if (index >= 0 && index < m_categories.Count) m_selectedCategory = m_categories[index]; }
-    public Piece.PieceCategory GetSelectedCategory() => m_selectedCategory;
 
     public List<Piece> GetPiecesInSelectedCategory()
     {
@@ -220,7 +214,6 @@ public class PieceTable : MonoBehaviour
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
 
     [Serializable]
     public class Requirement
@@ -241,13 +234,9 @@ public class Piece : MonoBehaviour
     public bool m_canBeRemoved = true, m_canRotate = true, m_randomInitBuildRotation, m_groundPiece, m_groundOnly, m_allowedInDungeons,
         m_noInWater, m_notOnWood, m_notOnFloor, m_onlyInTeleportArea, m_waterPiece, m_clipGround, m_clipEverything, m_noClipping, m_cultivatedGroundOnly,
         m_vegetationGroundOnly, m_isUpgrade, m_repairPiece;
-    public Heightmap.Biome m_onlyInBiome;
     public EffectList m_placeEffect = new EffectList();
-    public ComfortGroup m_comfortGroup;
-    public int m_comfort;
     private ZNetView m_nview;
     public long m_creator;
-    internal bool m_invalidPlacementHighlight;
 
     private void Awake()
     {
@@ -264,10 +253,7 @@ public class Piece : MonoBehaviour
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
     }
 
-    public long GetCreator() => m_creator;
     public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
-    public bool IsPlacedByPlayer() => m_creator != 0L;
-    public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHighlight = enabled;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved()
@@ -312,11 +298,9 @@ public class EffectList
         public GameObject m_prefab;
         public bool m_enabled = true, m_attach, m_inheritParentRotation, m_inheritParentScale, m_randomRotation, m_scale;
         public int m_variant = -1;
-        public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 
     /// <summary>Instantiates every enabled effect prefab at the spot.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
@@ -338,7 +322,7 @@ public class EffectList
 public class WearNTear : MonoBehaviour
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
-    public GameObject m_new, m_worn, m_broken, m_wet;
+    public GameObject m_new, m_worn, m_broken;
     public float m_health = 100f;
     public MaterialType m_materialType;
     public bool m_noRoofWear = true, m_noSupportWear = true, m_supports = true, m_autoCreateFragments = true, m_triggerPrivateArea;
@@ -412,8 +396,7 @@ public class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f, m_rangeBuild = 10f;
-    public bool m_craftRequireRoof, m_craftRequireFire;
+    public float m_rangeBuild = 10f;
 
     private void Awake() { if (GetComponent<ZNetView>()?.GetZDO() != null) s_allStations.Add(this); }
     private void OnDestroy() => s_allStations.Remove(this);
@@ -458,7 +441,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
     public void SetInUse(bool inUse) { m_inUse = inUse; if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0); }
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -482,13 +464,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
-    /// <summary>Asks the owner to empty the chest into the user's inventory.</summary>
-    public void TakeAll(Humanoid character)
-    {
-        m_user = character;
-        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_RequestTakeAll", character is Player p ? p.GetPlayerID() : 0L);
-    }
 
     /// <summary>The user closes the chest.</summary>
     public void Close() { if (m_nview != null && m_nview.IsOwner()) SetInUse(false); if (InventoryGui.instance != null && InventoryGui.instance.m_currentContainer == this) InventoryGui.instance.m_currentContainer = null; }
@@ -557,21 +532,18 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 /// <summary>The cart script (plain: the mod strips it).</summary>
 public class Vagon : MonoBehaviour
 {
-    public Transform m_attachPoint, m_lineAttachPoints0, m_lineAttachPoints1;
+    public Transform m_attachPoint, m_lineAttachPoints0;
     public Vector3 m_attachOffset = new Vector3(0f, 0.8f, 0f), m_lineAttachOffset;
     public float m_detachDistance = 2f, m_breakForce = 10000f, m_spring = 5000f, m_springDamping = 1000f, m_baseMass = 20f, m_itemWeightMassFactor = 1f, m_playerExtraPullMass;
     public Container m_container;
     public Transform[] m_wheels = new Transform[0];
     public GameObject m_deepSnowWalkObj;
     public Collider m_slipperyCollider;
-    public EffectList m_attachEffect = new EffectList(), m_detachEffect = new EffectList();
 }
 
 public class ImpactEffect : MonoBehaviour
 {
     public EffectList m_hitEffect = new EffectList(), m_destroyEffect = new EffectList();
-    public float m_minVelocity, m_maxVelocity;
-    public bool m_damageToSelf;
 }
 
 /// <summary>Turns off the listed components in a placement ghost.</summary>
@@ -620,8 +592,6 @@ public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_minPitch = 1f, m_maxPitch = 1f, m_minVol = 1f, m_maxVol = 1f;
-    public bool m_playOnAwake = true;
-    public string m_closedCaptionToken = "";
 }
 
 public class ObjectDB : MonoBehaviour
@@ -656,7 +626,6 @@ public class ObjectDB : MonoBehaviour
 
 public class Recipe : ScriptableObject
 {
-    public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;

@@ -18,10 +18,7 @@ public class HitData
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
     public HitType m_hitType;
-    public float m_pushForce, m_staggerMultiplier = 1f;
-    public short m_toolTier;
-    public bool m_blockable, m_dodgeable;
-    public ZDOID m_attacker;
+    public float m_pushForce;
     public Skills.SkillType m_skill;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
@@ -55,7 +52,6 @@ public class SEMan
         m_effects.Add(copy);
         return copy;
     }
-    public bool HaveStatusEffect(string name) => m_effects.Any(e => e.name == name);
     public void ModifyFallDamage(float baseDamage, ref float damage) { foreach (StatusEffect e in m_effects) e.ModifyFallDamage(baseDamage, ref damage); }
     internal void Update(float dt) => m_effects.RemoveAll(e => e.m_ttl > 0f && (e.m_time += dt) >= e.m_ttl);
 }
@@ -94,7 +90,6 @@ public class Skills : MonoBehaviour
     /// <summary>Skill definitions added by mods (Jotunn's SkillManager); every Skills knows them.</summary>
     public static readonly List<SkillDef> s_addedSkills = new List<SkillDef>();
     public List<SkillDef> m_skills = new List<SkillDef>();
-    public float m_DeathLowerFactor = 0.25f;
     private readonly Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
 
     public SkillDef GetSkillDef(SkillType type)
@@ -141,7 +136,6 @@ public class Character : MonoBehaviour
     protected bool m_run, m_jump, m_crouch, m_dead, m_godMode, m_ghostMode, m_onGround = true;
     protected float m_maxAirAltitude = -10000f;
     private float m_hp = -1f;
-    public HitData m_lastHit;
 
     protected virtual void Awake()
     {
@@ -169,26 +163,22 @@ public class Character : MonoBehaviour
     public Vector3 GetLookDir() => m_lookDir;
     public virtual float GetMaxHealth() => m_health;
     public float GetHealth() => m_hp < 0f ? GetMaxHealth() : m_hp;
-    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
     public void SetHealth(float health)
     {
         m_hp = Mathf.Clamp(health, 0f, GetMaxHealth());
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_hp);
         if (m_hp <= 0f) CheckDeath();
     }
-    public void Heal(float hp) => SetHealth(GetHealth() + hp);
     public bool IsDead() => m_dead;
     public bool IsTamed() => m_tamed;
     public bool IsOnGround() => m_onGround;
     public virtual bool IsStaggering() => false;
     public virtual bool IsTeleporting() => false;
     public virtual bool InGodMode() => m_godMode;
-    public virtual bool InGhostMode() => m_ghostMode;
     public virtual bool IsAttached() => false;
     public virtual bool IsEncumbered() => false;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
-    public virtual bool IsPlayer() => false;
 
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -213,7 +203,6 @@ public class Character : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsOwner() || IsDead() || InGodMode() || hit == null) return;
         float damage = Mathf.Max(0f, hit.GetTotalDamage());
-        m_lastHit = hit;
         if (damage <= 0f) return;
         m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         m_hp = Mathf.Max(0f, GetHealth() - damage);
@@ -314,7 +303,6 @@ public class Humanoid : Character
     }
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item == m_rightItem;
 
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -394,10 +382,8 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
-    public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
     public Skills GetSkills() => m_skills;
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills?.RaiseSkill(skill, value);
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
@@ -409,7 +395,6 @@ public class Player : Humanoid
     public bool HaveStamina(float amount = 0f) => m_stamina > amount || m_noPlacementCost && m_debugMode;
     public void UseStamina(float v) { if (v <= 0f || InGodMode()) return; m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaUsedAt = Time.time; }
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
     public override bool IsEncumbered() => m_inventory.GetTotalWeight() > m_maxCarryWeight;
     public bool IsTeleportable(bool log = false) => m_inventory.IsTeleportable(log);
     public bool NoCostCheat() => m_noPlacementCost;
@@ -461,9 +446,7 @@ public class Player : Humanoid
 
     // -- attach and doodads
     public override bool IsAttached() => m_attached || m_doodadController != null && m_doodadController.IsValid();
-    public bool IsAttachedToShip() => m_attached && m_attachedToShip;
     public Transform GetAttachPoint() => m_attachPoint;
-    public string GetAttachAnimation() => m_attachAnimation;
 
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
@@ -622,7 +605,6 @@ public class Player : Humanoid
     }
 
     public void SetPlacementGhostValid(bool valid) => m_ghostValid = valid;
-    public bool IsPlacementGhostValid() => m_ghostValid;
 
     private void SetupPlacementGhost()
     {

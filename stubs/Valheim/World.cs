@@ -10,25 +10,20 @@ public class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
-    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
-    public float m_scale = 1f;
     internal TerrainComp m_comp;
 
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
 
     public static void ForceGenerateAll() { }
-    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.Count > 0 ? s_heightmaps[0] : null;
 
     public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
     {
         foreach (Heightmap h in s_heightmaps) if (h != null && !heightmaps.Contains(h)) heightmaps.Add(h);
     }
 
-    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.Meadows;
-    public Biome GetBiome(Vector3 point) => FindBiome(point);
 
     /// <summary>The terrain compiler that keeps this heightmap's modifications; made on first use.</summary>
     public TerrainComp GetAndCreateTerrainCompiler()
@@ -37,7 +32,6 @@ public class Heightmap : MonoBehaviour
         var go = new GameObject("_TerrainCompiler");
         go.transform.SetParent(transform, false);
         m_comp = go.AddComponent<TerrainComp>();
-        m_comp.m_hmap = this;
         return m_comp;
     }
 
@@ -48,9 +42,6 @@ public class Heightmap : MonoBehaviour
         return h;
     }
 
-    public bool GetWorldHeight(Vector3 worldPos, out float height) { height = GetGroundHeight(worldPos.x, worldPos.z); return true; }
-    public float GetHeight(Vector3 worldPos) => GetGroundHeight(worldPos.x, worldPos.z);
-    public bool IsPointInside(Vector3 point, float radius = 0f) => true;
 
     internal static Vector3 Normal(float x, float z)
     {
@@ -113,14 +104,11 @@ public class TerrainComp : MonoBehaviour
     public static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
     public ZNetView m_nview;
     public bool m_initialized = true;
-    public int m_operations;
-    internal Heightmap m_hmap;
     private readonly Dictionary<(int, int), float> m_delta = new Dictionary<(int, int), float>();
 
     private void Awake() { s_instances.Add(this); m_nview = GetComponent<ZNetView>(); }
     private void OnDestroy() => s_instances.Remove(this);
 
-    public static TerrainComp FindTerrainCompiler(Vector3 pos) => Heightmap.FindHeightmap(pos)?.GetAndCreateTerrainCompiler();
 
     private float Delta(int x, int z) => m_delta.TryGetValue((x, z), out float d) ? d : 0f;
 
@@ -138,7 +126,6 @@ public class TerrainComp : MonoBehaviour
     {
         TerrainOp.Settings s = op.m_settings;
         Vector3 c = op.transform.position;
-        m_operations++;
         if (s.m_level) Modify(c, s.m_levelRadius, s.m_square, 0f, (h, w) => Mathf.Lerp(h, c.y + s.m_levelOffset, w));
         if (s.m_raise) Modify(c, s.m_raiseRadius, s.m_square, s.m_raisePower, (h, w) =>
         {
@@ -190,7 +177,6 @@ public class TerrainOp : MonoBehaviour
         Destroy(gameObject);
     }
 
-    public float GetRadius() => m_settings.GetRadius();
 }
 
 /// <summary>The zones: every zone is loaded; heights come from the heightmap.</summary>
@@ -199,37 +185,16 @@ public class ZoneSystem : MonoBehaviour
     public static ZoneSystem instance;
     public float m_waterLevel = -100f;
     public readonly HashSet<string> m_globalKeys = new HashSet<string>();
-    private static int s_solidMask;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsZoneLoaded(Vector3 point) => true;
-    public bool IsZoneLoaded(Vector2i zone) => true;
-    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
 
     public float GetGroundHeight(Vector3 p) => Heightmap.GetGroundHeight(p.x, p.z);
     public bool GetGroundHeight(Vector3 p, out float height) { height = Heightmap.GetGroundHeight(p.x, p.z); return Heightmap.s_heightmaps.Count > 0; }
 
-    /// <summary>The highest solid surface (terrain, pieces, static objects) under a point 1000 m up.</summary>
-    public bool GetSolidHeight(Vector3 p, out float height, int sourceLayer = 0)
-    {
-        if (s_solidMask == 0) s_solidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-        if (Physics.Raycast(new Vector3(p.x, p.y + 1000f, p.z), Vector3.down, out RaycastHit hit, 2000f, s_solidMask, QueryTriggerInteraction.Ignore)) { height = hit.point.y; return true; }
-        height = GetGroundHeight(p);
-        return false;
-    }
-
-    public float GetSolidHeight(Vector3 p) { GetSolidHeight(p, out float h); return h; }
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString().ToLowerInvariant());
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString().ToLowerInvariant());
-}
-
-public struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
 }
 
 public class WorldGenerator
@@ -245,18 +210,16 @@ public class WorldGenerator
 public class EnvSetup
 {
     public string m_name = "Clear";
-    public bool m_default = true;
 }
 
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public List<EnvSetup> m_environments = new List<EnvSetup> { new EnvSetup(), new EnvSetup { m_name = "Snow", m_default = false } };
+    public List<EnvSetup> m_environments = new List<EnvSetup> { new EnvSetup(), new EnvSetup { m_name = "Snow" } };
     public string m_debugEnv = "";
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public EnvSetup GetCurrentEnvironment() => m_environments.Find(e => e.m_name == m_debugEnv) ?? m_environments[0];
-    public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(Time.timeAsDouble / 1800.0 % 1.0);
 }
