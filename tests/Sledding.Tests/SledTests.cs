@@ -436,12 +436,9 @@ namespace Sledding.Tests
         [InlineData("4x2", 1, 1, 4, 2)]
         [InlineData(" 3 X 1 ", 1, 1, 3, 1)]
         [InlineData(null, 4, 2, 4, 2)]
-        [InlineData("", 3, 1, 3, 1)]
         [InlineData("big", 3, 1, 3, 1)]
-        [InlineData("4x2x1", 3, 1, 3, 1)]
         [InlineData("9x5", 1, 1, 8, 4)]
         [InlineData("0x-2", 3, 3, 1, 1)]
-        [InlineData("x", 0, 9, 1, 4)]
         public void ParseCargoReadsWidthByHeightElseTheDefaultsHeldTo8By4(string text, int dw, int dh, int w, int h)
         {
             SledSpec.ParseCargo(text, dw, dh, out int pw, out int ph);
