@@ -30,6 +30,11 @@ namespace Sledding.Audio
             src.spatialBlend = 1f;
             src.minDistance = 2f;
             src.maxDistance = 35f;
+            // The game's effects mixer group, borrowed from a vanilla sound effect, so that the
+            // game's effects volume applies too.
+            GameObject sfx = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Sledding.Visual.Effects.HardHit) : null;
+            AudioSource game = sfx != null ? sfx.GetComponentInChildren<AudioSource>(true) : null;
+            if (game != null) src.outputAudioMixerGroup = game.outputAudioMixerGroup;
             return src;
         }
 

@@ -2604,11 +2604,12 @@ namespace Sledding.Gameplay
             int lap = zdo.GetInt(KeyRunLap, 0) + 1;
             if (lap < laps)
             {
-                long lapAt = zdo.GetLong(KeyRunLapAt, 0L);
-                // The first lap's time is the total. Later laps run from the previous lap mark.
-                float lapSeconds = lapAt != 0L ? (float)((now - lapAt) / 1e7) : seconds;
+                long lapAt = zdo.GetLong(KeyRunLapAt, 0L), pause = zdo.GetLong(KeyRunPause, 0L);
+                // The first lap's time is the total. Later laps run from the previous lap mark,
+                // which is kept less the transit pause, so a lap leaves out its own pause too.
+                float lapSeconds = lapAt != 0L ? (float)((now - pause - lapAt) / 1e7) : seconds;
                 zdo.Set(KeyRunLap, lap);
-                zdo.Set(KeyRunLapAt, now);
+                zdo.Set(KeyRunLapAt, now - pause);
                 // Checkpoints must be passed again on every lap.
                 zdo.Set(KeyRunPassed, "");
                 m_nview.InvokeRPC(ZNetView.Everybody, RpcLap, lap, laps, seconds, lapSeconds);

@@ -372,7 +372,7 @@ namespace Sledding.Track
             if (second == m_shown || until < -1.5f) return;
             m_shown = second;
             string text = null;
-            if (until <= 0) text = "$sledrace_go";
+            if (until <= 0) text = second == 0 ? "$sledrace_go" : null;
             else if (second <= 5) text = "<size=150%>" + second + "</size>";
             else if (second % 5 == 0 || second == Mathf.CeilToInt(Late)) text = Lang.T("sledrace_lining_up", second);
             if (text != null) MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, Localization.instance.Localize(text), 0, null, false, true);

@@ -17,6 +17,7 @@ public static class GameHost
     public static GameObject Prefabs { get; private set; }
     public static PieceTable HammerTable { get; private set; }
     public static GameObject Terrain { get; private set; }
+    private static UnityEngine.Audio.AudioMixerGroup Sfx;
 
     private static readonly string[][] s_items =
     {
@@ -84,7 +85,8 @@ public static class GameHost
         db.m_StatusEffects.Add(frost);
         db.UpdateRegisters();
 
-        // effects
+        // effects; the sound effects play through the game's effects mixer group
+        Sfx = new UnityEngine.Audio.AudioMixerGroup { name = "SFX" };
         GameObject hit = Effect("sfx_cart_hit", true, false), dust = Effect("vfx_SawDust", false, true), broke = Effect("sfx_wood_destroyed", true, false);
         var effects = new List<GameObject> { hit, dust, broke, Effect("sfx_snow_hit_transient", true, false), Effect("sfx_wood_hit", true, false) };
         foreach (string n in new[] { "vfx_firetreecut_snow_small", "vfx_firetreecut_snow", "vfx_pinetreecut_snow" }) effects.Add(Effect(n, false, true, "snow_particle"));
@@ -105,6 +107,7 @@ public static class GameHost
         foreach (GameObject p in pieces) { HammerTable.m_pieces.Add(p); scene.AddPrefab(p); }
         foreach (GameObject g in effects.Concat(db.m_items)) scene.AddPrefab(g);
         scene.AddPrefab(PlayerPrefab());
+        scene.AddPrefab(CargoCrate());
 
         // HUD, camera
         var gui = new GameObject("_GUI");
@@ -174,6 +177,7 @@ public static class GameHost
         d.m_itemData.m_shared.m_name = token;
         d.m_itemData.m_shared.m_weight = weight;
         d.m_itemData.m_shared.m_maxStackSize = stack;
+        d.m_itemData.m_shared.m_teleportable = Array.IndexOf(new[] { "Bronze", "Silver", "Iron", "BlackMetal" }, name) < 0;   // metal bars can't pass a portal
         d.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)) };
         d.m_itemData.m_dropPrefab = go;
         Visual(go, "model", Vector3.one * 0.3f, Mat(mat.Length > 0 ? mat : name.ToLowerInvariant(), "Standard"));
@@ -185,7 +189,7 @@ public static class GameHost
         GameObject go = Child(Prefabs, name, LayerMask.NameToLayer("effect"));
         if (sound)
         {
-            go.AddComponent<AudioSource>();
+            go.AddComponent<AudioSource>().outputAudioMixerGroup = Sfx;
             go.AddComponent<ZSFX>().m_audioClips = new[] { AudioClip.Create(name, 4410, 1, 44100, false) };
         }
         if (particles)
@@ -308,6 +312,18 @@ public static class GameHost
         go.AddComponent<LODGroup>();
         go.AddComponent<LineRenderer>().enabled = false; // the cart's rope line (Vagon draws it to the puller)
         go.AddComponent<DisableInPlacementGhost>().m_components = new Behaviour[0];
+        return go;
+    }
+
+    /// <summary>The crate that keeps the cargo of a cart that breaks or is taken apart.</summary>
+    private static GameObject CargoCrate()
+    {
+        GameObject go = Child(Prefabs, "CargoCrate", LayerMask.NameToLayer("piece"));
+        go.AddComponent<ZNetView>();
+        go.AddComponent<BoxCollider>();
+        var container = go.AddComponent<Container>();
+        container.m_width = 8;
+        container.m_height = 4;
         return go;
     }
 

@@ -256,12 +256,7 @@ public class Piece : MonoBehaviour
     public bool IsCreator() => Player.m_localPlayer != null && m_creator == Player.m_localPlayer.GetPlayerID();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanBeRemoved()
-    {
-        Container c = GetComponentInChildren<Container>();
-        if (c != null && c.GetInventory().NrOfItems() > 0 && !c.m_autoDestroyEmpty) return false;
-        return true;
-    }
+    public bool CanBeRemoved() => true;   // a cart's cargo goes into a crate (Container.DropAllItems)
 
     /// <summary>The snap points: children tagged "snappoint".</summary>
     public void GetSnapPoints(List<Transform> points)
@@ -414,7 +409,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Sprite m_bkg;
     public int m_width = 3, m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
-    public bool m_checkGuardStone, m_autoDestroyEmpty;
+    public bool m_checkGuardStone;
     public Vagon m_wagon;
     public ZNetView m_rootObjectOverride;
     public EffectList m_openEffects = new EffectList(), m_closeEffects = new EffectList();
@@ -514,17 +509,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
 
     /// <summary>Drops every stack of the chest around it (when its piece is destroyed).</summary>
+    /// <summary>The cargo of a cart that breaks or is taken apart stays in a cargo crate where the cart stood.</summary>
     public void DropAllItems()
     {
-        foreach (ItemDrop.ItemData i in m_inventory.GetAllItems().ToList())
-        {
-            GameObject prefab = i.m_dropPrefab ?? ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(i.m_shared.m_name));
-            if (prefab == null) continue;
-            Vector3 at = transform.position + Vector3.up * 0.5f + new Vector3(UnityEngine.Random.Range(-0.3f, 0.3f), 0f, UnityEngine.Random.Range(-0.3f, 0.3f));
-            GameObject go = Instantiate(prefab, at, Quaternion.identity);
-            ItemDrop d = go.GetComponent<ItemDrop>();
-            d.m_itemData = i.Clone();
-        }
+        if (m_inventory.NrOfItems() == 0) return;
+        Transform at = m_rootObjectOverride ? m_rootObjectOverride.transform : transform;
+        GameObject crate = Instantiate(ZNetScene.instance.GetPrefab("CargoCrate"), at.position, at.rotation);
+        foreach (ItemDrop.ItemData i in m_inventory.GetAllItems()) crate.GetComponent<Container>().GetInventory().AddItem(i);
         m_inventory.RemoveAll();
     }
 }

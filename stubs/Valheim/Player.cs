@@ -749,7 +749,8 @@ public class Player : Humanoid
         ZNetView nview = piece.GetComponent<ZNetView>();
         if (nview == null || !PrivateArea.CheckAccess(piece.transform.position)) return;
         piece.DropResources();
-        ZNetScene.instance.Destroy(piece.gameObject);
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove(); else ZNetScene.instance.Destroy(piece.gameObject);
     }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)

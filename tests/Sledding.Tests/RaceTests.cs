@@ -191,6 +191,8 @@ namespace Sledding.Tests
                 Assert.False(start.Barred);
                 Assert.True(start.BarHeight > 2f);
 
+                string goText = Localization.instance.Localize("$sledrace_go");
+                int gos = MessageHud.instance.m_messages.Count(x => x == goText);
                 Use(p, Post(startGo), alt: true);
                 Assert.True(start.Barred);
                 Assert.Equal(SledGate.LineUp + SledGate.Countdown, start.UntilGo, 0.05f);
@@ -216,6 +218,7 @@ namespace Sledding.Tests
                 Assert.Equal(2, at.Count);
                 // the clock ran from the go, not from crossing the line
                 Assert.Equal(at[finish.transform.position.z] - go, finish.Best, 0.002f);
+                Assert.Equal(gos + 1, MessageHud.instance.m_messages.Count(x => x == goText));
                 Assert.Contains(Lang.T("sledrace_placed", 1, p.GetPlayerName(), Sled.Clock(finish.Best)), p.m_messages);
                 Assert.Equal(back, early.transform.position.z, 0.05f);
             }
@@ -238,7 +241,8 @@ namespace Sledding.Tests
                 SledGate finish = Gate(p, "finish", m[6], track).GetComponent<SledGate>();
                 Name(p, Post(Build(p, "sledkit_portal_in", m[8])), track);
                 Use(p, Post(startGo), key: KeyCode.N);
-                Assert.Equal(2, start.Laps);
+                Use(p, Post(startGo), key: KeyCode.N);
+                Assert.Equal(3, start.Laps);
                 Engine.Advance(3.5f);
 
                 GameObject sled = Seat(p, m[0]);
@@ -247,11 +251,14 @@ namespace Sledding.Tests
                 Assert.True(transit > 0f);
                 Assert.Equal(2, at[cp].Count);
                 Assert.Equal(2, at[fin].Count);
-                float lap1 = at[fin][0] - at[s0][0];
-                Assert.Contains(Lang.T("sled_msg_lap", 1, 2, Sled.Clock(lap1), Sled.Clock(lap1)), MessageHud.instance.m_messages);
-                // one result, for both laps, without the time in the portal
-                Assert.Equal(at[fin][1] - at[s0][0] - transit, Assert.Single(finish.Top).Seconds, 0.006f);
-                Assert.Equal(1, sled.GetComponent<Sled>().LapsDone);
+                float lap1 = at[fin][0] - at[s0][0], lap2 = at[fin][1] - at[fin][0] - transit;
+                Assert.Contains(Lang.T("sled_msg_lap", 1, 3, Sled.Clock(lap1), Sled.Clock(lap1)), MessageHud.instance.m_messages);
+                // the second lap leaves out its time in the portal, so the laps add up to the total
+                Assert.Contains(Lang.T("sled_msg_lap", 2, 3, Sled.Clock(lap1 + lap2), Sled.Clock(lap2)), MessageHud.instance.m_messages);
+                var last = Run(sled, 12f, 9f, out float transit2, 1, fin);
+                // one result, for all laps, without the time in the portal
+                Assert.Equal(last[fin][0] - at[s0][0] - transit - transit2, Assert.Single(finish.Top).Seconds, 0.006f);
+                Assert.Equal(2, sled.GetComponent<Sled>().LapsDone);
             }
             finally { Clear(); }
         }

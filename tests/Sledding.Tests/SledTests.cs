@@ -253,7 +253,9 @@ namespace Sledding.Tests
                 ItemDrop[] drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                     .Where(d => Vector3.Distance(d.transform.position, at) < 5f).ToArray();
                 int Count(string item) => drops.Where(d => d.name.StartsWith(item)).Sum(d => d.m_itemData.m_stack);
-                Assert.Equal(3, Count("Dandelion"));
+                Container crate = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("CargoCrate"));
+                Assert.Equal((3, 0), (crate.GetInventory().CountItems("$item_dandelion"), Count("Dandelion")));
+                ZNetScene.instance.Destroy(crate.gameObject);
                 foreach (Piece.Requirement r in ZNetScene.instance.GetPrefab("sled_wood").GetComponent<Piece>().m_resources)
                     Assert.Equal(r.m_amount / 2, Count(r.m_resItem.name));
                 foreach (ItemDrop d in drops) ZNetScene.instance.Destroy(d.gameObject);

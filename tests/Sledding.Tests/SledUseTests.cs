@@ -172,10 +172,23 @@ namespace Sledding.Tests
                 AskAsPeer(2, s, "RPC_RequestOpen");
                 Assert.True(cargo.IsInUse());
                 cargo.Close();
+
+                // taken apart with the hammer while loaded: its cargo stays in a crate where it stood
+                cargo.GetInventory().AddItem("Wood", 4, 1, 0, 0L, "", false);
+                Vector3 spot = s.transform.position;
+                GameHost.EquipHammer();
+                Face(p, spot + new Vector3(2f, 0f, 0f), spot + Vector3.up * 0.3f);
+                ZInput.Press("Remove");
+                Engine.Advance(0.2f);
+                Assert.True(s == null);
+                Container crate = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("CargoCrate"));
+                Assert.True(Vector3.Distance(crate.transform.position, spot) < 1f && crate.GetInventory().CountItems("$item_wood") == 4);
+                Remove(crate);
             }
             finally
             {
                 p.GetInventory().RemoveItem("$item_wood", 99);
+                if (p.GetRightItem() != null) p.UnequipItem(p.GetRightItem());
                 Cfg.Cargo[0].Value = (string)Cfg.Cargo[0].DefaultValue;
                 Remove(s);
             }
@@ -228,6 +241,9 @@ namespace Sledding.Tests
             {
                 Engine.Advance(0.5f);
                 Assert.False(hiss.isPlaying || scrape.isPlaying);
+                // both play through the game's effects mixer group
+                var sfx = ZNetScene.instance.GetPrefab("sfx_snow_hit_transient").GetComponent<AudioSource>().outputAudioMixerGroup;
+                Assert.True(sfx != null && hiss.outputAudioMixerGroup == sfx && scrape.outputAudioMixerGroup == sfx);
 
                 // a thump sent by another player is heard and puffs snow here
                 Vector3 at = s.transform.position + Vector3.right;

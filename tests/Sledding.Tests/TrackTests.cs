@@ -236,6 +236,14 @@ namespace Sledding.Tests
                 way.SetText("t3 way");
                 exit.SetText("t3 way");
                 Sled s = Ride(p, new Vector3(X0 + 400f, 1.05f, 0.3f));
+                // with a metal bar aboard it is refused
+                Inventory cargo = s.GetComponentInChildren<Container>().GetInventory();
+                cargo.AddItem("Bronze", 1, 1, 0, 0L, "");
+                Launch(s, new Vector3(X0 + 400f, 1.05f, 0.3f), Quaternion.identity, new Vector3(0f, 0f, 7f));
+                Engine.Advance(1f);
+                Assert.False(s.InTransit);
+                Assert.Contains(Localization.instance.Localize("$msg_noteleport"), p.m_messages);
+                cargo.RemoveAll();
                 Rigidbody rb = Launch(s, new Vector3(X0 + 400f, 1.05f, 0.3f), Quaternion.identity, new Vector3(0f, 0f, 7f));
                 float speed = 0f;
                 for (int i = 0; i < 150 && !s.InTransit; i++) { speed = rb.linearVelocity.magnitude; Engine.Step(); }
