@@ -20,10 +20,9 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? Array.Empty<object>();
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
     }
 
@@ -114,12 +113,6 @@ namespace BepInEx.Configuration
         internal override void SetQuiet(object value) => _value = (T)ClampValue(value);
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
     public class ConfigFile
     {
         readonly List<ConfigEntryBase> _entries = new();
@@ -127,8 +120,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<(string, string), string> _orphans = new();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -149,14 +140,13 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             _entries.Add(entry);
             if (_orphans.Remove((section, key), out string text)) entry.SetSerialized(text, true);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
+            Save();
         }
 
         /// <summary>Reads the file: values of bound settings are set, the others kept for their Bind.</summary>

@@ -4,8 +4,7 @@ using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16, Debug = 32 }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public static class Logger
     {

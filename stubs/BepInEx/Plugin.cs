@@ -13,22 +13,18 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = System.Version.TryParse(Version, out var v) ? v : new System.Version(0, 0); }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -44,7 +40,7 @@ namespace BepInEx
             if (l.type != GetType()) return;
             Bootstrap.Chainloader.s_loading = default;
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(l.folder, "config", meta.GUID + ".cfg"), true);
         }
@@ -56,7 +52,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         internal static (Type type, string folder) s_loading;
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
 
         /// <summary>Host call: loads one plug-in (from its assembly's place) as the chain loader does, its config in <paramref name="folder"/>.</summary>
         public static BaseUnityPlugin LoadPlugin(Type pluginType, string folder)
@@ -67,9 +62,7 @@ namespace BepInEx.Bootstrap
             s_loading = (pluginType, Path.GetFullPath(folder));
             try
             {
-                var p = (BaseUnityPlugin)go.AddComponent(pluginType);
-                PluginInfos[meta.GUID] = p.Info;
-                return p;
+                return (BaseUnityPlugin)go.AddComponent(pluginType);
             }
             finally { s_loading = default; }
         }
