@@ -102,17 +102,14 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod = 2 }
-    public enum VersionStrictness { None, Minor = 2 }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients; EnforceSameVersion = enforceSameVersion;
         }
     }
 

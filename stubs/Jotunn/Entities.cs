@@ -9,8 +9,7 @@ namespace Jotunn.Entities
     public class CustomPrefab
     {
         public GameObject Prefab { get; }
-        public bool FixReference { get; set; }
-        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; FixReference = fixReference; }
+        public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
     }
 
     public class CustomPiece
