@@ -167,14 +167,13 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = ""; _owner = this; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             _p = new Dictionary<int, object>(source._p); _k = new HashSet<string>(source._k); _owner = this;
         }
         // Copy on write after a shallow clone (Object.Instantiate).
         Dictionary<int, object> P { get { if (_owner != this) { _p = new Dictionary<int, object>(_p); _k = new HashSet<string>(_k); _owner = this; } return _p; } }
         HashSet<string> K { get { var _ = P; return _k; } }
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
         public string[] shaderKeywords { get { var a = new string[_k.Count]; _k.CopyTo(a); return a; } set => K.UnionWith(value); }
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
         public Texture mainTexture { get => GetTexture(TexId); set => SetTexture(TexId, value); }
@@ -196,9 +195,9 @@ namespace UnityEngine
         public void DisableKeyword(string k) => K.Remove(k);
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAFloat = 20 }
+    public enum TextureFormat { RGB24, RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureFormat { ARGB32, Default }
 
     public class Texture : Object
     {
@@ -227,7 +226,6 @@ namespace UnityEngine
         // An 8-bit format stores each channel clamped to [0, 1] in steps of 1/255; RGB24 has no alpha.
         Color Fit(Color c)
         {
-            if (format == TextureFormat.RGBAFloat) return c;
             Color r = (Color32)c;
             if (format == TextureFormat.RGB24) r.a = 1f;
             return r;

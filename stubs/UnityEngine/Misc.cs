@@ -17,7 +17,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Warning = 2, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     // Every line is kept in Lines, prefixed by its level, and passed to Application.logMessageReceived.
     public static class Debug
@@ -73,17 +73,16 @@ namespace UnityEngine
         public static void Press(KeyCode k) => down.Add(k);
         // Engine: called at the end of each frame.
         public static void EndFrame() { down.Clear(); }
-        public static void Reset() { held.Clear(); EndFrame(); mousePosition = Vector3.zero; }
+        public static void Reset() { held.Clear(); EndFrame(); }
         public static bool GetKey(KeyCode k) => held.Contains(k) || down.Contains(k);
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static Vector3 mousePosition { get; set; }
     }
 
     public enum KeyCode
     {
-        None = 0, Tab = 9, Space = 32,
-        A = 97, D = 100, E, J = 106, K, M = 109, N, R = 114, S, W = 119, RightShift = 303, LeftShift, LeftControl = 306,
-        Mouse0 = 323, Mouse1, Mouse2, JoystickButton2 = 332, JoystickButton4 = 334, JoystickButton5,
+        None, Tab, Space,
+        A, D, E, J, K, M, N, R, S, W, RightShift, LeftShift, LeftControl,
+        Mouse0, Mouse1, Mouse2, JoystickButton2, JoystickButton4, JoystickButton5,
     }
 
     // Holds what is set on it; playing only tracks state (nothing is heard).
@@ -104,7 +103,7 @@ namespace UnityEngine
         public void Pause() { isPlaying = false; }
     }
 
-    public enum HumanBodyBones { Hips, LeftLowerLeg = 3, RightLowerLeg, LeftFoot, RightFoot, LeftToes = 19, RightToes = 20 }
+    public enum HumanBodyBones { LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, LeftToes, RightToes }
     public enum AnimatorControllerParameterType { }
     public class AnimatorControllerParameter
     {

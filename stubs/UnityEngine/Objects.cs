@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset }
     public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 

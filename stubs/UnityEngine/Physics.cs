@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2 }
+    public enum PhysicsMaterialCombine { Minimum }
 
     public struct Ray
     {

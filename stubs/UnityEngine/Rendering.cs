@@ -6,7 +6,7 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShaderPropertyType { Color, Float = 2, Range, Texture }
+    public enum ShaderPropertyType { Color, Float, Range, Texture }
 }
 
 namespace UnityEngine
@@ -14,8 +14,8 @@ namespace UnityEngine
     using UnityEngine.Rendering;
 
     public enum MotionVectorGenerationMode { Camera, Object }
-    public enum LineTextureMode { Stretch, Tile }
-    public enum LightType { Spot, Point = 2 }
+    public enum LineTextureMode { Tile }
+    public enum LightType { Point }
     public enum LightShadows { None }
 
     /// <summary>Level-of-detail switch; the cart carries one, the sled removes it.</summary>
@@ -109,11 +109,11 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4 }
+    public enum ParticleSystemSimulationSpace { World }
+    public enum ParticleSystemShapeType { Hemisphere, Cone }
     public enum ParticleSystemRenderMode { Billboard }
-    public enum ParticleSystemSortMode { None, Distance }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+    public enum ParticleSystemSortMode { Distance }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
 
     public class ParticleSystemRenderer : Renderer
     {

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyInterpolation { None, Interpolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousSpeculative = 3 }
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum RigidbodyInterpolation { Interpolate }
+    public enum CollisionDetectionMode { Continuous, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {

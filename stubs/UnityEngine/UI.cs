@@ -32,7 +32,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258,
+        TopLeft, Top,
     }
 
     public class TMP_FontAsset : Object { }
