@@ -89,8 +89,8 @@ namespace Jotunn.Managers
         {
             if (Enum.TryParse(name, out Piece.PieceCategory v) && Enum.IsDefined(typeof(Piece.PieceCategory), v)) return v;
             if (_categories.TryGetValue(name, out v)) return v;
-            var vals = Enum.GetValues(typeof(Piece.PieceCategory)).Cast<int>().Where(i => i < 100).ToArray();
-            int first = Enum.TryParse("Max", out Piece.PieceCategory max) ? (int)max : vals.Max() + 1;
+            var vals = Enum.GetValues(typeof(Piece.PieceCategory)).Cast<int>().ToArray();
+            int first = vals.Max() + 1;
             return _categories[name] = (Piece.PieceCategory)(first + _categories.Count);
         }
 
@@ -143,7 +143,7 @@ namespace Jotunn.Managers
             if (string.IsNullOrEmpty(skillConfig?.Identifier)) throw new ArgumentException("a skill needs an Identifier");
             // Stable per identifier, and past the game's own skill numbers.
             var type = (Skills.SkillType)(1000 + (skillConfig.Identifier.GetStableHashCode() & 0x3fffffff));
-            var def = new Skills.SkillDef { m_skill = type, m_description = skillConfig.Description, m_icon = skillConfig.Icon, m_increseStep = skillConfig.IncreaseStep };
+            var def = new Skills.SkillDef { m_skill = type, m_description = skillConfig.Description, m_icon = skillConfig.Icon };
             Names[type] = skillConfig.Name;
             LocalizationManager.Instance.Apply();
             Skills.s_addedSkills.RemoveAll(d => d.m_skill == type);

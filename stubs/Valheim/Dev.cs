@@ -12,14 +12,12 @@ public class World
 
 public class ServerJoinDataDedicated
 {
-    public string m_host;
-    public ServerJoinDataDedicated(string address) { m_host = address; }
+    public ServerJoinDataDedicated(string address) { }
 }
 
 public class ServerJoinData
 {
-    public ServerJoinDataDedicated m_dedicated;
-    public ServerJoinData(ServerJoinDataDedicated dedicated) { m_dedicated = dedicated; }
+    public ServerJoinData(ServerJoinDataDedicated dedicated) { }
 }
 
 /// <summary>The start screen: here only the fields and calls of a world's start; GameHost does the real start.</summary>
@@ -28,10 +26,9 @@ public class FejdStartup : MonoBehaviour
     public static FejdStartup instance;
     public World m_world;
     public bool m_startingWorld;
-    public ServerJoinData m_joinServer;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void SetServerToJoin(ServerJoinData data) => m_joinServer = data;
+    public void SetServerToJoin(ServerJoinData data) { }
     public void JoinServer() { }
     public void TransitionToMainScene() => GameHost.EnterGame(Vector3.zero);
 }
@@ -45,7 +42,7 @@ public class CameraEffects : MonoBehaviour
 
 public class ClutterSystem : MonoBehaviour
 {
-    public enum Quality { Off, Med, High }
+    public enum Quality { Off, High }
     public static ClutterSystem instance;
     public Quality m_quality = Quality.High;
     private void Awake() => instance = this;

@@ -86,7 +86,7 @@ public static class GameHost
 
         // effects
         GameObject hit = Effect("sfx_cart_hit", true, false), dust = Effect("vfx_SawDust", false, true), broke = Effect("sfx_wood_destroyed", true, false);
-        var effects = new List<GameObject> { hit, dust, broke, Effect("sfx_snow_hit_transient", true, false), Effect("sfx_wood_hit", true, false) };
+        var effects = new List<GameObject> { hit, dust, broke, Effect("sfx_snow_hit_transient", true, false) };
         foreach (string n in new[] { "vfx_firetreecut_snow_small", "vfx_firetreecut_snow", "vfx_pinetreecut_snow" }) effects.Add(Effect(n, false, true, "snow_particle"));
 
         // stations and pieces
@@ -174,7 +174,6 @@ public static class GameHost
         d.m_itemData.m_shared.m_name = token;
         d.m_itemData.m_shared.m_weight = weight;
         d.m_itemData.m_shared.m_maxStackSize = stack;
-        d.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)) };
         d.m_itemData.m_dropPrefab = go;
         Visual(go, "model", Vector3.one * 0.3f, Mat(mat.Length > 0 ? mat : name.ToLowerInvariant(), "Standard"));
         return go;

@@ -35,23 +35,21 @@ public static class Utils
         int i = name.IndexOfAny(new[] { '(', ' ' });
         return i >= 0 ? name.Substring(0, i) : name;
     }
-    public static string s_saveDataPath = "";
-    public static void SetSaveDataPath(string path) => s_saveDataPath = path;
+    public static void SetSaveDataPath(string path) { }
 }
 
 public static class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud }
+    public enum FileSource { Auto, Legacy }
 }
 
 public class PlayerProfile
 {
-    public string m_filename;
     public bool m_firstSpawn = true;
     public FileHelpers.FileSource m_fileSource;
     private string m_playerName = "Tester";
     private long m_playerID = 1L;
-    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto) { m_filename = filename; m_fileSource = fileSource; }
+    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto) { m_fileSource = fileSource; }
     public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public bool Save() => true;
@@ -268,8 +266,8 @@ public class Terminal : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1, Hildir2, Hildir3 }
-    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public bool m_save, m_checked; public long m_ownerID; }
+    public enum PinType { Icon3 }
+    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public bool m_save; }
     public static Minimap instance;
     public readonly List<PinData> m_pins = new List<PinData>();
     public bool m_open;
@@ -278,7 +276,7 @@ public class Minimap : MonoBehaviour
     public static bool IsOpen() => instance != null && instance.m_open;
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save };
         m_pins.Add(pin);
         return pin;
     }

@@ -46,7 +46,6 @@ public class ZDO
     public void SetOwner(long uid) => m_owner = uid;
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
 
     private void Put(int hash, object v) => m_values[hash] = v;
@@ -98,8 +97,6 @@ public class ZDOMan
         zdo.m_valid = false;
         m_objectsByID.Remove(zdo.m_uid);
     }
-
-    public List<ZDO> AllZDOs() => m_objectsByID.Values.ToList();
 }
 
 /// <summary>The network view of an object: its ZDO and its RPCs.</summary>
@@ -265,7 +262,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     private float m_removeTimer;

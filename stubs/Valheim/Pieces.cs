@@ -27,14 +27,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "", m_description = "";
-            public Sprite[] m_icons = new Sprite[0];
             public float m_weight = 1f;
-            public int m_maxStackSize = 1, m_maxQuality = 1;
+            public int m_maxStackSize = 1;
             public bool m_teleportable = true;
             public PieceTable m_buildPieces;
         }
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1, m_quality = 1, m_variant;
+        public int m_stack = 1, m_quality = 1;
         public bool m_equipped;
         public GameObject m_dropPrefab;
         public ItemData Clone() { var c = (ItemData)MemberwiseClone(); c.m_equipped = false; return c; }
@@ -131,7 +130,6 @@ public class Inventory
         item.m_dropPrefab = prefab;
         item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
         item.m_quality = quality;
-        item.m_variant = variant;
         if (!AddItem(item)) return null;
         return m_inventory.LastOrDefault(i => i.m_shared.m_name == item.m_shared.m_name);
     }
@@ -166,7 +164,7 @@ public class PieceTable : MonoBehaviour
 {
     public const int Width = 15;
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true, m_canRemovePieces = true;
+    public bool m_useCategories = true;
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
     public Piece.PieceCategory m_selectedCategory;
@@ -184,7 +182,7 @@ public class PieceTable : MonoBehaviour
 
     public List<Piece> GetPiecesInSelectedCategory()
     {
-        return Available().Where(p => p != null && (!m_useCategories || p.m_category == m_selectedCategory || p.m_category == Piece.PieceCategory.All)).ToList();
+        return Available().Where(p => p != null && (!m_useCategories || p.m_category == m_selectedCategory)).ToList();
     }
 
     public Vector2Int GetSelectedIndex() => m_selectedPiece.TryGetValue(m_selectedCategory, out Vector2Int v) ? v : Vector2Int.zero;
@@ -213,18 +211,17 @@ public class PieceTable : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1, m_extraAmountOnlyOneIngredient, m_amountPerLevel = 1;
+        public int m_amount = 1, m_amountPerLevel = 1;
         public bool m_recover = true;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
-    public static readonly List<Piece> s_allPieces = new List<Piece>();
     public bool m_enabled = true;
     public string m_name = "", m_description = "";
     public Sprite m_icon;
@@ -240,12 +237,9 @@ public class Piece : MonoBehaviour
 
     private void Awake()
     {
-        s_allPieces.Add(this);
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.GetZDO() != null) m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L);
     }
-
-    private void OnDestroy() => s_allPieces.Remove(this);
 
     public void SetCreator(long uid)
     {
@@ -296,7 +290,7 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true, m_attach, m_inheritParentRotation, m_inheritParentScale, m_randomRotation, m_scale;
+        public bool m_enabled = true, m_attach, m_scale;
         public int m_variant = -1;
     }
 
@@ -321,7 +315,7 @@ public class EffectList
 /// <summary>Health of a built piece, its damage and its destruction.</summary>
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
+    public enum MaterialType { Wood, Stone, Iron, HardWood }
     public GameObject m_new, m_worn, m_broken;
     public float m_health = 100f;
     public MaterialType m_materialType;
@@ -409,7 +403,7 @@ public class CraftingStation : MonoBehaviour
 /// <summary>The chest of a piece (the cart's cargo): an inventory opened, stacked into and emptied over RPCs.</summary>
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
-    public enum PrivacySetting { Private, Group, Public }
+    public enum PrivacySetting { Public }
     public string m_name = "Container";
     public Sprite m_bkg;
     public int m_width = 3, m_height = 2;
@@ -599,7 +593,6 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
-    public List<Recipe> m_recipes = new List<Recipe>();
     public readonly Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
     private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
@@ -622,12 +615,4 @@ public class ObjectDB : MonoBehaviour
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s != null && s.name.GetStableHashCode() == nameHash);
-}
-
-public class Recipe : ScriptableObject
-{
-    public int m_amount = 1;
-    public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -7,27 +7,23 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+    public enum HitType { Fall }
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float m_damage, m_blunt;
+        public float GetTotalDamage() => m_damage + m_blunt;
     }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-    public struct DamageModifiers { public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit; }
+    public enum DamageModifier { Normal }
+    public struct DamageModifiers { public DamageModifier m_blunt, m_slash, m_pierce, m_fire; }
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
     public HitType m_hitType;
-    public float m_pushForce;
-    public Skills.SkillType m_skill;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
 
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public float m_ttl;
-    public float m_time;
     public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
 }
 
@@ -41,45 +37,40 @@ public class SE_Stats : StatusEffect
 public class SEMan
 {
     private readonly List<StatusEffect> m_effects = new List<StatusEffect>();
-    public List<StatusEffect> GetStatusEffects() => m_effects;
     public StatusEffect AddStatusEffect(StatusEffect se, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         if (se == null) return null;
         StatusEffect have = m_effects.FirstOrDefault(e => e.name == se.name);
-        if (have != null) { if (resetTime) have.m_time = 0f; return have; }
+        if (have != null) return have;
         StatusEffect copy = UnityEngine.Object.Instantiate(se);
         copy.name = se.name;
         m_effects.Add(copy);
         return copy;
     }
     public void ModifyFallDamage(float baseDamage, ref float damage) { foreach (StatusEffect e in m_effects) e.ModifyFallDamage(baseDamage, ref damage); }
-    internal void Update(float dt) => m_effects.RemoveAll(e => e.m_ttl > 0f && (e.m_time += dt) >= e.m_ttl);
 }
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
+    public enum SkillType { None }
 
     [Serializable]
     public class SkillDef
     {
-        public SkillType m_skill = SkillType.Swords;
+        public SkillType m_skill;
         public Sprite m_icon;
         public string m_description = "";
-        public float m_increseStep = 1f;
     }
 
     public class Skill
     {
-        public SkillDef m_info;
         public float m_level;
         public float m_accumulator;
-        public Skill(SkillDef info) { m_info = info; }
         public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
         public bool Raise(float factor)
         {
             if (m_level >= 100f) return false;
-            m_accumulator += m_info.m_increseStep * factor;
+            m_accumulator += factor;
             if (m_accumulator < GetNextLevelRequirement()) return false;
             m_level = Mathf.Clamp(m_level + 1f, 0f, 100f);
             m_accumulator = 0f;
@@ -103,12 +94,11 @@ public class Skills : MonoBehaviour
         if (m_skillData.TryGetValue(type, out Skill s)) return s;
         SkillDef def = GetSkillDef(type);
         if (def == null) return null;
-        return m_skillData[type] = new Skill(def);
+        return m_skillData[type] = new Skill();
     }
 
     public float GetSkillFactor(SkillType type) => type == SkillType.None ? 0f : (GetSkill(type)?.m_level ?? 0f) / 100f;
     public float GetSkillLevel(SkillType type) => GetSkill(type)?.m_level ?? 0f;
-    public List<Skill> GetSkillList() => m_skillData.Values.ToList();
 
     public void RaiseSkill(SkillType type, float factor = 1f)
     {
@@ -121,14 +111,12 @@ public class Skills : MonoBehaviour
 /// <summary>A creature or the player: health, damage, look and move.</summary>
 public class Character : MonoBehaviour
 {
-    public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public float m_health = 100f;
     public float m_walkSpeed = 4f, m_runSpeed = 7f, m_jumpForce = 8f;
     public Transform m_eye, m_head;
     public Rigidbody m_body;
     public bool m_tamed;
-    public EffectList m_hitEffects = new EffectList();
     protected ZNetView m_nview;
     protected CapsuleCollider m_collider;
     protected SEMan m_seman = new SEMan();
@@ -139,7 +127,6 @@ public class Character : MonoBehaviour
 
     protected virtual void Awake()
     {
-        s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_collider = GetComponent<CapsuleCollider>();
@@ -153,7 +140,7 @@ public class Character : MonoBehaviour
         }
     }
 
-    protected virtual void OnDestroy() => s_characters.Remove(this);
+    protected virtual void OnDestroy() { }
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public SEMan GetSEMan() => m_seman;
@@ -204,10 +191,8 @@ public class Character : MonoBehaviour
         if (m_nview == null || !m_nview.IsOwner() || IsDead() || InGodMode() || hit == null) return;
         float damage = Mathf.Max(0f, hit.GetTotalDamage());
         if (damage <= 0f) return;
-        m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         m_hp = Mathf.Max(0f, GetHealth() - damage);
         m_nview.GetZDO().Set(ZDOVars.s_health, m_hp);
-        if (hit.m_pushForce > 0f && m_body != null && !m_body.isKinematic) m_body.linearVelocity += hit.m_dir.normalized * (hit.m_pushForce / Mathf.Max(1f, m_body.mass));
         CheckDeath();
     }
 
@@ -227,7 +212,6 @@ public class Character : MonoBehaviour
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        m_seman.Update(dt);
         if (m_body == null || IsAttached() || m_body.isKinematic) { m_maxAirAltitude = transform.position.y; return; }
         Vector3 pos = m_body.position;
         Vector3 vel = m_body.linearVelocity;
@@ -324,8 +308,8 @@ public class Humanoid : Character
 /// <summary>The player. Update handles use, hover and building as the game does; the keys are ZInput's.</summary>
 public class Player : Humanoid
 {
-    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits }
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum PlacementStatus { Valid, Invalid, PrivateZone, NoRayHits }
+    public enum RequirementMode { CanBuild }
 
     public static Player m_localPlayer;
     public static bool m_debugMode;
@@ -351,10 +335,9 @@ public class Player : Humanoid
     public readonly List<string> m_messages = new List<string>();
 
     private float m_stamina = -1f, m_staminaUsedAt;
-    private bool m_attached, m_sleeping, m_attachedToShip, m_teleporting, m_ghostValid;
+    private bool m_attached, m_sleeping, m_attachedToShip, m_ghostValid;
     private Transform m_attachPoint;
     private Vector3 m_detachOffset;
-    private string m_attachAnimation = "";
     private GameObject m_attachColliderRoot;
     private IDoodadController m_doodadController;
     private long m_playerID = 1L;
@@ -401,7 +384,6 @@ public class Player : Humanoid
     public void SetGodMode(bool godMode) => m_godMode = godMode;
     public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
     public bool InBed() => m_attached && m_sleeping;
-    public override bool IsTeleporting() => m_teleporting;
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -454,7 +436,6 @@ public class Player : Humanoid
         m_attached = true;
         m_attachPoint = attachPoint;
         m_detachOffset = detachOffset;
-        m_attachAnimation = attachAnimation;
         m_sleeping = isBed;
         m_attachedToShip = onShip;
         m_attachColliderRoot = colliderRoot;
@@ -755,7 +736,6 @@ public class Player : Humanoid
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null) return false;
-        if (mode == RequirementMode.IsKnown) return true;
         foreach (Piece.Requirement r in piece.m_resources)
             if (r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(0)) return false;
         return true;

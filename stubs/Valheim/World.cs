@@ -3,13 +3,13 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum GlobalKeys { NoPortals, NoBuildCost, NoCraftCost, PlayerDamage, EnemyDamage, WorldLevel, NoMap, NoBossPortals, Fire, PlayerEvents }
+public enum GlobalKeys { NoPortals }
 
 /// <summary>The ground: GameHost.Ground plus what the terrain operations pressed into it. One heightmap covers the world.</summary>
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    public enum Biome { Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     internal TerrainComp m_comp;
