@@ -141,7 +141,7 @@ public class Hud : MonoBehaviour
 /// <summary>Shows messages; they are kept readable in m_messages.</summary>
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft, Center }
     public static MessageHud instance;
     public readonly List<string> m_messages = new List<string>();
     public string m_centerText = "";

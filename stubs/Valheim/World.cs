@@ -8,8 +8,7 @@ public enum GlobalKeys { NoPortals }
 /// <summary>The ground: GameHost.Ground plus what the terrain operations pressed into it. One heightmap covers the world.</summary>
 public class Heightmap : MonoBehaviour
 {
-    [Flags]
-    public enum Biome { Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows, Swamp, Mountain, BlackForest, AshLands, DeepNorth, Ocean, Mistlands }
 
     public static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     internal TerrainComp m_comp;
