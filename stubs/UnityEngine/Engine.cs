@@ -136,8 +136,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Delivers OnCollisionEnter (enter) or OnCollisionStay to the target's behaviours, as the engine does on an impact.</summary>
-        public static void SendCollision(GameObject target, Collision c, bool enter)
+        /// <summary>Delivers OnCollisionEnter (enter) or OnCollisionStay to the target's behaviours (Rigidbody's contact pass, on an impact).</summary>
+        internal static void SendCollision(GameObject target, Collision c, bool enter)
         {
             if (target == null || !target.activeInHierarchy) return;
             foreach (var b in target.GetComponents<MonoBehaviour>())

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): physics queries, colliders, layers, collisions (no contact solver).
+// Stand-in for the Unity engine (UnityEngine): physics queries, colliders, layers, collisions (the plainest contact, no solver).
 using System;
 using System.Collections.Generic;
 
@@ -64,7 +64,7 @@ namespace UnityEngine
         public float separation { get; set; }
     }
 
-    /// <summary>An impact as the engine reports it; the host builds it and hands it to Engine.SendCollision.</summary>
+    /// <summary>An impact as the engine reports it (Rigidbody's contact pass hands it to Engine.SendCollision).</summary>
     public class Collision
     {
         public Collider collider { get; set; }
@@ -92,6 +92,20 @@ namespace UnityEngine
         public virtual Vector3 ClosestPoint(Vector3 position) => position;
         internal bool Usable => !m_dead && m_enabled && m_go != null && m_go.activeInHierarchy;
         internal virtual bool OverlapSphere(Vector3 c, float r) => (ClosestPoint(c) - c).sqrMagnitude <= r * r;
+
+        // ---- contact: a shape stands as sample spheres against another, which tells how deep a sphere reaches into it
+        /// <summary>Spheres (centre, radius) that stand for this shape when it meets another.</summary>
+        internal virtual void Samples(List<(Vector3 p, float r)> into) { }
+        /// <summary>How deep the sphere (c, r), a step ago at <paramref name="from"/>, reaches into this shape; the normal points out of it.</summary>
+        protected internal virtual bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth) { normal = Vector3.up; depth = 0f; return false; }
+        // A sphere against the round shape about the segment a-b (a sphere, a capsule).
+        internal static bool Round(Vector3 a, Vector3 b, float radius, Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+        {
+            var s = ClosestOnSegment(a, b, c); var d = c - s; float l = d.magnitude;
+            normal = l > 1e-6f ? d / l : (from - s).sqrMagnitude > 1e-12f ? (from - s).normalized : Vector3.up;
+            depth = radius + r - l;
+            return depth > 0f;
+        }
 
         // helpers for the shapes
         internal static Bounds BoxBounds(Transform t, Vector3 center, Vector3 size)
@@ -158,6 +172,42 @@ namespace UnityEngine
             var t = transform; var h = size * 0.5f;
             return t.TransformPoint(Vector3.Max(center - h, Vector3.Min(center + h, t.InverseTransformPoint(p))));
         }
+        // the corners, the middles of the edges and of the faces
+        internal override void Samples(List<(Vector3 p, float r)> into)
+        {
+            var t = transform; var h = size * 0.5f;
+            for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++) for (int z = -1; z <= 1; z++)
+                    if (x != 0 || y != 0 || z != 0) into.Add((t.TransformPoint(center + new Vector3(x * h.x, y * h.y, z * h.z)), 0f));
+        }
+        protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+        {
+            var t = transform; var h = size * 0.5f; Vector3 mn = center - h, mx = center + h, l = t.InverseTransformPoint(c);
+            var q = Vector3.Max(mn, Vector3.Min(mx, l));
+            if ((q - l).sqrMagnitude > 0f)
+            {
+                var d = c - t.TransformPoint(q); float dl = d.magnitude;
+                normal = dl > 1e-6f ? d / dl : Vector3.up; depth = r - dl;
+                return depth > 0f;
+            }
+            // inside: out through the face it came in by this step, else the nearest face
+            var s = t.lossyScale; int ax = 0; float sign = 1f, best = float.MaxValue;
+            var f = t.InverseTransformPoint(from);
+            if (RayBox(f, l - f, mn, mx, out float tn, out int entry, out _) && tn >= 0f)
+            {
+                ax = entry; sign = l[ax] - f[ax] > 0f ? -1f : 1f;
+                best = (sign < 0f ? l[ax] - mn[ax] : mx[ax] - l[ax]) * Math.Abs(s[ax]);
+            }
+            else
+                for (int i = 0; i < 3; i++)
+                {
+                    float lo = (l[i] - mn[i]) * Math.Abs(s[i]), hi = (mx[i] - l[i]) * Math.Abs(s[i]);
+                    if (lo < best) { best = lo; ax = i; sign = -1f; }
+                    if (hi < best) { best = hi; ax = i; sign = 1f; }
+                }
+            var n = Vector3.zero; n[ax] = sign;
+            normal = t.rotation * n; depth = best + r;
+            return true;
+        }
     }
 
     public class SphereCollider : Collider
@@ -175,6 +225,12 @@ namespace UnityEngine
         {
             var c = transform.TransformPoint(center); float r = WorldRadius;
             return (p - c).sqrMagnitude <= r * r ? p : c + (p - c).normalized * r;
+        }
+        internal override void Samples(List<(Vector3 p, float r)> into) => into.Add((transform.TransformPoint(center), WorldRadius));
+        protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+        {
+            var o = transform.TransformPoint(center);
+            return Round(o, o, WorldRadius, c, r, from, out normal, out depth);
         }
     }
 
@@ -225,6 +281,17 @@ namespace UnityEngine
             var s = ClosestOnSegment(a, b, p);
             return (p - s).sqrMagnitude <= r * r ? p : s + (p - s).normalized * r;
         }
+        // the ends, the quarters and the middle
+        internal override void Samples(List<(Vector3 p, float r)> into)
+        {
+            World(out var a, out var b, out float r);
+            for (int i = 0; i <= 4; i++) into.Add((Vector3.Lerp(a, b, i * 0.25f), r));
+        }
+        protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+        {
+            World(out var a, out var b, out float radius);
+            return Round(a, b, radius, c, r, from, out normal, out depth);
+        }
     }
 
     public class MeshCollider : Collider
@@ -233,6 +300,7 @@ namespace UnityEngine
         [NonSerialized] Vector3[] m_v;
         [NonSerialized] int[] m_tri;
         [NonSerialized] Vector3 m_min, m_max;
+        [NonSerialized] Vector3[] m_tmin, m_tmax;
         public bool convex;
         public Mesh sharedMesh { get => m_mesh; set { m_mesh = value; m_v = null; } }
         bool Load()
@@ -243,6 +311,12 @@ namespace UnityEngine
                 m_v = m_mesh.vertices ?? Array.Empty<Vector3>(); m_tri = m_mesh.triangles ?? Array.Empty<int>();
                 m_min = Vector3.one * float.MaxValue; m_max = -m_min;
                 foreach (var v in m_v) { m_min = Vector3.Min(m_min, v); m_max = Vector3.Max(m_max, v); }
+                m_tmin = new Vector3[m_tri.Length / 3]; m_tmax = new Vector3[m_tri.Length / 3];
+                for (int i = 0; i + 2 < m_tri.Length; i += 3)
+                {
+                    Vector3 a = m_v[m_tri[i]], b = m_v[m_tri[i + 1]], c = m_v[m_tri[i + 2]];
+                    m_tmin[i / 3] = Vector3.Min(a, Vector3.Min(b, c)); m_tmax[i / 3] = Vector3.Max(a, Vector3.Max(b, c));
+                }
             }
             return m_tri.Length >= 3;
         }
@@ -295,6 +369,40 @@ namespace UnityEngine
             if (c.x < b.min.x || c.y < b.min.y || c.z < b.min.z || c.x > b.max.x || c.y > b.max.y || c.z > b.max.z) return false;
             return (ClosestPoint(c) - c).sqrMagnitude <= r * r;
         }
+        // The triangles as one-sided shells: a sphere in front within its radius; behind, when just under the face or come through it this step.
+        protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+        {
+            normal = Vector3.up; depth = 0f;
+            if (!Load()) return false;
+            var t = transform; var s = t.lossyScale;
+            float reach = r + 0.5f, lr = reach / Math.Max(1e-6f, Math.Min(Math.Abs(s.x), Math.Min(Math.Abs(s.y), Math.Abs(s.z))));
+            var l = t.InverseTransformPoint(c);
+            float bd = float.MaxValue; bool bf = false; Vector3 bq = c, bn = Vector3.up;
+            for (int i = 0; i + 2 < m_tri.Length; i += 3)
+            {
+                Vector3 lo = m_tmin[i / 3], hi = m_tmax[i / 3];
+                if (l.x < lo.x - lr || l.y < lo.y - lr || l.z < lo.z - lr || l.x > hi.x + lr || l.y > hi.y + lr || l.z > hi.z + lr) continue;
+                Vector3 w0 = t.TransformPoint(m_v[m_tri[i]]), w1 = t.TransformPoint(m_v[m_tri[i + 1]]), w2 = t.TransformPoint(m_v[m_tri[i + 2]]);
+                var n = Vector3.Cross(w1 - w0, w2 - w0);
+                if (n.sqrMagnitude < 1e-12f) continue;
+                var q = ClosestOnTriangle(c, w0, w1, w2); float dd = (c - q).sqrMagnitude;
+                bool front = Vector3.Dot(c - q, n) >= 0f;
+                if (dd < bd - 1e-8f || dd < bd + 1e-8f && front && !bf) { bd = dd; bf = front; bq = q; bn = n.normalized; }
+            }
+            if (bd > reach * reach) return false;
+            float dist = (float)Math.Sqrt(bd);
+            if (bf)
+            {
+                if (dist >= r) return false;
+                normal = dist > 1e-6f ? (c - bq) / dist : bn; depth = r - dist;
+                return true;
+            }
+            if (dist <= r + 0.1f) { normal = bn; depth = r + dist; return true; }
+            var move = c - from; float ml = move.magnitude;
+            if (ml < 1e-6f || !Raycast(new Ray(from, move), out var hit, ml + r)) return false;
+            normal = hit.normal; depth = Vector3.Dot(hit.point - c, hit.normal) + r;
+            return depth > 0f;
+        }
         static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
         {
             Vector3 ab = b - a, ac = c - a, ap = p - a;
@@ -339,6 +447,7 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1 != null && collider2 != null && s_ignore.Contains(Key(collider1, collider2));
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_ignoreLayer[layer1, layer2];
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) => s_ignoreLayer[layer1, layer2] = s_ignoreLayer[layer2, layer1] = ignore;
 
         // The colliders a query sees.
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)

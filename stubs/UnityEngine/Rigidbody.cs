@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Rigidbody integration (gravity, forces, torques, damping, sleep) and joints.
+// Stand-in for the Unity engine (UnityEngine): Rigidbody integration (gravity, forces, torques, damping, sleep), the plainest contact, and joints.
 using System;
 using System.Collections.Generic;
 
@@ -18,8 +18,8 @@ namespace UnityEngine
         [NonSerialized] internal static readonly List<Rigidbody> s_all = new();
         public float mass = 1f;
         Vector3 m_v, m_w;
-        public Vector3 linearVelocity { get => m_v; set { m_v = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
-        public Vector3 angularVelocity { get => m_w; set { m_w = value; if (value.sqrMagnitude > 0f) WakeUp(); } }
+        public Vector3 linearVelocity { get => m_v; set { m_v = value; WakeUp(); } }
+        public Vector3 angularVelocity { get => m_w; set { m_w = value; WakeUp(); } }
         public float linearDamping, angularDamping = 0.05f;
         public bool useGravity = true, isKinematic, automaticCenterOfMass = true, automaticInertiaTensor = true;
         public RigidbodyConstraints constraints;
@@ -37,8 +37,8 @@ namespace UnityEngine
 
         public Rigidbody() { s_all.Add(this); }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position { get => transform.position; set { transform.position = value; WakeUp(); } }
+        public Quaternion rotation { get => transform.rotation; set { transform.rotation = value; WakeUp(); } }
 
         // ---- mass distribution: automatic from the colliders of the body unless set
         [NonSerialized] (int, int) m_autoAt = (-1, -1);
@@ -97,7 +97,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            if (force.sqrMagnitude > 0f) WakeUp();
+            WakeUp();
             float im = mass > 0f ? 1f / mass : 0f;
             switch (mode)
             {
@@ -140,6 +140,101 @@ namespace UnityEngine
             foreach (var j in Joint.s_all.ToArray()) if (j is ConfigurableJoint cj && j.m_go.activeInHierarchy) cj.Pull();
             foreach (var b in s_all.ToArray())
                 if (!b.m_dead && b.m_go != null && b.m_go.activeInHierarchy) b.Step(dt);
+            // contact: the awake bodies against the solid colliders about them
+            s_solid.Clear();
+            foreach (var c in Collider.s_all)
+                if (c.Usable && !c.isTrigger) s_solid.Add((c, c.bounds, c.attachedRigidbody));
+            foreach (var b in s_all.ToArray()) if (b.Moving) b.Contact(dt);
+            foreach (var b in s_all) if (b.Moving) b.SleepWhenStill();
+        }
+
+        bool Moving => !m_dead && !isKinematic && !m_sleeping && m_go != null && m_go.activeInHierarchy;
+
+        // ---- contact, the plainest: this body's solid colliders that overlap another solid collider (or the terrain) are pushed
+        // out along the normal and lose the speed into it; both sides hear OnCollisionEnter, then OnCollisionStay while it lasts.
+        struct Touch { public Collider mine, other; public Rigidbody body; public Vector3 point, normal; public float depth; }
+        static readonly List<(Collider c, Bounds b, Rigidbody body)> s_solid = new();
+        static readonly List<(Vector3 p, float r)> s_samples = new();
+        [NonSerialized] HashSet<Collider> m_touching = new();
+
+        static bool Overlap(Bounds a, Bounds b)
+        {
+            Vector3 d = a.center - b.center, e = a.extents + b.extents;
+            return Math.Abs(d.x) <= e.x && Math.Abs(d.y) <= e.y && Math.Abs(d.z) <= e.z;
+        }
+
+        // The deepest of the sample spheres of `sampled` (moved by `step` in this step) in `shape`; flip: `sampled` is the other side.
+        static void Probe(Collider sampled, Collider shape, Vector3 step, bool flip, ref Touch deepest)
+        {
+            s_samples.Clear();
+            sampled.Samples(s_samples);
+            foreach (var (p, r) in s_samples)
+                if (shape.Penetration(p, r, p - step, out var n, out float d) && d > deepest.depth)
+                {
+                    deepest.depth = d; deepest.point = p - n * r; deepest.normal = flip ? -n : n;
+                    deepest.mine = flip ? shape : sampled; deepest.other = flip ? sampled : shape;
+                }
+        }
+
+        void Contact(float dt)
+        {
+            var mine = s_solid.FindAll(s => s.body == this);
+            if (mine.Count == 0) return;
+            var all = mine[0].b;
+            foreach (var m in mine) all.Encapsulate(m.b);
+            var touches = new List<Touch>();
+            foreach (var o in s_solid)
+            {
+                if (o.body == this || !Overlap(all, o.b)) continue;
+                var t = new Touch { body = o.body };
+                var step = (m_v - (o.body != null ? o.body.m_v : Vector3.zero)) * dt;
+                foreach (var m in mine)
+                {
+                    if (!Overlap(m.b, o.b) || Physics.GetIgnoreLayerCollision(m.c.m_go.layer, o.c.m_go.layer) || Physics.GetIgnoreCollision(m.c, o.c)) continue;
+                    Probe(m.c, o.c, step, false, ref t);
+                    Probe(o.c, m.c, -step, true, ref t);
+                }
+                if (t.depth > 0f) touches.Add(t);
+            }
+            touches.Sort((a, b) => b.depth.CompareTo(a.depth));
+            // out along the normals, the speed into each surface taken (bounce and friction by the materials)
+            Vector3 v0 = m_v, moved = Vector3.zero;
+            var impulses = new Vector3[touches.Count];
+            for (int i = 0; i < touches.Count; i++)
+            {
+                var t = touches[i];
+                float left = t.depth - Vector3.Dot(moved, t.normal);
+                if (left > 0f) moved += t.normal * left;
+                var rel = m_v - (t.body != null ? t.body.m_v : Vector3.zero);
+                float vn = Vector3.Dot(rel, t.normal);
+                if (vn >= 0f) continue;
+                PhysicsMaterial a = t.mine.sharedMaterial, b = t.other.sharedMaterial;
+                bool least = a?.frictionCombine == PhysicsMaterialCombine.Minimum || b?.frictionCombine == PhysicsMaterialCombine.Minimum;
+                float fa = a?.dynamicFriction ?? 0.6f, fb = b?.dynamicFriction ?? 0.6f, ba = a?.bounciness ?? 0f, bb = b?.bounciness ?? 0f;
+                float mu = least ? Math.Min(fa, fb) : (fa + fb) * 0.5f;
+                float e = -vn < Physics.bounceThreshold ? 0f : a?.bounceCombine == PhysicsMaterialCombine.Minimum || b?.bounceCombine == PhysicsMaterialCombine.Minimum ? Math.Min(ba, bb) : (ba + bb) * 0.5f;
+                var tan = rel - t.normal * vn; float tl = tan.magnitude;
+                var dv = -t.normal * vn * (1f + e);
+                if (tl > 1e-6f) dv -= tan / tl * Math.Min(tl, mu * -vn);
+                m_v += dv;
+                impulses[i] = dv * mass;
+            }
+            if (moved.sqrMagnitude > 0f) transform.position += moved;
+            // the messages, to this body and to what it met (a moving body tells its own side)
+            var now = new HashSet<Collider>();
+            for (int i = 0; i < touches.Count && !m_dead; i++)
+            {
+                var t = touches[i];
+                bool enter = !m_touching.Contains(t.other);
+                now.Add(t.other);
+                var rel = (t.body != null ? t.body.m_v : Vector3.zero) - v0;
+                Engine.SendCollision(m_go, new Collision { collider = t.other, relativeVelocity = rel, impulse = impulses[i],
+                    contacts = new[] { new ContactPoint(t.point, t.normal, t.mine, t.other, -t.depth, impulses[i]) } }, enter);
+                if (t.body == null || !t.body.Moving)
+                    Engine.SendCollision(t.body != null ? t.body.m_go : t.other.m_go, new Collision { collider = t.mine, relativeVelocity = -rel, impulse = -impulses[i],
+                        contacts = new[] { new ContactPoint(t.point, -t.normal, t.other, t.mine, -t.depth, -impulses[i]) } }, enter);
+            }
+            m_touching = now;
         }
 
         void Step(float dt)
@@ -166,8 +261,12 @@ namespace UnityEngine
             if (ang > 1e-9f) rot = Quaternion.AngleAxis(ang * Mathf.Rad2Deg, w / w.magnitude) * rot;
             t.rotation = rot;
             t.position = wc - rot * com;
-            // sleep when still for a while (PhysX's mass-normalised kinetic energy against the threshold)
-            if (0.5f * (v.sqrMagnitude + w.sqrMagnitude) < sleepThreshold) { if (++m_still > 20) Sleep(); }
+        }
+
+        // sleep when still for a while, after the contacts (PhysX's mass-normalised kinetic energy against the threshold)
+        void SleepWhenStill()
+        {
+            if (0.5f * (m_v.sqrMagnitude + m_w.sqrMagnitude) < sleepThreshold) { if (++m_still > 20) Sleep(); }
             else m_still = 0;
         }
     }

@@ -43,6 +43,10 @@ public static class GameHost
         Biome = DefaultBiome;
         Skills.s_addedSkills.Clear();
         new WorldGenerator();
+        // the game's world: its gravity, and the layers it keeps apart (a placement ghost touches nothing)
+        Physics.gravity = new Vector3(0f, -20f, 0f);
+        Physics.IgnoreLayerCollision(LayerMask.NameToLayer("vehicle"), LayerMask.NameToLayer("piece_nonsolid"));
+        for (int l = 0; l < 32; l++) Physics.IgnoreLayerCollision(LayerMask.NameToLayer("ghost"), l);
 
         Terrain = new GameObject("_Terrain") { layer = LayerMask.NameToLayer("terrain") };
         Terrain.AddComponent<Heightmap>();

@@ -96,6 +96,18 @@ public class HeightmapCollider : Collider
         }
         return q;
     }
+
+    /// <summary>Contact: how deep a sphere reaches under the ground, along the ground's normal.</summary>
+    protected override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
+    {
+        float above = c.y - Heightmap.GetGroundHeight(c.x, c.z);
+        normal = Vector3.up;
+        depth = 0f;
+        if (above > r * 5f) return false;
+        normal = Heightmap.Normal(c.x, c.z);
+        depth = r - above * normal.y;
+        return depth > 0f;
+    }
 }
 
 /// <summary>Keeps the ground changes of a heightmap: a height delta per 1 m vertex.</summary>

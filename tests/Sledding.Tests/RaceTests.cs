@@ -197,7 +197,7 @@ namespace Sledding.Tests
                 float go = Time.time + start.UntilGo;
 
                 // a sled standing past the line during the countdown is put back behind it
-                GameObject early = Build(p, "sled_wood", m[1] + new Vector3(0.6f, 0f, 0.5f));
+                GameObject early = Build(p, "sled_wood", m[1] + new Vector3(1.2f, 0f, 0.5f));
                 Engine.Advance(0.5f);
                 float back = line - 1.2f - early.GetComponent<Sled>().Spec.Length * 0.5f;
                 Assert.Equal(back, early.transform.position.z, 0.05f);

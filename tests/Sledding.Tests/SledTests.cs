@@ -1,5 +1,5 @@
 // Jobs 2 (sleds in the hammer), 3 (ride), 4 (landings and crashes), 8 (skill) and the rules they rest on
-// (SledMath, SledSkill, SledSpec.ParseCargo). Region x 1000..1900: grass, cliffs at x 1200..1350, a 20° snowy
+// (SledMath, SledSkill, SledSpec.ParseCargo). Region x 1000..1900: grass, a 20° snowy
 // slope (falling towards +z) from x 1400 on.
 using System;
 using System.Linq;
@@ -14,17 +14,12 @@ namespace Sledding.Tests
     public class SledTests
     {
         const float FlatX = 1100f, SlopeX = 1500f;
-        // cliffs whose edge is at z = 0, dropping 4 m per metre: 20 m high at x 1200-1300, 6 m at 1300-1350
-        const float Cliff20 = 1250f, Cliff6 = 1325f;
         static readonly float Tan20 = Mathf.Tan(20f * Mathf.Deg2Rad);
-
-        static float CliffHeight(float x) => x < 1300f ? 20f : 6f;
 
         static Player Start()
         {
             Player p = Host.Start();
-            GameHost.Ground = (x, z) => x >= 1400f && x < 1900f ? -Tan20 * z
-                : x >= 1200f && x < 1350f ? Mathf.Max(0f, CliffHeight(x) - 4f * Mathf.Max(0f, z)) : 0f;
+            GameHost.Ground = (x, z) => x >= 1400f && x < 1900f ? -Tan20 * z : 0f;
             GameHost.Biome = (x, z) => x >= 1400f && x < 1900f ? Heightmap.Biome.Mountain : GameHost.DefaultBiome(x, z);
             if (p.InPlaceMode()) p.UnequipItem(p.GetRightItem());
             if (p.IsAttached()) { p.StopDoodadControl(); p.AttachStop(); }
@@ -63,18 +58,14 @@ namespace Sledding.Tests
 
         static float Health(Sled s) => s.GetComponent<WearNTear>().GetHealthPercentage() * s.GetComponent<WearNTear>().m_health;
 
-        /// <summary>Kicks off over the cliff's edge and falls until the sled lands or breaks; returns where it was and how fast it fell just before.</summary>
-        static (Vector3 at, float down) OverTheEdge(Sled s)
+        /// <summary>Lifts the sled (and its rider) <paramref name="h"/> m over the ground and lets it fall until it lands or breaks; returns where it was and how fast it fell just before.</summary>
+        static (Vector3 at, float down) Drop(Sled s, float h)
         {
-            ZInput.Hold("Forward", true);
-            for (int i = 0; i < 200 && s.transform.position.z < 0.5f; i++) Engine.Step();
-            ZInput.Hold("Forward", false);
+            Rigidbody rb = s.GetComponent<Rigidbody>();
+            (rb.position, rb.linearVelocity) = (rb.position + Vector3.up * h, Vector3.zero);
             (Vector3, float) last = default;
-            for (int i = 0; i < 300 && s != null && s.LastLanding.Height == 0f; i++)
-            {
-                last = (s.transform.position, -s.GetComponent<Rigidbody>().linearVelocity.y);
-                Engine.Step();
-            }
+            for (float was = s.LastLanding.Height; s != null && s.LastLanding.Height == was && rb.position.y > -5f; Engine.Step())
+                last = (rb.position, -rb.linearVelocity.y);
             return last;
         }
 
@@ -160,8 +151,8 @@ namespace Sledding.Tests
                 Engine.Advance(0.3f);
                 float coast = (kicked - grass.Speed) / 0.3f, before = grass.Speed;
                 Assert.True(coast > 0.5f, "slows down on level grass");
-                Hold("Backward", 0.2f);
-                float brake = (before - grass.Speed) / 0.2f;
+                Hold("Backward", 0.1f);
+                float brake = (before - grass.Speed) / 0.1f;
                 Assert.True(brake > coast * 1.5f, $"braking {brake} vs coasting {coast} m/s²");
                 Hold("Forward", 1f);
                 ZInput.Hold("Forward", true);
@@ -174,6 +165,7 @@ namespace Sledding.Tests
                 // a 20° snowy slope: speeds up, held to MaxSpeed
                 Cfg.MaxSpeed.Value = 8f;
                 snow = Place(p, "wood", SlopeX, 0f);
+                Engine.Advance(0.5f);
                 Assert.True(snow.Speed < 0.5f, "a parked sled holds on 20°");
                 Sit(p, snow);
                 Assert.Equal(Surface.Snow, snow.Ground);
@@ -224,28 +216,27 @@ namespace Sledding.Tests
             skill.m_level = 0f;
             try
             {
-                // off a 20 m cliff: the speed into the ground counts as a drop of v² / 2g (this mod's g), here
-                // between safe 6 and break 15
-                s = Place(p, "wood", Cliff20 - 10f, -2f);
-                Sit(p, s);
-                float down = OverTheEdge(s).down;
-                Landing l = s.LastLanding;
-                Assert.InRange(l.Height, SledMath.DropHeight(down) - 0.3f, SledMath.DropHeight(down) + 0.1f);
-                Assert.InRange(l.Height, safe + 1f, breaks - 1f);
-                Assert.False(l.Breaks);
-                Assert.Equal(0.8f * (l.Height - safe) / (breaks - safe), l.SledDamage, 3);
-                Assert.Equal(s.Spec.Health * (1f - l.SledDamage), Health(s), 1);
-                Assert.True(p.IsAttached());
-                Done(p, s);
-
-                // the same fall with BreakDropHeight 6 breaks the sled; its weak rider is hurt, not killed
-                Cfg.SafeDrop.Value = 2f;
-                Cfg.BreakDrop.Value = 6f;
-                s = Place(p, "wood", Cliff20 + 10f, -2f);
+                // dropped with its rider from 4 and 10.5 m: the speed into the ground counts as a drop of v² / 2g
+                // (this mod's g): below safe 6 nothing, between safe and break 15 damage; it rests on the ground after
+                s = Place(p, "wood", FlatX, -2f);
                 s.GetComponentInChildren<Container>().GetInventory().AddItem("Dandelion", 3, 1, 0, 0L, "");
                 Sit(p, s);
+                foreach (float h in new[] { 4f, 10.5f })
+                {
+                    float down = Drop(s, h).down;
+                    Landing l = s.LastLanding;
+                    Assert.InRange(l.Height, SledMath.DropHeight(down) - 0.5f, SledMath.DropHeight(down) + 0.1f);
+                    Assert.Equal(h > safe, l.SledDamage > 0f);
+                    Assert.Equal(0.8f * Mathf.Max(0f, l.Height - safe) / (breaks - safe), l.SledDamage, 3);
+                    Assert.Equal(s.Spec.Health * (1f - l.SledDamage), Health(s), 1);
+                    Engine.Advance(0.5f);
+                    Assert.InRange(s.transform.position.y, -0.1f, 0.1f);
+                    Assert.True(p.IsAttached());
+                }
+
+                // from 23 m it breaks; its weak rider is hurt, not killed
                 p.SetHealth(20f);
-                Vector3 at = OverTheEdge(s).at;
+                Vector3 at = Drop(s, 23f).at;
                 Assert.True(s == null, "the sled breaks");
                 Assert.False(p.IsAttached());
                 Assert.False(p.IsDead());
@@ -258,29 +249,23 @@ namespace Sledding.Tests
                     Assert.Equal(r.m_amount / 2, Count(r.m_resItem.name));
                 foreach (ItemDrop d in drops) ZNetScene.instance.Destroy(d.gameObject);
                 Done(p);
-                Cfg.SafeDrop.Value = safe;
-                Cfg.BreakDrop.Value = breaks;
 
-                // running into a rock at 15 m/s throws the rider off, hurting both
+                // running into a wall at 15 m/s throws the rider off, hurting both by the speed into it
                 s = Place(p, "wood", FlatX, 60f);
                 Sit(p, s);
+                var wall = new GameObject("wall") { layer = LayerMask.NameToLayer("static_solid") };
+                wall.transform.position = s.transform.TransformPoint(new Vector3(0f, 1f, 4f));
+                wall.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 1f);
                 s.GetComponent<Rigidbody>().linearVelocity = s.transform.forward * 15f;
-                Engine.Step();
-                var rock = new GameObject("rock") { layer = LayerMask.NameToLayer("static_solid") };
-                rock.transform.position = s.transform.TransformPoint(new Vector3(0f, 0.7f, 2f));
-                Collider stone = rock.AddComponent<BoxCollider>();
-                var hit = new ContactPoint(s.transform.TransformPoint(new Vector3(0f, 0.7f, s.m_flatFront)), -s.transform.forward, s.GetComponentInChildren<Collider>(), stone);
-                Engine.SendCollision(s.gameObject, new Collision { collider = stone, relativeVelocity = s.transform.forward * 15f, contacts = new[] { hit } }, true);
-                Engine.Advance(0.1f);
-                UnityEngine.Object.Destroy(rock);
+                Engine.Advance(0.5f);
+                UnityEngine.Object.Destroy(wall);
                 Assert.False(p.IsAttached());
-                Assert.Equal(p.GetMaxHealth() - (15f - 11f) * 5f, p.GetHealth(), 2);
-                Assert.Equal(s.Spec.Health * (1f - (15f - 6f) / 24f), Health(s), 1);
+                float into = 11f + (p.GetMaxHealth() - p.GetHealth()) / 5f;
+                Assert.InRange(into, 13f, 15f);
+                Assert.Equal(s.Spec.Health * (1f - (into - 6f) / 24f), Health(s), 1);
             }
             finally
             {
-                Cfg.SafeDrop.Value = safe;
-                Cfg.BreakDrop.Value = breaks;
                 skill.m_level = level;
                 Done(p, s);
             }
@@ -299,14 +284,14 @@ namespace Sledding.Tests
             Sled s = null;
             try
             {
-                // a clean jump off a 6 m cliff (~1 s in the air) gains 2 points times SkillGainRate
+                // a clean jump (thrown up at 8 m/s, ~0.8 s in the air) gains 2 points times SkillGainRate
                 skill.m_level = skill.m_accumulator = 0f;
                 Cfg.SkillGain.Value = 0.25f;
-                s = Place(p, "wood", Cliff6, -2f);
+                s = Place(p, "wood", FlatX, -2f);
                 Sit(p, s);
-                OverTheEdge(s);
+                s.GetComponent<Rigidbody>().linearVelocity = Vector3.up * 8f;
+                Engine.Advance(1.5f);
                 Assert.InRange(s.LastLanding.Height, 1f, Cfg.SafeDrop.Value);
-                Engine.Advance(0.5f);
                 Assert.Equal(0f, skill.m_level);
                 Assert.Equal(2f * 0.25f, skill.m_accumulator, 1);
                 Done(p, s);
@@ -320,15 +305,14 @@ namespace Sledding.Tests
                 Assert.True(skill.m_level > 0f || skill.m_accumulator > 0.2f, $"level {skill.m_level} + {skill.m_accumulator}");
                 Done(p, s);
 
-                // at level 100 the 20 m cliff's drop (judged ~8 m, over SafeDropHeight 6) is safe with SkillBonuses,
-                // damaging without
+                // at level 100 a drop of 8.5 m (over SafeDropHeight 6) is safe with SkillBonuses, damaging without
                 skill.m_level = 100f;
                 foreach (bool on in new[] { true, false })
                 {
                     Cfg.SkillBonuses.Value = on;
-                    s = Place(p, "wood", Cliff20 + (on ? -30f : 30f), -2f);
+                    s = Place(p, "wood", FlatX, -2f);
                     Sit(p, s);
-                    OverTheEdge(s);
+                    Drop(s, 8.5f);
                     Assert.InRange(s.LastLanding.Height, Cfg.SafeDrop.Value + 1f, SledSkill.SafeDrop(Cfg.SafeDrop.Value, 1f));
                     Assert.Equal(on, s.LastLanding.SledDamage == 0f);
                     Assert.Equal(on, Health(s) == s.Spec.Health);

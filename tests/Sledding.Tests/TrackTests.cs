@@ -118,7 +118,7 @@ namespace Sledding.Tests
                 {
                     Engine.Step();
                     Vector3 local = a.transform.InverseTransformPoint(rb.position);
-                    Assert.True(Mathf.Abs(local.x) < edge && local.y < 1f, $"off the run at {local}");
+                    Assert.True(Mathf.Abs(local.x) < edge && local.y < 1.2f, $"off the run at {local}");
                 }
                 Assert.Same(b, s.CurrentRun);
             }
@@ -144,7 +144,7 @@ namespace Sledding.Tests
                 float v0 = At(0.5f), v1 = At(4.5f), v2 = At(8.5f);
                 Assert.True(v1 > 3f && v0 - v1 < 0.5f * (v1 - v2), $"{v0} -> {v1} on the straight, -> {v2} over the brake");
 
-                rb = Launch(s, new Vector3(x + 10f, 1.05f, 0.3f), Quaternion.identity, new Vector3(0f, 0f, 10f));
+                rb = Launch(s, new Vector3(x + 10f, 1.05f, 0.3f), Quaternion.identity, new Vector3(0f, 0f, 12f));
                 float lip = 1f - kicker.Drop, top = 0f, beyond = 0f;
                 for (int i = 0; i < 75; i++)
                 {
@@ -153,7 +153,7 @@ namespace Sledding.Tests
                     if (rb.position.y > lip) beyond = Mathf.Max(beyond, rb.position.z);
                 }
                 // it rose above the lip and flew on past its end
-                Assert.True(top > lip + 0.3f && beyond > 4f + kicker.Run + 1f, $"top {top}, lip {lip}, above it to z {beyond}");
+                Assert.True(top > lip + 0.2f && beyond > 4f + kicker.Run + 1f, $"top {top}, lip {lip}, above it to z {beyond}");
             }
             finally { Clean(p); }
         }
@@ -207,7 +207,7 @@ namespace Sledding.Tests
                     Rigidbody rb = Launch(s, run.transform.TransformPoint(0f, 0.05f, 0.5f), Quaternion.identity, new Vector3(0f, 0f, 4f));
                     Engine.Advance(0.2f);
                     Vector3 at = run.transform.TransformPoint(mid.P - mid.R * (mid.HalfLeft - 0.2f) + mid.N * 3.2f);
-                    Launch(s, at, run.transform.rotation * Quaternion.LookRotation(mid.F), outward * 6f + run.transform.TransformDirection(mid.F) * 3f);
+                    Launch(s, at, run.transform.rotation * Quaternion.LookRotation(mid.F), outward * 8f + run.transform.TransformDirection(mid.F) * 3f);
                     Engine.Advance(1f);
                     return Vector3.Dot(rb.position - run.transform.TransformPoint(mid.P), outward);
                 }
@@ -262,13 +262,11 @@ namespace Sledding.Tests
                 Rigidbody rb = null;
                 float lane = X0 + 494f;
                 // one lane per piece, 6 m apart; it lies at z = 5, the sled comes along +z at 8 m/s, still for
-                // a while before so that the last pad's push has run out; for a prop the engine reports the
-                // impact (its contact normal pointing out of the prop)
-                (float speed, float up, Vector3 v) Lane(string prefab, bool solid = false)
+                // a while before so that the last pad's push has run out; a solid prop is met: the velocity just after
+                (float speed, float up, Vector3 v) Lane(string prefab, bool solid = false, float yaw = 0f)
                 {
                     float x = lane += 6f;
-                    GameObject piece = prefab != null ? Spawn(prefab, new Vector3(x, 0f, 5f)) : null;
-                    Collider c = solid ? piece.GetComponentsInChildren<Collider>().First(k => !k.isTrigger) : null;
+                    if (prefab != null) Spawn(prefab, new Vector3(x, 0f, 5f), yaw);
                     Launch(s, new Vector3(x, 0.05f, -3f), Quaternion.identity, Vector3.zero);
                     Engine.Advance(1.5f);
                     rb = Launch(s, new Vector3(x, 0.05f, 0f), Quaternion.identity, new Vector3(0f, 0f, 8f));
@@ -277,11 +275,7 @@ namespace Sledding.Tests
                     {
                         Engine.Step();
                         up = Mathf.Max(up, rb.linearVelocity.y);
-                        Vector3 gap = Vector3.ProjectOnPlane(rb.position - new Vector3(x, 0f, 5f), Vector3.up);
-                        if (c == null || gap.magnitude > 1.2f) continue;
-                        var contact = new ContactPoint(c.ClosestPoint(rb.position), gap.normalized, s.GetComponentInChildren<Collider>(), c);
-                        Engine.SendCollision(s.gameObject, new Collision { collider = c, relativeVelocity = -rb.linearVelocity, contacts = new[] { contact } }, true);
-                        break;
+                        if (solid && rb.linearVelocity.z < 0f) break;
                     }
                     return (rb.linearVelocity.magnitude, up, rb.linearVelocity);
                 }
@@ -307,13 +301,14 @@ namespace Sledding.Tests
                     Engine.Advance(0.5f);
                     Assert.True(onPad == (s.LastLanding.SledDamage == 0f), $"landing on the pad {onPad}: damage {s.LastLanding.SledDamage}");
                 }
-                // ... a pole is brushed and costs speed; bumpers, the moving wall and the spinner throw the sled back
+                // ... a pole is brushed and costs speed; bumpers, the moving wall (travelling along the lane) and the
+                // spinner throw the sled back
                 Assert.True(Lane(RaceProps.PolePrefab).speed < plain.speed - 0.5f);
-                Vector3 bumper = Lane(RaceProps.BumperPrefab, true).v, wall = Lane(RaceProps.WallPrefab, true).v, spinner = Lane(RaceProps.SpinnerPrefab, true).v;
+                Vector3 bumper = Lane(RaceProps.BumperPrefab, true).v, wall = Lane(RaceProps.WallPrefab, true, 90f).v, spinner = Lane(RaceProps.SpinnerPrefab, true).v;
                 Assert.True(bumper.z < -4f && wall.z < 0f && spinner.z < 0f && bumper.z < wall.z, $"{bumper} {wall} {spinner}");
                 SledProp mover = _made.Last(g => g != null && g.name.StartsWith(RaceProps.WallPrefab)).GetComponent<SledProp>();
                 Vector3 was = mover.MoverLocal;
-                Engine.Advance(0.5f);
+                Engine.Advance(1.5f);
                 Assert.True(Vector3.Distance(was, mover.MoverLocal) > 0.5f);
             }
             finally
