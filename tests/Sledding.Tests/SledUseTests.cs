@@ -72,7 +72,14 @@ namespace Sledding.Tests
             Player rider = null;
             try
             {
+                // the player sits down, stands up and takes the rope from where they stand
                 Face(p, new Vector3(2100f, 0f, 2.2f), s.transform.position);
+                Use();
+                Assert.True(p.IsAttached());
+                ZInput.Press("Jump");
+                Engine.Advance(0.5f);
+                Assert.False(p.IsAttached());
+                Face(p, p.transform.position, s.transform.position);
                 Use(alt: true);
                 Assert.Equal(Sled.Uid(p), s.Puller);
                 // another player sits on it (its seat request reaches the owner, its client attaches it)
