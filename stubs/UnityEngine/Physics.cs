@@ -369,7 +369,7 @@ namespace UnityEngine
             if (c.x < b.min.x || c.y < b.min.y || c.z < b.min.z || c.x > b.max.x || c.y > b.max.y || c.z > b.max.z) return false;
             return (ClosestPoint(c) - c).sqrMagnitude <= r * r;
         }
-        // The triangles as one-sided shells: a sphere in front within its radius; behind, when just under the face or come through it this step.
+        // The triangles as one-sided shells: a sphere in front within its radius, or behind the nearest face by up to half a metre.
         protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
         {
             normal = Vector3.up; depth = 0f;
@@ -377,6 +377,7 @@ namespace UnityEngine
             var t = transform; var s = t.lossyScale;
             float reach = r + 0.5f, lr = reach / Math.Max(1e-6f, Math.Min(Math.Abs(s.x), Math.Min(Math.Abs(s.y), Math.Abs(s.z))));
             var l = t.InverseTransformPoint(c);
+            if (l.x < m_min.x - lr || l.y < m_min.y - lr || l.z < m_min.z - lr || l.x > m_max.x + lr || l.y > m_max.y + lr || l.z > m_max.z + lr) return false;
             float bd = float.MaxValue; bool bf = false; Vector3 bq = c, bn = Vector3.up;
             for (int i = 0; i + 2 < m_tri.Length; i += 3)
             {
@@ -391,17 +392,9 @@ namespace UnityEngine
             }
             if (bd > reach * reach) return false;
             float dist = (float)Math.Sqrt(bd);
-            if (bf)
-            {
-                if (dist >= r) return false;
-                normal = dist > 1e-6f ? (c - bq) / dist : bn; depth = r - dist;
-                return true;
-            }
-            if (dist <= r + 0.1f) { normal = bn; depth = r + dist; return true; }
-            var move = c - from; float ml = move.magnitude;
-            if (ml < 1e-6f || !Raycast(new Ray(from, move), out var hit, ml + r)) return false;
-            normal = hit.normal; depth = Vector3.Dot(hit.point - c, hit.normal) + r;
-            return depth > 0f;
+            if (bf && dist >= r) return false;
+            normal = bf && dist > 1e-6f ? (c - bq) / dist : bn; depth = bf ? r - dist : r + dist;
+            return true;
         }
         static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
         {

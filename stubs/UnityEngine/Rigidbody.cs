@@ -142,8 +142,9 @@ namespace UnityEngine
                 if (!b.m_dead && b.m_go != null && b.m_go.activeInHierarchy) b.Step(dt);
             // contact: the awake bodies against the solid colliders about them
             s_solid.Clear();
+            if (!s_all.Exists(b => b.Moving)) return;
             foreach (var c in Collider.s_all)
-                if (c.Usable && !c.isTrigger) s_solid.Add((c, c.bounds, c.attachedRigidbody));
+                if (!c.isTrigger && c.Usable) s_solid.Add((c, c.bounds, c.attachedRigidbody));
             foreach (var b in s_all.ToArray()) if (b.Moving) b.Contact(dt);
             foreach (var b in s_all) if (b.Moving) b.SleepWhenStill();
         }
