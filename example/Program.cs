@@ -1,4 +1,5 @@
 // The start: does the host's part (the game and BepInEx) and no more, then prints what the mod registered.
+// With SLED_SELFTEST set it leaves the start screen to the mod's self test and runs the game until the test quits.
 using System;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,17 @@ class Program
         GameHost.Boot();
         Chainloader.LoadPlugin(typeof(Sledding.SleddingPlugin), dir);
         PrefabManager.RaiseVanillaPrefabsAvailable();
+        string report = Environment.GetEnvironmentVariable("SLED_SELFTEST");
+        if (!string.IsNullOrEmpty(report))
+        {
+            bool quit = false;
+            Application.quitting += () => quit = true;
+            while (!quit) Engine.Step();
+            string file = Path.Combine(report, "report.txt");
+            System.Console.WriteLine($"self test report: {file}");
+            System.Console.WriteLine(File.Exists(file) ? File.ReadLines(file).LastOrDefault(l => l.StartsWith("RESULT")) ?? "no RESULT line" : "no report");
+            return;
+        }
         Player player = GameHost.EnterGame(new Vector3(0f, 0f, 0f));
         Engine.Advance(3f);
 

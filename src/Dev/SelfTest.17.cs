@@ -24,12 +24,12 @@ namespace Sledding.Dev
             yield return new WaitForSeconds(0.5f);
 
             var start = KitPiece.Built
-                .Where(k => Vector3.Distance(k.transform.position, a) < 2f).ToList();
-            // The start block should break up into two floor plates and four banks within 2 m of
-            // where it was placed, with a start gate at the same spot.
+                .Where(k => Vector3.Distance(k.transform.position, a) < 8f).ToList();
+            // The start block should break up into two floor plates and four banks within its
+            // 8 m length from where it was placed, with a start gate on it.
             int floors = start.Count(k => k.IsFloor), banks = start.Count(k => k.IsSide);
             bool gate = Object.FindObjectsByType<KitGate>(FindObjectsSortMode.None)
-                .Any(g => (g.transform.position - a).sqrMagnitude < 4f);
+                .Any(g => (g.transform.position - a).sqrMagnitude < 64f);
             Check(floors == 2 && banks == 4 && gate,
                 $"kit loop: a start block becomes its parts: {floors} plates, {banks} banks, a start gate {gate}");
             foreach (var k in start) _built.Add(k.gameObject);

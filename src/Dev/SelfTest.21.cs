@@ -25,19 +25,19 @@ namespace Sledding.Dev
             Vector3 at = c + new Vector3(0f, 22f, -60f);
             p.PlacePiece(ZNetScene.instance.GetPrefab("sledkit_startblock_4").GetComponent<Piece>(), at, Quaternion.identity, false, false);
             yield return new WaitForSeconds(0.5f);
-            List<KitPiece> made = KitPiece.Built.Where(k => Vector3.Distance(k.transform.position, at) < 60f).ToList();
+            // The block's own parts, within its 8 m length (another run may stand within 60 m).
+            List<KitPiece> made = KitPiece.Built.Where(k => Vector3.Distance(k.transform.position, at) < 8f).ToList();
             foreach (KitPiece k in made) this._built.Add(k.gameObject);
             KitGate startGate = FindObjectsByType<KitGate>(FindObjectsSortMode.None).FirstOrDefault(g => Vector3.Distance(g.transform.position, at) < 60f);
             if (startGate != null) this._built.Add(startGate.gameObject);
             // The floor plate farthest from the block origin marks the block's far end, and the
             // lanes are measured from it. Last throws if the block put down no floor plate.
             Vector3 lastPos = made.Where(k => k.IsFloor).Select(k => k.transform.position).OrderBy(v => Vector3.Distance(v, at)).Last();
-            // These are the floor plates more than 4 m ahead of lastPos and within 0.5 m of the
-            // player's forward line, sorted by U0. The pick depends on which way the player faces.
-            List<KitPiece> lane = made.Where(k => k.IsFloor && Vector3.Dot(k.transform.position - lastPos, p.transform.forward) > 4f && Vector3.Distance(k.transform.position - lastPos, p.transform.forward * Vector3.Dot(k.transform.position - lastPos, p.transform.forward)) < 0.5f).OrderBy(k => k.U0).ToList();
-            // This picks the same way along the player's left (the negative right axis), more than
-            // 4 m from lastPos.
-            List<KitPiece> inner = made.Where(k => k.IsFloor && Vector3.Dot(k.transform.position - lastPos, p.transform.right) < -4f && Vector3.Distance(k.transform.position - lastPos, p.transform.right * Vector3.Dot(k.transform.position - lastPos, p.transform.right)) < 0.5f).OrderBy(k => k.U0).ToList();
+            // The lanes of a row all stand at the row's start, so these are the last row's floor
+            // plates (at lastPos), sorted by U0.
+            List<KitPiece> lane = made.Where(k => k.IsFloor && Vector3.Distance(k.transform.position, lastPos) < 0.5f).OrderBy(k => k.U0).ToList();
+            // And the first row's, at the block's origin.
+            List<KitPiece> inner = made.Where(k => k.IsFloor && Vector3.Distance(k.transform.position, at) < 0.5f).OrderBy(k => k.U0).ToList();
             // Index 1 needs at least two plates in each list. A short lane throws here, before the
             // check below can report it.
             AddLine(way, inner[1], inner[1].EdgeU(-1, 0f) + 1f);
@@ -183,7 +183,7 @@ namespace Sledding.Dev
                 ground.y = ZoneSystem.instance.GetGroundHeight(ground) + 0.3f;
                 cases.Add(("meadow", this.Spawn(kinds[i], ground, 160f)));
                 KitPiece floor = lane[i + 1];
-                cases.Add(("plate", this.Spawn(kinds[i], floor.World(0.5f, 1f, 0.3f), floor.transform.eulerAngles.y)));
+                cases.Add(("plate", this.Spawn(kinds[i], floor.World(0.5f, floor.U0 + 1f, 0.3f), floor.transform.eulerAngles.y)));
             }
             Stand(p, spot + new Vector3(0f, 0f, -8f));
             // Cases alternate meadow and plate per kind, so trace index 2k is kind k on the meadow
@@ -215,7 +215,7 @@ namespace Sledding.Dev
                 {
                     // One sled at a time is tested, on lane[1] or on ground 4 m ahead. Each is
                     // killed before the next.
-                    Vector3 at = onFloor ? lane[1].World(0.5f, 1f, 0.3f) : spot + new Vector3(0f, 0f, 4f);
+                    Vector3 at = onFloor ? lane[1].World(0.5f, lane[1].U0 + 1f, 0.3f) : spot + new Vector3(0f, 0f, 4f);
                     if (!onFloor) at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.3f;
                     Sled sled = this.Spawn(kind, at, onFloor ? lane[1].transform.eulerAngles.y : 0f);
                     yield return new WaitForSeconds(1f);

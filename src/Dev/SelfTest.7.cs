@@ -210,12 +210,12 @@ namespace Sledding.Dev
             Vector3 next = start;
             for (int i = 0; i < n; i++)
             {
-                // The edge chosen by goingUp (hi going up, lo going down) lands on the current
+                // The edge chosen by goingUp (lo going up, hi going down) lands on the current
                 // point, and the opposite edge becomes the point for the next piece, so the pieces
                 // meet edge to edge.
-                Vector3 pos = next - rot * (goingUp ? hi : lo);
+                Vector3 pos = next - rot * (goingUp ? lo : hi);
                 _built.Add(Place(prefab, pos, rot));
-                next = pos + rot * (goingUp ? lo : hi);
+                next = pos + rot * (goingUp ? hi : lo);
             }
             return next;
         }

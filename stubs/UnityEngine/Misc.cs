@@ -43,8 +43,9 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         internal static void Raise(string c, string s, LogType t) => logMessageReceived?.Invoke(c, s, t);
         public static bool runInBackground { get; set; }
-        // Nothing runs the player here, so a quit request is only noted.
-        public static void Quit() { Debug.Log("Application.Quit"); }
+        public static event Action quitting;
+        // Nothing runs the player here: a quit request is noted and told to the host, which stops running frames.
+        public static void Quit() { Debug.Log("Application.Quit"); quitting?.Invoke(); }
     }
 
     public static class Screen

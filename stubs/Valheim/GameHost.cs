@@ -30,7 +30,7 @@ public static class GameHost
         new[] { "SurtlingCore", "Surtling core", "1", "50", "" }, new[] { "Thongs", "Thongs", "0.1", "50", "" }, new[] { "Coins", "Coins", "0", "999", "" },
     };
 
-    /// <summary>Resets the engine and builds the world (terrain, zones), the vanilla prefabs in ZNetScene, the items in ObjectDB, the HUD and the camera.</summary>
+    /// <summary>Resets the engine and builds the world (terrain, zones), the vanilla prefabs in ZNetScene, the items in ObjectDB, the HUD, the camera and the start screen.</summary>
     public static void Boot()
     {
         Engine.Reset();
@@ -99,6 +99,11 @@ public static class GameHost
             Beam("darkwood_beam", "$piece_darkwoodbeam", "DarkWood_mat", new Vector3(0.26f, 0.26f, 2f), "FineWood:2", dust, broke),
             Beam("iron_grate", "$piece_irongrate", "metalwall", new Vector3(2f, 2f, 0.1f), "Iron:2", dust, broke),
             Beam("wood_floor", "$piece_woodfloor", "woodwall", new Vector3(2f, 0.1f, 2f), "Wood:2", dust, broke),
+            Beam("stone_wall_4x2", "$piece_stonewall4x2", "stonewall", new Vector3(4f, 2f, 1f), "Stone:6", dust, broke),
+            Beam("wood_wall_log_4x0.5", "$piece_woodwalllog", "woodwall", new Vector3(4f, 0.5f, 0.5f), "Wood:4", dust, broke),
+            Slope("wood_roof", "$piece_woodroof", 1f, 0, "Wood:2", dust, broke),
+            Slope("wood_roof_45", "$piece_woodroof45", 2f, 0, "Wood:2", dust, broke),
+            Slope("wood_stair", "$piece_woodstair", 2f, 4, "Wood:2", dust, broke),
             Cart(dust, broke, hit),
         };
         pieces[pieces.Count - 1].GetComponent<Piece>().m_craftingStation = pieces[0].GetComponent<CraftingStation>();
@@ -117,6 +122,7 @@ public static class GameHost
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
         cam.AddComponent<GameCamera>();
+        new GameObject("_FejdStartup").AddComponent<FejdStartup>();
     }
 
     /// <summary>Starts the local server (ZNet - whose Awake registers the routed RPCs -, ZDOMan, ZRoutedRpc), the game (Game.Start runs on the next frame) and spawns the local player at <paramref name="playerPos"/> with a hammer in the inventory.</summary>
@@ -235,7 +241,7 @@ public static class GameHost
         go.GetComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
         var wear = go.AddComponent<WearNTear>();
         wear.m_health = 200f;
-        wear.m_materialType = name.StartsWith("iron") ? WearNTear.MaterialType.Iron : WearNTear.MaterialType.Wood;
+        wear.m_materialType = name.StartsWith("iron") ? WearNTear.MaterialType.Iron : name.StartsWith("stone") ? WearNTear.MaterialType.Stone : WearNTear.MaterialType.Wood;
         Material m = Mat(mat);
         wear.m_new = Visual(go, "new", size, m);
         wear.m_worn = Visual(go, "worn", size, m);
@@ -248,6 +254,45 @@ public static class GameHost
         GameObject snap = Child(go, "_snappoint", go.layer);
         snap.tag = "snappoint";
         snap.transform.localPosition = new Vector3(0f, 0f, size.z * 0.5f);
+        return go;
+    }
+
+    /// <summary>A roof (steps 0: one sloped slab) or a stair (steps: solid steps): 2 m wide and 2 m deep, falling by rise toward +z, with snap points on its high and low edges.</summary>
+    private static GameObject Slope(string name, string token, float rise, int steps, string recipe, GameObject dust, GameObject broke)
+    {
+        GameObject go = BuiltPiece(name, token, recipe, LayerMask.NameToLayer("piece"));
+        go.GetComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
+        var wear = go.AddComponent<WearNTear>();
+        wear.m_health = 200f;
+        wear.m_hitEffect = Fx(dust);
+        wear.m_destroyedEffect = Fx(dust, broke);
+        float length = Mathf.Sqrt(4f + rise * rise);
+        Quaternion pitch = Quaternion.Euler(Mathf.Atan2(rise, 2f) * Mathf.Rad2Deg, 0f, 0f);
+        wear.m_new = wear.m_worn = wear.m_broken = Visual(go, "new", new Vector3(2f, 0.1f, length), Mat("woodwall"));
+        wear.m_new.transform.localRotation = pitch;
+        for (int i = 0; i < Mathf.Max(steps, 1); i++)
+        {
+            var box = Child(go, "collider", go.layer).AddComponent<BoxCollider>();
+            if (steps == 0)
+            {
+                box.transform.localRotation = pitch;
+                box.size = new Vector3(2f, 0.1f, length);
+                box.center = new Vector3(0f, -0.05f, 0f);
+            }
+            else
+            {
+                // step i's tread lies i steps below the high edge and reaches down to the low edge's level
+                box.size = new Vector3(2f, rise * (1f - (float)i / steps), 2f / steps);
+                box.center = new Vector3(0f, -rise * i / steps * 0.5f, -1f + (i + 0.5f) * 2f / steps);
+            }
+        }
+        foreach (float x in new[] { -1f, 1f })
+            foreach (float z in new[] { -1f, 1f })
+            {
+                GameObject snap = Child(go, "_snappoint", go.layer);
+                snap.tag = "snappoint";
+                snap.transform.localPosition = new Vector3(x, -z * rise * 0.5f, z);
+            }
         return go;
     }
 

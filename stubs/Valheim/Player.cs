@@ -738,18 +738,39 @@ public class Player : Humanoid
         return true;
     }
 
-    private void RemovePiece()
+    private bool RemovePiece()
     {
         Camera cam = Utils.GetMainCamera();
         Vector3 from = cam != null ? cam.transform.position : GetEyePoint();
         Vector3 dir = cam != null ? cam.transform.forward : m_lookDir;
-        if (!Physics.Raycast(from, dir, out RaycastHit hit, 50f, m_removeRayMask) || Vector3.Distance(hit.point, GetEyePoint()) > m_maxPlaceDistance) return;
+        if (!Physics.Raycast(from, dir, out RaycastHit hit, 50f, m_removeRayMask) || Vector3.Distance(hit.point, GetEyePoint()) > m_maxPlaceDistance) return false;
         Piece piece = hit.collider.GetComponentInParent<Piece>();
-        if (piece == null || !piece.m_canBeRemoved || !piece.CanBeRemoved()) return;
+        if (piece == null || !piece.m_canBeRemoved || !piece.CanBeRemoved()) return false;
         ZNetView nview = piece.GetComponent<ZNetView>();
-        if (nview == null || !PrivateArea.CheckAccess(piece.transform.position)) return;
+        if (nview == null || !PrivateArea.CheckAccess(piece.transform.position)) return false;
         piece.DropResources();
         ZNetScene.instance.Destroy(piece.gameObject);
+        return true;
+    }
+
+    /// <summary>The closest pair of a snap point of the ghost (a) and one of a built piece (b, not a ghost) at most maxSnapDistance apart; pieces gets the built pieces looked at.</summary>
+    private bool FindClosestSnapPoints(Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces)
+    {
+        a = b = null;
+        var own = new List<Transform>();
+        var others = new List<Transform>();
+        ghost.GetComponent<Piece>()?.GetSnapPoints(own);
+        pieces.Clear();
+        pieces.AddRange(Piece.s_allPieces.Where(pc => pc != null && pc.gameObject.activeInHierarchy && pc.gameObject.layer != LayerMask.NameToLayer("ghost")));
+        foreach (Piece pc in pieces) pc.GetSnapPoints(others);
+        float best = maxSnapDistance;
+        foreach (Transform o in own)
+            foreach (Transform t in others)
+            {
+                float d = Vector3.Distance(o.position, t.position);
+                if (d <= best) { best = d; a = o; b = t; }
+            }
+        return a != null;
     }
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
