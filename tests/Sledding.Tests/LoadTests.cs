@@ -43,5 +43,30 @@ namespace Sledding.Tests
                 UnityEngine.Object.Destroy(host);
             }
         }
+
+        [Fact]
+        public void SelfTestEntersTheWorldFromTheStartPlaysAShortSceneAndWritesItsReport()
+        {
+            // the start (example/) as the README runs it: SLED_SELFTEST=<report folder> ... -- -savedir <scratch folder>
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sledding-selftest-" + System.Environment.ProcessId);
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string a in new[] { System.IO.Path.Combine(System.AppContext.BaseDirectory, "Example.dll"), "-savedir", System.IO.Path.Combine(dir, "save") })
+                start.ArgumentList.Add(a);
+            start.Environment["SLED_SELFTEST"] = System.IO.Path.Combine(dir, "report");
+            start.Environment["SLED_SELFTEST_WORLD"] = "1";
+            start.Environment["SLED_SELFTEST_ONLY"] = "stackend";
+            using var run = System.Diagnostics.Process.Start(start);
+            var printed = run.StandardOutput.ReadToEndAsync();
+            bool ended = run.WaitForExit(60000);
+            if (!ended) run.Kill(true);
+            Assert.True(ended, "the start runs until the self test quits");
+
+            string[] report = System.IO.File.ReadAllLines(System.IO.Path.Combine(dir, "report", "report.txt"));
+            string result = report.Last(l => l.StartsWith("RESULT pass "));
+            Assert.Contains(result, printed.Result);
+            Assert.Contains(report, l => l.StartsWith("world: spawned at"));
+            Assert.Contains(report, l => l.StartsWith("PASS stackend:"));
+            Assert.DoesNotContain(report, l => l.StartsWith("[Exception]"));
+        }
     }
 }
