@@ -37,8 +37,8 @@ namespace UnityEngine
 
         public Rigidbody() { s_all.Add(this); }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position { get => transform.position; set { transform.position = value; WakeUp(); } }
+        public Quaternion rotation { get => transform.rotation; set { transform.rotation = value; WakeUp(); } }
 
         // ---- mass distribution: automatic from the colliders of the body unless set
         [NonSerialized] (int, int) m_autoAt = (-1, -1);
