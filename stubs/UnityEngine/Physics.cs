@@ -369,7 +369,8 @@ namespace UnityEngine
             if (c.x < b.min.x || c.y < b.min.y || c.z < b.min.z || c.x > b.max.x || c.y > b.max.y || c.z > b.max.z) return false;
             return (ClosestPoint(c) - c).sqrMagnitude <= r * r;
         }
-        // The triangles as one-sided shells: a sphere in front within its radius, or behind the nearest face by up to half a metre.
+        // The triangles as shells: a sphere in front within its radius (beyond a face's edge, round the edge), or right behind a face
+        // by up to half a metre: out to the side it came from (a face it passed this step before any other), else to the front.
         protected internal override bool Penetration(Vector3 c, float r, Vector3 from, out Vector3 normal, out float depth)
         {
             normal = Vector3.up; depth = 0f;
@@ -378,7 +379,7 @@ namespace UnityEngine
             float reach = r + 0.5f, lr = reach / Math.Max(1e-6f, Math.Min(Math.Abs(s.x), Math.Min(Math.Abs(s.y), Math.Abs(s.z))));
             var l = t.InverseTransformPoint(c);
             if (l.x < m_min.x - lr || l.y < m_min.y - lr || l.z < m_min.z - lr || l.x > m_max.x + lr || l.y > m_max.y + lr || l.z > m_max.z + lr) return false;
-            float bd = float.MaxValue; bool bf = false; Vector3 bq = c, bn = Vector3.up;
+            float bd = float.MaxValue; bool bf = false, bx = false; Vector3 bq = c, bn = Vector3.up;
             for (int i = 0; i + 2 < m_tri.Length; i += 3)
             {
                 Vector3 lo = m_tmin[i / 3], hi = m_tmax[i / 3];
@@ -386,9 +387,11 @@ namespace UnityEngine
                 Vector3 w0 = t.TransformPoint(m_v[m_tri[i]]), w1 = t.TransformPoint(m_v[m_tri[i + 1]]), w2 = t.TransformPoint(m_v[m_tri[i + 2]]);
                 var n = Vector3.Cross(w1 - w0, w2 - w0);
                 if (n.sqrMagnitude < 1e-12f) continue;
-                var q = ClosestOnTriangle(c, w0, w1, w2); float dd = (c - q).sqrMagnitude;
-                bool front = Vector3.Dot(c - q, n) >= 0f;
-                if (dd < bd - 1e-8f || dd < bd + 1e-8f && front && !bf) { bd = dd; bf = front; bq = q; bn = n.normalized; }
+                n = n.normalized;
+                var q = ClosestOnTriangle(c, w0, w1, w2); float dd = (c - q).sqrMagnitude, h = Vector3.Dot(c - q, n);
+                // behind: under the face itself, not off past its edge
+                bool front = h >= 0f || dd - h * h > 1e-6f, passed = !front && dd <= reach * reach && Vector3.Dot(from - q, n) >= -1e-3f;
+                if (passed && !bx || passed == bx && (dd < bd - 1e-8f || dd < bd + 1e-8f && front && !bf)) { bd = dd; bf = front; bx = passed; bq = q; bn = n; }
             }
             if (bd > reach * reach) return false;
             float dist = (float)Math.Sqrt(bd);
