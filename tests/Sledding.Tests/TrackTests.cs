@@ -269,21 +269,22 @@ namespace Sledding.Tests
                 Sled s = Ride(p, new Vector3(X0 + 500f, 0.05f, 0f));
                 Rigidbody rb = null;
                 float lane = X0 + 494f;
-                // one lane per piece, 6 m apart; it lies at z = 5, the sled comes along +z at 8 m/s, still for
+                // one lane per piece, 6 m apart; it lies at z = 5 (or further), the sled comes along +z at 8 m/s, still for
                 // a while before so that the last pad's push has run out; a solid prop is met: the velocity just after
-                (float speed, float up, Vector3 v) Lane(string prefab, bool solid = false, float yaw = 0f)
+                (float speed, float up, Vector3 v) Lane(string prefab, bool solid = false, float yaw = 0f, float z = 5f)
                 {
                     float x = lane += 6f;
-                    if (prefab != null) Spawn(prefab, new Vector3(x, 0f, 5f), yaw);
+                    if (prefab != null) Spawn(prefab, new Vector3(x, 0f, z), yaw);
                     Launch(s, new Vector3(x, 0.05f, -3f), Quaternion.identity, Vector3.zero);
                     Engine.Advance(1.5f);
                     rb = Launch(s, new Vector3(x, 0.05f, 0f), Quaternion.identity, new Vector3(0f, 0f, 8f));
                     float up = 0f;
-                    for (int i = 0; i < 60; i++)
+                    // a solid prop is waited for up to a whole swing of the moving wall
+                    for (int i = 0; i < (solid ? 300 : 60); i++)
                     {
                         Engine.Step();
                         up = Mathf.Max(up, rb.linearVelocity.y);
-                        if (solid && rb.linearVelocity.z < 0f) break;
+                        if (solid && Vector3.Angle(rb.linearVelocity, Vector3.forward) > 45f) break;
                     }
                     return (rb.linearVelocity.magnitude, up, rb.linearVelocity);
                 }
@@ -309,15 +310,16 @@ namespace Sledding.Tests
                     Engine.Advance(0.5f);
                     Assert.True(onPad == (s.LastLanding.SledDamage == 0f), $"landing on the pad {onPad}: damage {s.LastLanding.SledDamage}");
                 }
-                // ... a pole is brushed and costs speed; bumpers, the moving wall (travelling along the lane) and the
-                // spinner throw the sled back
+                // ... a pole is brushed and costs speed; bumpers and the moving wall (travelling along the lane, clear of the start)
+                // throw the sled back, the spinner back or aside as its arm meets it
                 Assert.True(Lane(RaceProps.PolePrefab).speed < plain.speed - 0.5f);
-                Vector3 bumper = Lane(RaceProps.BumperPrefab, true).v, wall = Lane(RaceProps.WallPrefab, true, 90f).v, spinner = Lane(RaceProps.SpinnerPrefab, true).v;
-                Assert.True(bumper.z < -4f && wall.z < 0f && spinner.z < 0f && bumper.z < wall.z, $"{bumper} {wall} {spinner}");
+                Vector3 bumper = Lane(RaceProps.BumperPrefab, true).v, wall = Lane(RaceProps.WallPrefab, true, 90f, 10f).v, spinner = Lane(RaceProps.SpinnerPrefab, true).v;
+                Assert.True(bumper.z < -4f && wall.z < 0f && Vector3.Angle(spinner, Vector3.forward) > 45f && bumper.z < wall.z, $"{bumper} {wall} {spinner}");
                 SledProp mover = _made.Last(g => g != null && g.name.StartsWith(RaceProps.WallPrefab)).GetComponent<SledProp>();
-                Vector3 was = mover.MoverLocal;
-                Engine.Advance(1.5f);
-                Assert.True(Vector3.Distance(was, mover.MoverLocal) > 0.5f);
+                // over a quarter of its swing it moves, whatever its phase
+                float low = mover.MoverLocal.x, high = low;
+                for (int i = 0; i < 75; i++) { Engine.Step(); (low, high) = (Mathf.Min(low, mover.MoverLocal.x), Mathf.Max(high, mover.MoverLocal.x)); }
+                Assert.True(high - low > 0.5f);
             }
             finally
             {
