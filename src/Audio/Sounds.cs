@@ -32,7 +32,7 @@ namespace Sledding.Audio
             src.maxDistance = 35f;
             // The game's effects mixer group, borrowed from a vanilla sound effect, so that the
             // game's effects volume applies too.
-            GameObject sfx = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Sledding.Visual.Effects.HardHit) : null;
+            GameObject sfx = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Visual.Effects.HardHit) : null;
             AudioSource game = sfx != null ? sfx.GetComponentInChildren<AudioSource>(true) : null;
             if (game != null) src.outputAudioMixerGroup = game.outputAudioMixerGroup;
             return src;

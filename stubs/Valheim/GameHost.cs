@@ -242,12 +242,22 @@ public static class GameHost
         return go;
     }
 
-    private static GameObject Beam(string name, string token, string mat, Vector3 size, string recipe, GameObject dust, GameObject broke)
+    /// <summary>A building piece of the workbench's tab that wears, with the given hit and break effects.</summary>
+    private static WearNTear BuildingPiece(string name, string token, string recipe, GameObject dust, GameObject broke)
     {
         GameObject go = BuiltPiece(name, token, recipe, LayerMask.NameToLayer("piece"));
         go.GetComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
         var wear = go.AddComponent<WearNTear>();
         wear.m_health = 200f;
+        wear.m_hitEffect = Fx(dust);
+        wear.m_destroyedEffect = Fx(dust, broke);
+        return wear;
+    }
+
+    private static GameObject Beam(string name, string token, string mat, Vector3 size, string recipe, GameObject dust, GameObject broke)
+    {
+        WearNTear wear = BuildingPiece(name, token, recipe, dust, broke);
+        GameObject go = wear.gameObject;
         wear.m_materialType = name.StartsWith("iron") ? WearNTear.MaterialType.Iron : name.StartsWith("stone") ? WearNTear.MaterialType.Stone : WearNTear.MaterialType.Wood;
         Material m = Mat(mat);
         wear.m_new = Visual(go, "new", size, m);
@@ -255,8 +265,6 @@ public static class GameHost
         wear.m_broken = Visual(go, "broken", size, m);
         wear.m_worn.SetActive(false);
         wear.m_broken.SetActive(false);
-        wear.m_hitEffect = Fx(dust);
-        wear.m_destroyedEffect = Fx(dust, broke);
         go.AddComponent<BoxCollider>().size = size;
         GameObject snap = Child(go, "_snappoint", go.layer);
         snap.tag = "snappoint";
@@ -267,12 +275,8 @@ public static class GameHost
     /// <summary>A roof (steps 0: one sloped slab) or a stair (steps: solid steps): 2 m wide and 2 m deep, falling by rise toward +z, with snap points on its high and low edges.</summary>
     private static GameObject Slope(string name, string token, float rise, int steps, string recipe, GameObject dust, GameObject broke)
     {
-        GameObject go = BuiltPiece(name, token, recipe, LayerMask.NameToLayer("piece"));
-        go.GetComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
-        var wear = go.AddComponent<WearNTear>();
-        wear.m_health = 200f;
-        wear.m_hitEffect = Fx(dust);
-        wear.m_destroyedEffect = Fx(dust, broke);
+        WearNTear wear = BuildingPiece(name, token, recipe, dust, broke);
+        GameObject go = wear.gameObject;
         float length = Mathf.Sqrt(4f + rise * rise);
         Quaternion pitch = Quaternion.Euler(Mathf.Atan2(rise, 2f) * Mathf.Rad2Deg, 0f, 0f);
         wear.m_new = wear.m_worn = wear.m_broken = Visual(go, "new", new Vector3(2f, 0.1f, length), Mat("woodwall"));

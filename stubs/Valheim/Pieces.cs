@@ -508,8 +508,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (m_inventory.NrOfItems() == 0) return;
         Transform at = m_rootObjectOverride ? m_rootObjectOverride.transform : transform;
-        GameObject crate = Instantiate(ZNetScene.instance.GetPrefab("CargoCrate"), at.position, at.rotation);
-        foreach (ItemDrop.ItemData i in m_inventory.GetAllItems()) crate.GetComponent<Container>().GetInventory().AddItem(i);
+        Inventory crate = Instantiate(ZNetScene.instance.GetPrefab("CargoCrate"), at.position, at.rotation).GetComponent<Container>().GetInventory();
+        foreach (ItemDrop.ItemData i in m_inventory.GetAllItems()) crate.AddItem(i);
         m_inventory.RemoveAll();
     }
 }
