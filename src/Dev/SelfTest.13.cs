@@ -27,8 +27,8 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(Travel(p, near + new Vector3(0, 0, -6)));
         Vector3 root = FlatSpot(near, 14, 0.8f);
         ClearArea(root, 50);
-        // Placement costs are waived and the track bed is off while the test course is built; the
-        // bed is restored at the end.
+        // Placement costs are waived and the track bed is off while the test course is built;
+        // both are restored at the end.
         TrackBed.Suppress = true;
         p.m_noPlacementCost = true;
         KitPiece first = Kit("sledkit_straight", root + new Vector3(-6, 1.2f, -6), 0, true);
@@ -78,6 +78,7 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(MainShot("stackend_far", Look(all[1].World(1f, 0, 0), last.transform.eulerAngles.y + 150f, 12f, 4f)));
         ClearRun();
         TrackBed.Suppress = false;
+        p.m_noPlacementCost = false;
     }
 
     private void ClearRun()

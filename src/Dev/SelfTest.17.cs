@@ -34,9 +34,9 @@ namespace Sledding.Dev
                 $"kit loop: a start block becomes its parts: {floors} plates, {banks} banks, a start gate {gate}");
             foreach (var k in start) _built.Add(k.gameObject);
 
-            // The block's two plates are sorted by height, so the track goes on from the lower
-            // one. The upper plate is added to the ways first so the line runs downhill.
-            var tops = start.Where(k => k.IsFloor).OrderBy(k => k.World(0, 0, 1f).y);
+            // The block's two plates are sorted by height, the upper first, so the track goes on
+            // from the lower one. The upper plate is added to the ways first so the line runs downhill.
+            var tops = start.Where(k => k.IsFloor).OrderByDescending(k => k.World(0, 0, 1f).y);
             var low = tops.Last();
             AddLine(ways, tops.First(), 0f, false);
             AddLine(ways, low, 0f, false);

@@ -336,8 +336,8 @@ namespace Sledding.Dev
                 // comparison below.
                 float at = 0, air = 0;
                 RideResult r = default;
-                var watch = StartCoroutine(Watch(sled, () => true, h => at = h));
-                var watch2 = StartCoroutine(SpeedAt(sled, before, h => air = h));
+                var watch = StartCoroutine(Watch(sled, () => true, h => air += h));
+                var watch2 = StartCoroutine(SpeedAt(sled, before, h => at = h));
                 yield return StartCoroutine(RideLine(p, sled, line, _ => 0, 30, res => r = res));
                 // Both watchers stop before the sled is killed.
                 StopCoroutine(watch);

@@ -136,7 +136,7 @@ public class SledTrack : MonoBehaviour
             int n = Mathf.Max(8, Mathf.CeilToInt(Spec.Run * 2f));
             // ends that differ get twice the density
             if (Spec.In != Spec.Out)
-                n = Mathf.CeilToInt(Spec.Run * 4f);
+                n = Mathf.Max(8, Mathf.CeilToInt(Spec.Run * 4f));
             // There are n+1 entries, so both ends (s=0 and s=1) are sampled.
             cached = new Sample[n + 1];
             for (int j = 0; j <= n; j++)

@@ -152,8 +152,8 @@ namespace Sledding.Track
                 {
                     UnityEngine.Pose free = other.Joint(j);
                     float reach = UnityEngine.Vector3.Distance(free.position, at);
-                    // Only joints within 3.5 m of the ghost are candidates.
-                    if (reach > 3.5f) continue;
+                    // Only joints within JoinReach of the ghost are candidates.
+                    if (reach > JoinReach) continue;
                     // A grab point another run already joins is not free.
                     if (Taken(other, j, free.position, piece)) continue;
 

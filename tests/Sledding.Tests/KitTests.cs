@@ -126,6 +126,16 @@ namespace Sledding.Tests
                 Engine.Advance(1f);
                 Assert.True(sled.Grounded);
                 Assert.Same(b, sled.CurrentRun?.m_kit);
+
+                // Banks on a's and b's left edges meet, so neither ramps down there; loaded again (the player
+                // goes away and comes back), they are built as before.
+                p.AttachStop();
+                KitPiece[] left = { Kit(Build(p, "sledkit_bank", a.World(0.5f, -1f, 0f))), Kit(Build(p, "sledkit_bank", b.World(0.5f, -1f, 0f))) };
+                var before = left.Select(k => (k.transform.position, k.GetComponentInChildren<MeshFilter>().sharedMesh.vertices)).ToList();
+                foreach (float away in new[] { 1000f, -1000f }) { p.transform.position += Vector3.right * away; Engine.Advance(0.3f); }
+                foreach (var (at, shape) in before)
+                    Assert.Equal(shape, KitPiece.Built.Single(k => k != null && k.m_kind == KitKind.Bank && k.Side == -1
+                        && (k.transform.position - at).sqrMagnitude < 0.01f).GetComponentInChildren<MeshFilter>().sharedMesh.vertices);
             }
             finally { Clear(p, X0, X0 + 100f); }
         }

@@ -54,7 +54,7 @@ namespace Sledding.Tests
                 start.ArgumentList.Add(a);
             start.Environment["SLED_SELFTEST"] = System.IO.Path.Combine(dir, "report");
             start.Environment["SLED_SELFTEST_WORLD"] = "1";
-            start.Environment["SLED_SELFTEST_ONLY"] = "stackend";
+            start.Environment["SLED_SELFTEST_ONLY"] = "stackend,ramps,race";
             using var run = System.Diagnostics.Process.Start(start);
             var printed = run.StandardOutput.ReadToEndAsync();
             bool ended = run.WaitForExit(60000);
@@ -66,6 +66,9 @@ namespace Sledding.Tests
             Assert.Contains(result, printed.Result);
             Assert.Contains(report, l => l.StartsWith("world: spawned at"));
             Assert.Contains(report, l => l.StartsWith("PASS stackend:"));
+            // the ramps' chutes and kickers ridden down whole, the pads told apart by the speed they leave
+            Assert.DoesNotContain(report, l => l.StartsWith("FAIL ramps"));
+            Assert.Contains(report, l => l.StartsWith("PASS race pads: boost"));
             Assert.DoesNotContain(report, l => l.StartsWith("[Exception]"));
         }
     }

@@ -121,6 +121,10 @@ namespace Sledding.Tests
                     Assert.True(Mathf.Abs(local.x) < edge && local.y < 1.2f, $"off the run at {local}");
                 }
                 Assert.Same(b, s.CurrentRun);
+
+                // aimed 3 m past b's open end, beyond the join reach: the run stays where aimed
+                Vector3 aim = b.End.position + b.End.rotation * Vector3.forward * 3f;
+                Assert.True(Vector3.Distance(Build(p, "sledrun_straight_0", aim, 30f).transform.position, aim) < 0.01f);
             }
             finally { Clean(p); }
         }

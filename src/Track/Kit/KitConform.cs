@@ -44,13 +44,17 @@ namespace Sledding.Track.Kit
                 return;
             }
             Last[pad] = (plate, pad.transform.position, pad.transform.rotation);
-            // Destroyed roofs compare equal to null in Unity. Their entries are dropped once the
-            // table grows past 256.
+            // Destroyed roofs compare equal to null in Unity. Their entries, and the frozen
+            // originals of their filters, are dropped once the table grows past 256.
             if (Last.Count > 256)
             {
                 foreach (var key in new List<GameObject>(Last.Keys))
                 {
                     if (key == null) { Last.Remove(key); }
+                }
+                foreach (var key in new List<MeshFilter>(Original.Keys))
+                {
+                    if (key == null) { Original.Remove(key); }
                 }
             }
             foreach (var filter in pad.GetComponentsInChildren<MeshFilter>(true))

@@ -80,8 +80,9 @@ namespace Sledding.Track.Kit
             int side = z != null ? z.GetInt(KeySide, 1) : 1;
             int lvl = z != null ? z.GetInt(KeyLevel) : 0;
             float du = z != null ? z.GetFloat(KeyDu) : 0f;
-            Set(shape, a0, u0, side, lvl, false, du);
+            // Joined before Set, so the neighbours it rebuilds see this piece.
             if (!m_ghost) Built.Add(this);
+            Set(shape, a0, u0, side, lvl, false, du);
         }
 
         void OnDestroy()
