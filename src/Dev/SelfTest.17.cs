@@ -35,7 +35,8 @@ namespace Sledding.Dev
             foreach (var k in start) _built.Add(k.gameObject);
 
             // The block's two plates are sorted by height, the upper first, so the track goes on
-            // from the lower one. The upper plate is added to the ways first so the line runs downhill.
+            // from the lower one. The upper plate is added to the ways first so the line runs
+            // downhill.
             var tops = start.Where(k => k.IsFloor).OrderByDescending(k => k.World(0, 0, 1f).y);
             var low = tops.Last();
             AddLine(ways, tops.First(), 0f, false);

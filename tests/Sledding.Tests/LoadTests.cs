@@ -45,7 +45,7 @@ namespace Sledding.Tests
         }
 
         [Fact]
-        public void SelfTestEntersTheWorldFromTheStartPlaysAShortSceneAndWritesItsReport()
+        public void SelfTestEntersTheWorldFromTheStartPlaysNamedScenesAndWritesItsReport()
         {
             // the start (example/) as the README runs it: SLED_SELFTEST=<report folder> ... -- -savedir <scratch folder>
             string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sledding-selftest-" + System.Environment.ProcessId);
