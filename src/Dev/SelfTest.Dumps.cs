@@ -177,15 +177,15 @@ public partial class SelfTest : MonoBehaviour
             CameraEffects ce = CameraEffects.instance;
             // Reflection is used because the post-processing field isn't read through a typed
             // member here. Any null along the chain leaves blur untouched.
-            object pp = ce != null ? typeof(CameraEffects).GetField("m_postProcessing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)?.GetValue(ce) : null;
-            object profile = pp?.GetType().GetField("profile", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(pp);
+            object pp = ce != null ? typeof(CameraEffects).GetField("m_postProcessing", AnyMember)?.GetValue(ce) : null;
+            object profile = pp?.GetType().GetField("profile", AnyMember)?.GetValue(pp);
             // The profile may be exposed as a field or as a property, so both are tried.
-            profile ??= pp?.GetType().GetProperty("profile", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(pp);
+            profile ??= pp?.GetType().GetProperty("profile", AnyMember)?.GetValue(pp);
             if (profile == null) { _report.Add("noblur: no post-processing profile"); return; }
             foreach (string effect in new[] { "motionBlur", "depthOfField" })
             {
-                object e = profile.GetType().GetField(effect, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(profile);
-                e?.GetType().GetProperty("enabled", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.SetValue(e, false);
+                object e = profile.GetType().GetField(effect, AnyMember)?.GetValue(profile);
+                e?.GetType().GetProperty("enabled", AnyMember)?.SetValue(e, false);
             }
         }
         catch (Exception ex) { _report.Add("noblur: " + ex.Message); }

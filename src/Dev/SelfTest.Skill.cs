@@ -500,18 +500,18 @@ public partial class SelfTest : MonoBehaviour
         model = null;
         var effects = CameraEffects.instance;
         var pp = effects != null
-            ? typeof(CameraEffects).GetField("m_postProcessing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public)?.GetValue(effects) : null;
-        var prof = pp?.GetType().GetField("profile", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(pp);
+            ? typeof(CameraEffects).GetField("m_postProcessing", AnyMember)?.GetValue(effects) : null;
+        var prof = pp?.GetType().GetField("profile", AnyMember)?.GetValue(pp);
         // The profile is looked up as a field first, then as a property.
         if (prof == null)
-            prof = pp?.GetType().GetProperty("profile", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(pp);
-        model = prof?.GetType().GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(prof);
+            prof = pp?.GetType().GetProperty("profile", AnyMember)?.GetValue(pp);
+        model = prof?.GetType().GetField(name, AnyMember)?.GetValue(prof);
         return pp;
     }
 
     private static void SetEnabled(object model, bool on)
     {
-        model?.GetType().GetProperty("enabled", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(model, on);
+        model?.GetType().GetProperty("enabled", AnyMember)?.SetValue(model, on);
     }
 
     private static string Desc(object model)
@@ -519,9 +519,9 @@ public partial class SelfTest : MonoBehaviour
         // This gives "none" for a missing model, otherwise its enabled flag and its settings
         // method, either of which may print empty.
         if (model == null) return "none";
-        var en = model.GetType().GetProperty("enabled", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(model);
-        var settings = model.GetType().GetProperty("settings", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(model);
-        var method = settings?.GetType().GetField("method", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(settings);
+        var en = model.GetType().GetProperty("enabled", AnyMember)?.GetValue(model);
+        var settings = model.GetType().GetProperty("settings", AnyMember)?.GetValue(model);
+        var method = settings?.GetType().GetField("method", AnyMember)?.GetValue(settings);
         return $"{en} {method}";
     }
 }
