@@ -185,7 +185,7 @@ namespace Sledding.Dev
             // The elapsed time is 20 minus the time left. Arriving with 7.5 s to spare reads 12.5
             // s. Speed times 3.6 turns m/s into km/h, so 10 m/s shows as 36 km/h.
             _report.Add(string.Format("kit jitter: waited {0:0.0} s; seated {1}, {2:0} km/h, on {3}, {4:0} m from the start",
-                20f - ((float)(finish - Time.time)), p.IsAttached(), speed * 3.6f, bob?.CurrentRun?.Spec?.Id ?? (bob?.Ground.ToString() ?? null),
+                20f - (finish - Time.time), p.IsAttached(), speed * 3.6f, bob?.CurrentRun?.Spec?.Id ?? bob?.Ground.ToString(),
                 bob != null ? Vector3.Distance(bob.transform.position, passed[4].P) : -1f));
             yield return StartCoroutine(this.Record(frames, bob, 1.6f, () => { return bob != null && bob.CurrentRun != null && bob.CurrentRun.Spec.Id == "15"; }));
             _report.Add(string.Format("kit jitter: on the level plates at {0:0} km/h", speed * 3.6f));

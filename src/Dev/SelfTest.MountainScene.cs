@@ -71,7 +71,7 @@ namespace Sledding.Dev
                 // points would cover 6 m.
                 if (id == "")
                 {
-                    for (int i = 0; i < 4 && (float)line.Count * TrackSpec.PieceLength < 6; i++) line.Add(new Way(at, yaw));
+                    for (int i = 0; i < 4 && line.Count * TrackSpec.PieceLength < 6; i++) line.Add(new Way(at, yaw));
                 }
                 else
                 {

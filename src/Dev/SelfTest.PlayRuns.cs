@@ -502,10 +502,8 @@ namespace Sledding.Dev
         {
             // The first of SledGate, SledPortal and SledBoard found takes the text. With none
             // present, nothing is named.
-            var tr = (TextReceiver)(go.GetComponent<SledGate>()
-                ?? (null as TextReceiver));
-            if (tr == null) tr = go.GetComponent<SledPortal>()
-                ?? (null as TextReceiver);
+            TextReceiver tr = go.GetComponent<SledGate>();
+            if (tr == null) tr = go.GetComponent<SledPortal>();
             if (tr == null) tr = go.GetComponent<SledBoard>();
             if (tr != null) tr.SetText(track);
         }

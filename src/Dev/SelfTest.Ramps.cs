@@ -138,8 +138,8 @@ namespace Sledding.Dev
                 }
                 Vector3 d = lo - hi;
                 float run = new Vector2(d.x, d.z).magnitude;
-                // 57.29578 is degrees per radian; a drop of 2 m over 2 m gives 45°.
-                _report.Add($"ramps: piece {g.name}: drop {-d.y:0.00} m over {run:0.00} m = {Mathf.Atan2(-d.y, run) * 57.29578f:0}°, {count} snaps, material {g.GetComponent<WearNTear>()?.m_materialType}");
+                // A drop of 2 m over 2 m gives 45°.
+                _report.Add($"ramps: piece {g.name}: drop {-d.y:0.00} m over {run:0.00} m = {Mathf.Atan2(-d.y, run) * Mathf.Rad2Deg:0}°, {count} snaps, material {g.GetComponent<WearNTear>()?.m_materialType}");
             }
 
             // The course on a flat spot near x -170, z 42, cleared 50 m around.
