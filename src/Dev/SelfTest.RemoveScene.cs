@@ -229,12 +229,12 @@ public partial class SelfTest : MonoBehaviour
         // should be left in a crate and its materials where it stood.
         int keptApart = 0, keptBroken = 0;
         // Eight rounds alternate: odd rounds break the sled and even rounds take it apart, so each
-        // way gets four. The coin count 11 + fx (11 to 18) differs per round, so the exact-count
+        // way gets four. The coin count 11 + round (11 to 18) differs per round, so the exact-count
         // match below finds this round's crate and not an older one.
-        for (int fx = 0; fx < 8; fx++)
+        for (int round = 0; round < 8; round++)
         {
-            bool floor = fx % 2 == 1;
-            int coins = 11 + fx;
+            bool broken = round % 2 == 1;
+            int coins = 11 + round;
             // Clear loose crates near the spot before the round.
             foreach (Container leftover in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None))
             {
@@ -251,7 +251,7 @@ public partial class SelfTest : MonoBehaviour
             s.GetComponentInChildren<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), coins);
             yield return new WaitForSeconds(1.5f);
             Vector3 spot = s.transform.position;
-            if (floor)
+            if (broken)
             {
                 // Clear loose drops first, then break it with one heavy hit.
                 foreach (ItemDrop leftover in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
@@ -292,10 +292,10 @@ public partial class SelfTest : MonoBehaviour
             }
             // s == null also holds for a destroyed Unity object, which is how "gone" is read here.
             bool kept = s == null && crateAt < 4f && materials < 4f;
-            _report.Add($"remove: loaded sled {(floor ? "broken" : "taken apart")}: gone {s == null}, its cargo crate {crateAt:0.0} m off, " +
+            _report.Add($"remove: loaded sled {(broken ? "broken" : "taken apart")}: gone {s == null}, its cargo crate {crateAt:0.0} m off, " +
                 $"materials {materials:0.0} m off");
-            keptBroken += kept && floor ? 1 : 0;
-            keptApart += kept && !floor ? 1 : 0;
+            keptBroken += kept && broken ? 1 : 0;
+            keptApart += kept && !broken ? 1 : 0;
             if (s != null)
             {
                 Kill(s);
@@ -394,9 +394,9 @@ public partial class SelfTest : MonoBehaviour
             // What the hammer's ray met, if anything.
             if (Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit hit, 50f, p.m_removeRayMask))
             {
-                Piece hp = hit.collider.GetComponentInParent<Piece>();
+                Piece hitPiece = hit.collider.GetComponentInParent<Piece>();
                 _report.Add($"   ray met {hit.collider.name} ({LayerMask.LayerToName(hit.collider.gameObject.layer)}) at {hit.distance:0.0} m, " +
-                    $"piece {hp?.name}, removable {hp?.m_canBeRemoved}, can now {hp?.CanBeRemoved()}, " +
+                    $"piece {hitPiece?.name}, removable {hitPiece?.m_canBeRemoved}, can now {hitPiece?.CanBeRemoved()}, " +
                     $"eye {Vector3.Distance(hit.point, p.m_eye.position):0.0} m of {p.m_maxPlaceDistance}");
             }
             else
@@ -534,10 +534,10 @@ public partial class SelfTest : MonoBehaviour
             Dump(pr.transform, 0);
         }
         GameObject player = ZNetScene.instance.GetPrefab("Player");
-        Rigidbody pe = player.GetComponent<Rigidbody>();
+        Rigidbody body = player.GetComponent<Rigidbody>();
         CapsuleCollider cap = player.GetComponent<CapsuleCollider>();
         _report.Add(string.Format("PLAYER rb mass {0} interp {1} cd {2} drag {3}/{4} layer {5} cap r {6} h {7} c {8} interact {9} live interp {10}",
-            pe.mass, pe.interpolation, pe.collisionDetectionMode, pe.linearDamping, pe.angularDamping, LayerMask.LayerToName(player.layer), cap.radius, cap.height, cap.center, p.m_maxInteractDistance, p.m_body.interpolation));
+            body.mass, body.interpolation, body.collisionDetectionMode, body.linearDamping, body.angularDamping, LayerMask.LayerToName(player.layer), cap.radius, cap.height, cap.center, p.m_maxInteractDistance, p.m_body.interpolation));
         Animator anim = p.GetComponentInChildren<Animator>();
         if (anim != null)
         {
@@ -560,9 +560,9 @@ public partial class SelfTest : MonoBehaviour
             DumpMats(n, item);
         }
         List<string> vnames = ZNetScene.instance.m_prefabs.Where(x => x != null).Select(x => x.name).Distinct().OrderBy(n => n).ToList();
-        string[] tf = new[] { "snow", "slide", "cart", "sled", "skid", "swoosh", "land", "crash", "break", "wood_hit", "rope", "creak", "wind", "frost", "ice" };
+        string[] words = new[] { "snow", "slide", "cart", "sled", "skid", "swoosh", "land", "crash", "break", "wood_hit", "rope", "creak", "wind", "frost", "ice" };
         // Keeps effect prefabs whose name contains any of the words, ignoring case.
-        _report.Add("FX " + string.Join(" ", vnames.Where(n => (n.StartsWith("sfx_") || n.StartsWith("vfx_") || n.StartsWith("fx_")) && tf.Any(f => n.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0))));
+        _report.Add("FX " + string.Join(" ", vnames.Where(n => (n.StartsWith("sfx_") || n.StartsWith("vfx_") || n.StartsWith("fx_")) && words.Any(f => n.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0))));
         // The crafting stations and their build range.
         foreach (string pref in new[] { "piece_workbench", "forge", "piece_artisanstation", "blackforge", "piece_magetable", "piece_stonecutter" })
         {
