@@ -16,9 +16,9 @@ namespace Sledding.Dev
             if (steep)
             {
                 // Find the steepest ground near the test slope and go there.
-                var la = SteepestNear(start, 300f, out float sl);
-                _report.Add($"steep: the steepest ground near the test slope: {sl:0}° at ({la.x:0},{la.z:0})");
-                start = la;
+                var steepest = SteepestNear(start, 300f, out float sl);
+                _report.Add($"steep: the steepest ground near the test slope: {sl:0}° at ({steepest.x:0},{steepest.z:0})");
+                start = steepest;
                 yield return StartCoroutine(Travel(p, start));
                 // Step uphill while the ground stays steep, then on a little further.
                 for (int i = 0; i < 40; i++)
@@ -171,20 +171,20 @@ namespace Sledding.Dev
             Check(hump < 0.05f, $"mountain: no hump of the slope pokes up into the trough (highest {hump:0.00} m over the floor)");
             yield return StartCoroutine(MainShot("mountain_run", Look(line[line.Count / 3].P, 110, 26, 14)));
 
-            // Ride down the run from above its start, in the wood the environment picks.
-            string wood = Var("MOUNTSLED");
-            if (string.IsNullOrEmpty(wood)) wood = "silver";
+            // Ride down the run from above its start, on the sled MOUNTSLED names.
+            string sledId = Var("MOUNTSLED");
+            if (string.IsNullOrEmpty(sledId)) sledId = "silver";
             var top = bottom;
             // Fifteen steps back up the fall line from where the run begins.
             for (int i = 0; i < 15; i++) top -= Downhill(top, out _);
             if (steep)
             {
                 // Start on the run itself, a little way down.
-                yield return StartCoroutine(Safe(RideIn(p, wood, line[3].P + Vector3.up * 0.3f, line, "wall", 0)));
+                yield return StartCoroutine(Safe(RideIn(p, sledId, line[3].P + Vector3.up * 0.3f, line, "wall", 0)));
             }
             else
             {
-                yield return StartCoroutine(Safe(RideIn(p, wood, top, line, "mouth", 0)));
+                yield return StartCoroutine(Safe(RideIn(p, sledId, top, line, "mouth", 0)));
             }
             if (mergeI >= 0)
             {
@@ -194,7 +194,7 @@ namespace Sledding.Dev
                 // entry joins.
                 var gully = w.P - Vector3.Cross(Vector3.up, w.F) * 6;
                 for (int i = 0; i < 6; i++) gully -= Downhill(gully, out _);
-                yield return StartCoroutine(Safe(RideIn(p, wood, gully, line, "side", mergeI)));
+                yield return StartCoroutine(Safe(RideIn(p, sledId, gully, line, "side", mergeI)));
             }
 
             ClearRun();
@@ -222,15 +222,15 @@ namespace Sledding.Dev
                 Look(start + new Vector3(0, 0, 14), 200, 18, 9)));
 
             // The moving wall slides across the floor; the bar turns.
-            var wallBo = wall.GetComponent<SledProp>();
-            var spinBo = spinner.GetComponent<SledProp>();
-            float spin0 = spinBo.MoverYaw;
+            var wallProp = wall.GetComponent<SledProp>();
+            var spinProp = spinner.GetComponent<SledProp>();
+            float spin0 = spinProp.MoverYaw;
             float mn = float.MaxValue, mx = float.MinValue, ran = 0;
             // The wall's local x is sampled every frame for 3.6 s. Its spread is how far the wall
             // slid.
-            while (ran < 3.6f) { mn = Mathf.Min(mn, wallBo.MoverLocal.x); mx = Mathf.Max(mx, wallBo.MoverLocal.x); yield return null; ran += Time.deltaTime; }
+            while (ran < 3.6f) { mn = Mathf.Min(mn, wallProp.MoverLocal.x); mx = Mathf.Max(mx, wallProp.MoverLocal.x); yield return null; ran += Time.deltaTime; }
             float swept = mx - mn;
-            float turned = Mathf.Abs(Mathf.DeltaAngle(spin0, spinBo.MoverYaw));
+            float turned = Mathf.Abs(Mathf.DeltaAngle(spin0, spinProp.MoverYaw));
             _report.Add($"race obstacles: the wall slid {swept:0.0} m in {3.6f:0.0} s, the bar turned {turned:0}°");
             Check(swept > 4f && turned > 60f, $"race obstacles: the moving wall slides across and the bar turns ({swept:0.0} m, {turned:0}°)");
             // The slide must move with every physics step: read the marker after each one.
@@ -238,7 +238,7 @@ namespace Sledding.Dev
             for (int i = 0; i < 150; i++)
             {
                 yield return new WaitForFixedUpdate();
-                jerkS.Add(wallBo.MoverLocal.x);
+                jerkS.Add(wallProp.MoverLocal.x);
             }
             float rms = 0, zero = 0;
             for (int i = 2; i < jerkS.Count; i++)
@@ -265,18 +265,17 @@ namespace Sledding.Dev
                 var sled = Spawn("silver", start + new Vector3(lat, 0.3f, -2));
                 yield return StartCoroutine(Board(p, sled));
                 // This aims at a point on the lane 4 m ahead of the sled.
-                Vector3 aug() => start + new Vector3(lat, 0, sled.transform.position.z - start.z + 4) - sled.transform.position;
+                Vector3 aim() => start + new Vector3(lat, 0, sled.transform.position.z - start.z + 4) - sled.transform.position;
                 Vector3 fwd0() => Vector3.ProjectOnPlane(sled.transform.forward, Vector3.up);
-                // speed0 takes Health(sled), so the checks below compare health before and after
+                // sled0 takes Health(sled), so the checks below compare health before and after
                 // the ride.
-                float speed0 = Health(sled), before = 0, after = 0, dip = 0, t0 = Time.time;
+                float sled0 = Health(sled), before = 0, after = 0, dip = 0, t0 = Time.time;
                 sled.GetComponent<Rigidbody>().linearVelocity = Vector3.forward * 11;
                 while (Time.time - t0 < 4f && sled != null)
                 {
-                    Vector3 a2 = aug();
                     // Steering is the heading error over 30°, clamped. At 15° off it gives half
                     // lock, and 30° or more gives full lock.
-                    Sled.TestMove = new Vector3(Mathf.Clamp(Vector3.SignedAngle(fwd0(), Vector3.ProjectOnPlane(a2, Vector3.up), Vector3.up) / 30, -1, 1), 0, 0);
+                    Sled.TestMove = new Vector3(Mathf.Clamp(Vector3.SignedAngle(fwd0(), Vector3.ProjectOnPlane(aim(), Vector3.up), Vector3.up) / 30, -1, 1), 0, 0);
                     yield return new WaitForFixedUpdate();
                     if (sled == null) break;
                     float along = sled.transform.position.z - start.z;
@@ -292,12 +291,12 @@ namespace Sledding.Dev
                     dip = Mathf.Min(dip, v.z);
                 }
                 Sled.TestMove = null;
-                _report.Add($"race obstacles {what}: before {before:0.0} m/s, after the slush {after:0.0}, back at {-dip:0.0} m/s, sled {speed0:0}->{Health(sled):0}, seated {p.IsAttached()}");
-                if (what == "bumper") Check(dip < -3 && Health(sled) >= speed0 - 0.5f && p.IsAttached(), $"race obstacles: the bumper throws the sled back ({-dip:0.0} m/s), unharmed");
+                _report.Add($"race obstacles {what}: before {before:0.0} m/s, after the slush {after:0.0}, back at {-dip:0.0} m/s, sled {sled0:0}->{Health(sled):0}, seated {p.IsAttached()}");
+                if (what == "bumper") Check(dip < -3 && Health(sled) >= sled0 - 0.5f && p.IsAttached(), $"race obstacles: the bumper throws the sled back ({-dip:0.0} m/s), unharmed");
                 // After the slush the sled must be under 70% of its speed, e.g. from 10 m/s to
                 // below 7.
                 if (what == "slush") Check(after > 0 && after < before * 0.7f, $"race obstacles: slush brakes the sled all the way across ({before:0.0} -> {after:0.0} m/s)");
-                if (what == "wall") Check(sled != null && Health(sled) >= speed0 - 0.5f && p.IsAttached(), "race obstacles: running into the moving wall shoves the sled, it stays whole and seated");
+                if (what == "wall") Check(sled != null && Health(sled) >= sled0 - 0.5f && p.IsAttached(), "race obstacles: running into the moving wall shoves the sled, it stays whole and seated");
                 yield return StartCoroutine(StandUp(p));
                 Kill(sled);
             }
