@@ -37,10 +37,10 @@ namespace Sledding.Dev
             // An empty variable uses the default. A value that does not parse as a float throws.
             EnvMan.instance.m_debugTime = Var("BARTIME") == "" ? 0.5f : float.Parse(Var("BARTIME"), CultureInfo.InvariantCulture);
             yield return new WaitForSeconds(1f);
-            Transform shadow = gate.transform;
+            Transform arch = gate.transform;
             // Placed in the gate's own space: 4 m to the side, 0.3 m up and 3 m behind the start
             // line.
-            Sled sled = Spawn("silver", shadow.TransformPoint(new Vector3(-4f, 0.3f, gate.m_lineZ - 3f)), Yaw(shadow.forward));
+            Sled sled = Spawn("silver", arch.TransformPoint(new Vector3(-4f, 0.3f, gate.m_lineZ - 3f)), Yaw(arch.forward));
             yield return StartCoroutine(Board(p, sled));
             GameCamera cam = GameCamera.instance;
             if (cam != null)
@@ -53,7 +53,7 @@ namespace Sledding.Dev
             {
                 // Set again on every physics step so the forward push holds until kickAt.
                 Sled.TestMove = new Vector3(0, 0, 1);
-                FaceCamera(p, shadow.forward);
+                FaceCamera(p, arch.forward);
                 yield return new WaitForFixedUpdate();
             }
             foreach (string press in new[] { "kick", "rest" })
@@ -63,13 +63,13 @@ namespace Sledding.Dev
                 Sled.TestMove = new Vector3(0, 0, press == "kick" ? 1 : 0);
                 yield return new WaitForSeconds(press == "kick" ? 0.3f : 2f);
                 Camera blindCam = Utils.GetMainCamera();
-                Transform bar = shadow.Find("race_bar");
+                Transform bar = arch.Find("race_bar");
                 // The middle quarter of the screen. For example, at 1920x1080 it is a 960x540
                 // block starting at (480, 270).
                 int width = Screen.width / 2, height = Screen.height / 2, left = Screen.width / 4, bottom = Screen.height / 4;
                 var raw = new Texture2D(width, height, TextureFormat.RGB24, false);
                 Color32[] last = null;
-                double mean = 0;
+                double sum = 0;
                 long bigPixels = 0, pixels = 0;
                 float worstCam = 0, worstSled = 0, worstAngle = 0, worstBar = 0;
                 List<string> jumps = new List<string>();
@@ -102,7 +102,7 @@ namespace Sledding.Dev
                             // (30+0+18)/3 = 16, which does not count as big because the test is >
                             // 16.
                             int d = (Math.Abs(now[i].r - last[i].r) + Math.Abs(now[i].g - last[i].g) + Math.Abs(now[i].b - last[i].b)) / 3;
-                            mean += d;
+                            sum += d;
                             change += d;
                             pixels++;
                             if (d > 16)
@@ -148,7 +148,7 @@ namespace Sledding.Dev
                 _report.Add(string.Format(
                     "bar press {0}: mean change {1:0.000} a frame, {2:0.000}% > 16; most a frame: camera {3:0.0} mm {4:0.000}°, sled {5:0.0} mm, bar {6:0.0} mm",
                     press,
-                    pixels > 0 ? mean / pixels : -1,
+                    pixels > 0 ? sum / pixels : -1,
                     pixels > 0 ? 100.0 * bigPixels / pixels : -1,
                     worstCam, worstAngle, worstSled, worstBar));
                 foreach (string line in jumps)

@@ -26,7 +26,7 @@ namespace Sledding.Dev
             this.ClearArea(c, 80f);
             GameObject[] pieces = null;
             yield return StartCoroutine(this.LayClear(new string[] { "triple_straight_0", "triple_start", "triple_straight_0" }, c - Vector3.forward * 10f, 0f,
-                (between, eaves, box) => pieces = box.ToArray()));
+                (l, s, g) => pieces = g.ToArray()));
             // The middle piece is the start arch.
             SledGate start = pieces[1].GetComponent<SledGate>();
             this.Name(pieces[1], "Shadow");
@@ -50,12 +50,12 @@ namespace Sledding.Dev
             // The hour is held at noon.
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0.5f;
-            string[] variables = (Var("BARVAR") == "" ? "asis,pan" : Var("BARVAR")).Split(',');
-            foreach (string variable in variables)
+            string[] variants = (Var("BARVAR") == "" ? "asis,pan" : Var("BARVAR")).Split(',');
+            foreach (string variant in variants)
             {
-                bool panning = variable == "pan";
+                bool panning = variant == "pan";
                 // "piece" swaps the standing-piece material onto the stripes.
-                if (stripes != null) stripes.sharedMaterial = variable == "piece" ? Mats.Standing(lit) : lit;
+                if (stripes != null) stripes.sharedMaterial = variant == "piece" ? Mats.Standing(lit) : lit;
                 // The pose is reset each time because the panning run moves the camera.
                 cam.transform.SetPositionAndRotation(p0.position, p0.rotation);
                 // With more than four seconds still to go, wait a little first.
@@ -84,7 +84,7 @@ namespace Sledding.Dev
                     // run.
                     if (i < (panning ? 30 : 6))
                     {
-                        File.WriteAllBytes(Path.Combine(_out, string.Format("bar_{0}_{1:00}.png", variable, i)), grab.EncodeToPNG());
+                        File.WriteAllBytes(Path.Combine(_out, string.Format("bar_{0}_{1:00}.png", variant, i)), grab.EncodeToPNG());
                     }
                     // The first frame only sets the baseline, so at most 29 frame pairs are
                     // compared. If the bar lifts before a second grab, cells stays 0 and the
@@ -108,7 +108,7 @@ namespace Sledding.Dev
                 // Each variant makes its own texture, so each one is destroyed here.
                 UnityEngine.Object.Destroy(grab);
                 _report.Add(string.Format("bar shadow {0}: mean change {1:0.000} a frame, {2:0.000}% of pixels change > 16 (still camera, barrier down {3})",
-                    variable, cells > 0 ? change / cells : -1, cells > 0 ? 100.0 * moved / cells : -1, start.Barred));
+                    variant, cells > 0 ? change / cells : -1, cells > 0 ? 100.0 * moved / cells : -1, start.Barred));
             }
             // This puts back the original stripe material, the game camera and the HUD after every
             // variant has run.
@@ -127,19 +127,19 @@ namespace Sledding.Dev
             Vector3 corner = c + new Vector3(-10f, 16f, 20f);
             KitPiece row = Kit("sledkit_straight", corner, 0f, true);
             // Two straights wide, with banks on both outer sides.
-            KitPiece first = Beside(row, 1, "sledkit_straight");
+            KitPiece beside = Beside(row, 1, "sledkit_straight");
             Part(row, -1, "sledkit_bank");
-            Part(first, 1, "sledkit_bank");
+            Part(beside, 1, "sledkit_bank");
             AddLine(passed, row, row.EdgeU(1, 0f), false);
             p.m_noPlacementCost = true;
             List<Track.Kit.KitPiece> flat = new List<Track.Kit.KitPiece>();
             // Two drops, two straights, two climbs, then ten straights.
-            string[] rowModels = new string[] { "down22", "down22", "straight", "straight",
+            string[] shapes = new string[] { "down22", "down22", "straight", "straight",
                 "up22", "up22", "straight", "straight", "straight", "straight",
                 "straight", "straight", "straight", "straight", "straight", "straight" };
-            foreach (string woodModel in rowModels)
+            foreach (string shape in shapes)
             {
-                KitTools.Extend(p, row.World(1f, row.EdgeU(1, 1f), 0f), KitShape.Find(woodModel));
+                KitTools.Extend(p, row.World(1f, row.EdgeU(1, 1f), 0f), KitShape.Find(shape));
                 // The new plate is read on the next frame.
                 yield return null;
                 row = RowPlate(row);
@@ -149,13 +149,12 @@ namespace Sledding.Dev
                 AddLine(passed, row, row.EdgeU(1, 0f), false);
                 // Only straights lying within half a unit of level count. The check below needs at
                 // least eight of them.
-                if (woodModel == "straight" && Mathf.Abs(row.A0) < 0.5f) flat.Add(row);
+                if (shape == "straight" && Mathf.Abs(row.A0) < 0.5f) flat.Add(row);
             }
             // Four straw pieces, two wide and banked, end the row.
-            for (int iw = 0; iw < 4 && row != null; iw++)
+            for (int i = 0; i < 4 && row != null; i++)
             {
-                KitPiece back = row;
-                row = NextPiece(back, "sledkit_straw");
+                row = NextPiece(row, "sledkit_straw");
                 Beside(row, 1, "sledkit_straw");
                 Part(row, -1, "sledkit_bank");
                 if (row != null) AddLine(passed, row, row.EdgeU(1, 0f), true);
@@ -163,11 +162,10 @@ namespace Sledding.Dev
             yield return new WaitForSeconds(1f);
             Check(flat.Count >= 8, string.Format("kit jitter: a steep drop and {0} level plates, two wide, built by extending",
                 flat.Count));
-            Sled bob = null;
-            bob = Spawn("bob", passed[4].P + Vector3.up * 0.3f, Yaw(passed[4].F));
+            Sled bob = Spawn("bob", passed[4].P + Vector3.up * 0.3f, Yaw(passed[4].F));
             yield return StartCoroutine(this.Board(p, bob));
-            GameCamera gc2 = GameCamera.instance;
-            if (gc2 != null) gc2.enabled = true;
+            GameCamera gc = GameCamera.instance;
+            if (gc != null) gc.enabled = true;
             // Facing the way of travel.
             p.SetLookDir(passed[8].F, 0f);
             p.UpdateEyeRotation();
