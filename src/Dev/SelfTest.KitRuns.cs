@@ -75,9 +75,9 @@ namespace Sledding.Dev
                     Quaternion.LookRotation(s.World(0.6f, 0, 0) - s.World(0.4f, 0, 0)));
                 ZNetView.m_forceDisableInit = false;
                 TrackPlacement.AlignPad(ghost.transform);
-                var (at, by) = (ghost.transform.position, ghost.transform.rotation);
+                var (at, rot) = (ghost.transform.position, ghost.transform.rotation);
                 Object.Destroy(ghost);
-                var pad = Place(fab, at, by);
+                var pad = Place(fab, at, rot);
                 _built.Add(pad);
                 pads.Add(pad);
             }
@@ -156,10 +156,10 @@ namespace Sledding.Dev
                 // built. The new plates are looked up a frame later.
                 sections += KitTools.Extend(p, last[1].World(1f, 0f, 0f), KitShape.Find(going[i]));
                 yield return null;
-                var won = RowPlate(last[0]);
+                var left = RowPlate(last[0]);
                 var mid = RowPlate(last[1]);
-                var outn = RowPlate(last[2]);
-                rows.Add(new[] { won, mid, outn });
+                var right = RowPlate(last[2]);
+                rows.Add(new[] { left, mid, right });
                 AddLine(ways, mid, 0f, false);
                 // Only the first extended row gets dividers and walls by hand. The check on
                 // rows[5] then shows that the extending carried them on: a divider on lane 0 and
@@ -167,10 +167,10 @@ namespace Sledding.Dev
                 if (rows.Count == 2)
                 {
                     // The first row past the start gets the dividers and the outer walls.
-                    Part(won, 1, "sledkit_divider");
+                    Part(left, 1, "sledkit_divider");
                     Part(mid, 1, "sledkit_divider");
-                    Part(won, -1, "sledkit_wall_90");
-                    Part(outn, 1, "sledkit_wall_90");
+                    Part(left, -1, "sledkit_wall_90");
+                    Part(right, 1, "sledkit_wall_90");
                 }
             }
             _report.Add($"kit run: the lanes extended five times, {sections} pieces built by it");

@@ -199,7 +199,7 @@ namespace Sledding.Dev
         private static Vector3 TopEnd(CurveWall w, bool end)
         {
             var verts = w.m_snow.sharedMesh.vertices;
-            var sed = w.Run; var sm = end ? sed.Samples[sed.Samples.Length - 1] : sed.Samples[0];
+            var run = w.Run; var sm = end ? run.Samples[run.Samples.Length - 1] : run.Samples[0];
             Vector3 best = Vector3.zero; float h = float.MinValue;
             foreach (var v in verts)
             {

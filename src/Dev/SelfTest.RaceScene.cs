@@ -60,8 +60,8 @@ public partial class SelfTest : MonoBehaviour
         yield return StartCoroutine(Travel(p, new Vector3(-170, 0, 36)));
         var cx = FlatSpot(new Vector3(-170, 0, 42), 14, 0.8f);
         ClearArea(cx, 80);
-        var ppv = GameCamera.instance;
-        if (ppv != null) ppv.enabled = true;
+        var gc = GameCamera.instance;
+        if (gc != null) gc.enabled = true;
         PostModel("antialiasing", out var aa);
         _report.Add($"ride look: anti-aliasing {Desc(aa)}, motion blur {Desc(PostModelOnly("motionBlur"))}, dynamic batching? draw calls unknown");
         var which = Var("LOOKSLED");

@@ -122,10 +122,10 @@ namespace Sledding.Dev
             // along it.
             Sled bob = this.Spawn("bob", way[6].P + Vector3.up * 0.3f, Yaw(way[6].F));
             yield return this.StartCoroutine(this.Board(p, bob));
-            RideResult sculptureRide = default;
+            RideResult ride = default;
             yield return this.StartCoroutine(this.RideLine(p, bob, way, (float _) => 0f, 60f, delegate (RideResult r)
             {
-                sculptureRide = r;
+                ride = r;
             }, null, "show big"));
             // When no point is marked Straw, FindIndex returns -1 and strawFrom becomes -0.25, so
             // the distance part of the check always passes. Index 400 gives 100, so the ride must
@@ -135,8 +135,8 @@ namespace Sledding.Dev
             // With no bob, the time is 0, which fails the over-2 s rule.
             float bobSecs = bob != null ? bob.LastRunSeconds : 0f;
             // Multiplying by 3.6 turns m/s into km/h.
-            this._report.Add($"kit show big: bob rode {sculptureRide.End:0} m (straw from {strawFrom:0}), top {sculptureRide.Top * 3.6f:0} km/h, timed {bobSecs:0.00} s, seated {sculptureRide.Seated}, whole {sculptureRide.Whole}");
-            Check(sculptureRide.Seated && sculptureRide.Whole && sculptureRide.End >= strawFrom - 6f && bobSecs > 2f, $"kit show big: a bob races the wide run through checkpoint, funnel and steep curve to the finish ({sculptureRide.Top * 3.6f:0} km/h, {bobSecs:0.00} s)");
+            this._report.Add($"kit show big: bob rode {ride.End:0} m (straw from {strawFrom:0}), top {ride.Top * 3.6f:0} km/h, timed {bobSecs:0.00} s, seated {ride.Seated}, whole {ride.Whole}");
+            Check(ride.Seated && ride.Whole && ride.End >= strawFrom - 6f && bobSecs > 2f, $"kit show big: a bob races the wide run through checkpoint, funnel and steep curve to the finish ({ride.Top * 3.6f:0} km/h, {bobSecs:0.00} s)");
             yield return this.StartCoroutine(this.StandUp(p));
             Kill(bob);
             foreach (KitGate gate in FindObjectsByType<KitGate>(FindObjectsSortMode.None))

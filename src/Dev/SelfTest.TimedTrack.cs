@@ -18,7 +18,7 @@ namespace Sledding.Dev
             List<Way> line = null;
             var race = new List<GameObject>();
             yield return StartCoroutine(LayClear(TimedCourse, c - Vector3.forward * 30f + Vector3.right * 44f, 0f,
-                (ways, live, pieces) => { line = ways; race = pieces; }));
+                (ways, starts, pieces) => { line = ways; race = pieces; }));
             // Pieces 0, 3, 7 and 10 answer to the test track, and 5 to another. The finish at 10
             // is expected to carry two splits, from the checkpoints at 3 and 7 between start and
             // finish.
@@ -40,9 +40,9 @@ namespace Sledding.Dev
             // Down the whole chain: timed at the finish, with both checkpoints' times.
             var sled = Spawn("silver", line[1].P + Vector3.up * 0.3f, Yaw(line[1].F));
             yield return StartCoroutine(Board(p, sled));
-            var quiet = new RideResult();
+            var ride = new RideResult();
             yield return StartCoroutine(RideLine(p, sled, line, _ => 0f, 40f,
-                got => quiet = got, null, null));
+                got => ride = got, null, null));
             yield return new WaitForSeconds(0.5f);
             // Unity's null check catches a sled destroyed during the ride. It reads as 0 s, which
             // fails the check below.
@@ -74,7 +74,7 @@ namespace Sledding.Dev
             sled = Spawn("silver", line[1].P + Vector3.up * 0.3f, Yaw(line[1].F));
             yield return StartCoroutine(Board(p, sled));
             yield return StartCoroutine(RideLine(p, sled, line, _ => 0f, 40f,
-                got => quiet = got, null, null));
+                got => ride = got, null, null));
             yield return new WaitForSeconds(0.5f);
             // Top.Count staying at 1 means only run 1 is kept. A sled destroyed during the ride is
             // accepted too.
@@ -107,7 +107,7 @@ namespace Sledding.Dev
             List<Way> line = null;
             var row = new List<GameObject>();
             yield return StartCoroutine(LayClear(WallRowCourse, c - Vector3.forward * 46f - Vector3.right * 40f, 0f,
-                (ways, live, pieces) => { line = ways; row = pieces; }));
+                (ways, starts, pieces) => { line = ways; row = pieces; }));
             yield return new WaitForSeconds(1f);
             var walls = new List<CurveWall>();
             // Right-side walls on pieces 3 to 12 make ten walls. The frame between them lets each
@@ -136,16 +136,16 @@ namespace Sledding.Dev
             Check(left.Count == 2 && !left[0].FullStart && left[0].FullEnd && left[1].FullStart && !left[1].FullEnd,
                 "race walls: a wall on the other bank beside it joins only its own side's neighbour");
             // The tops of neighbouring walls meet at the joints.
-            float least = 0f;
+            float widest = 0f;
             // Keeps the widest gap between one wall's top end and the next wall's top start. It
             // must stay under 5 cm.
             for (int i = 0; i + 1 < right.Count; i++)
             {
                 Vector3 e = TopEnd(right[i], true), s = TopEnd(right[i + 1], false);
-                least = Mathf.Max(least, Vector3.Distance(e, s));
+                widest = Mathf.Max(widest, Vector3.Distance(e, s));
             }
-            _report.Add("race walls: the tops meet within " + (least * 100f).ToString("0.0") + " cm at the joints");
-            Check(least < 0.05f, "race walls: the wall's top runs on smoothly from piece to piece (" + (least * 100f).ToString("0.0") + " cm at the worst joint)");
+            _report.Add("race walls: the tops meet within " + (widest * 100f).ToString("0.0") + " cm at the joints");
+            Check(widest < 0.05f, "race walls: the wall's top runs on smoothly from piece to piece (" + (widest * 100f).ToString("0.0") + " cm at the worst joint)");
             yield return StartCoroutine(MainShot("race_wallrow", Look(row[8].transform.position, 150f, 16f, 8f)));
             yield return StartCoroutine(MainShot("race_wallrow_close", Look(row[7].transform.position + Vector3.up, 250f, 7f, 3f)));
 
