@@ -113,7 +113,7 @@ public partial class SelfTest : MonoBehaviour
         var seat0 = "sl_seat0".GetStableHashCode();
         var seat1 = "sl_seat1".GetStableHashCode();
         var rpc = typeof(Sled).GetMethod("RPC_Skill", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        var at_ = typeof(Sled).GetField("m_skillAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        var skillAt = typeof(Sled).GetField("m_skillAt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         SetSkill(p, 100f);
 
         // Somebody else steers, the local player sits behind: the message
@@ -129,31 +129,31 @@ public partial class SelfTest : MonoBehaviour
 
         // A third party making the same call is ignored.
         rpc.Invoke(s, new object[] { 555L, 0.9f });
-        at_.SetValue(s, -10f);
+        skillAt.SetValue(s, -10f);
         var stranger = s.CurrentSkill();
 
         // A new driver, and the old message does not apply to him.
         zdo.Set(seat0, 888L);
-        at_.SetValue(s, -10f);
+        skillAt.SetValue(s, -10f);
         var newDriver = s.CurrentSkill();
 
         // Nobody at the front, somebody on the pull: the rope counts.
         zdo.Set(seat0, 0L);
         zdo.Set(seat1, 0L);
         zdo.Set("sl_puller".GetStableHashCode(), ZDOMan.GetSessionID());
-        at_.SetValue(s, -10f);
+        skillAt.SetValue(s, -10f);
         var puller = s.CurrentSkill();
 
         // The switch voids it, and nobody at all is level zero.
         Cfg.SkillBonuses.Value = false;
-        at_.SetValue(s, -10f);
+        skillAt.SetValue(s, -10f);
         var off = s.CurrentSkill();
         // The switch is turned back on right after the read, so the later steps and the rest of
         // the session run with bonuses on.
         Cfg.SkillBonuses.Value = true;
         // With the rope cleared too, no seat and no rope holds anyone.
         zdo.Set("sl_puller".GetStableHashCode(), 0L);
-        at_.SetValue(s, -10f);
+        skillAt.SetValue(s, -10f);
         var nobody = s.CurrentSkill();
 
         _report.Add($"skill pilot: remote driver {driven:0.00}, after a stranger's message {stranger:0.00}, " +

@@ -183,9 +183,9 @@ namespace Sledding.Dev
             }
 
             // bronze: a small load; great: a big one.
-            Inventory metal = sleds[1].GetComponentInChildren<Container>().GetInventory();
+            Inventory small = sleds[1].GetComponentInChildren<Container>().GetInventory();
             // Index 1 is taken as bronze and index 3 as great, by the order of SledSpec.All.
-            metal.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+            small.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
             Inventory big = sleds[3].GetComponentInChildren<Container>().GetInventory();
             // Six stacks of 20 against the single stack of wood above.
             foreach (string item in new[] { "Wood", "Stone", "Coal", "FineWood", "Flint", "Resin" })
@@ -193,7 +193,7 @@ namespace Sledding.Dev
             // Time for the load display to follow the inventory change.
             yield return new WaitForSeconds(2.5f);
             Check(sleds[1].m_loadSmall.activeSelf && !sleds[1].m_loadBig.activeSelf,
-                "show: bronze sled shows a small load (" + metal.SlotsUsedPercentage().ToString("0") + "% used)");
+                "show: bronze sled shows a small load (" + small.SlotsUsedPercentage().ToString("0") + "% used)");
             Check(sleds[3].m_loadBig.activeSelf, "show: great sled shows a big load (" + big.SlotsUsedPercentage().ToString("0") + "% used)");
 
             // the rider out of the picture for the overview

@@ -18,7 +18,7 @@ namespace Sledding.Dev;
 public partial class SelfTest : MonoBehaviour
 {
     private readonly List<string> _report = new List<string>();
-    private readonly Dictionary<string, (float x, float z, float yaw, float pitch)> _jitter = new Dictionary<string, (float, float, float, float)>();
+    private readonly Dictionary<string, (float camera, float sled, float tilt, float cameraTurn)> _jitter = new Dictionary<string, (float, float, float, float)>();
     private readonly List<GameObject> _built = new List<GameObject>();
 
     private IEnumerator StackEnd(Player p)
@@ -49,17 +49,17 @@ public partial class SelfTest : MonoBehaviour
         // all[2] is the second right turn and the last piece with a wall, since the straights
         // after it have none.
         KitPiece last = all[2];
-        KitPiece liped = KitPiece.Built
+        KitPiece lip = KitPiece.Built
             .Where(k => k != null && k.IsSide && k.m_kind == KitKind.Lip && k.SamePath(last))
             .FirstOrDefault();
         float rim = float.MinValue;
-        if (liped != null)
+        if (lip != null)
         {
-            Mesh mesh = liped.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh).FirstOrDefault(x => x != null);
+            Mesh mesh = lip.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh).FirstOrDefault(x => x != null);
             Vector3 far = last.World(1f, last.EdgeU(-1, 1f), 0f);
             foreach (Vector3 v in mesh != null ? mesh.vertices : new Vector3[0])
             {
-                Vector3 w = liped.transform.TransformPoint(v);
+                Vector3 w = lip.transform.TransformPoint(v);
                 // Only lip vertices within 1.3 m across the ground of the turn's outer end are
                 // measured.
                 if (new Vector2(w.x - far.x, w.z - far.z).magnitude < 1.3f)
@@ -69,9 +69,9 @@ public partial class SelfTest : MonoBehaviour
         // where the wall ends, the lip on it has to come down with it: to the bank, not to the wall
         Vector2 capTop = KitModel.Top(KitKind.Bank, 90, Vector2.zero);
         _report.Add(string.Format("stackend: lip found {0}, its top near the end {1:0.00} m over the plate (bank top {2:0.00})",
-            liped != null, rim, capTop.y));
+            lip != null, rim, capTop.y));
         // The lip may stand up to 0.35 m above the bank top at the wall's end.
-        Check(liped != null && rim < capTop.y + 0.35f,
+        Check(lip != null && rim < capTop.y + 0.35f,
             $"stackend: where the wall ends the lip on it comes down with it (top {rim:0.00} m near the end, bank {capTop.y:0.00} m)");
         Vector3 station = last.World(1f, last.EdgeU(-1, 1f), 0.6f);
         yield return StartCoroutine(MainShot("stackend", Look(station, last.transform.eulerAngles.y + 120f, 6f, 1.5f)));
