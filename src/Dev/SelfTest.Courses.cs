@@ -150,7 +150,7 @@ namespace Sledding.Dev
         }
 
         /// <summary>As <see cref="IsSelected" />, for the other set of options.</summary>
-        bool IsToolSelected(string part) { return string.IsNullOrEmpty(only) || only.Contains(part); }
+        bool IsKitPartSelected(string part) { return string.IsNullOrEmpty(only) || only.Contains(part); }
 
         /// <summary>The parts of the kit scene to run (SLED_SELFTEST_KIT); empty runs them all.</summary>
         string only = "";

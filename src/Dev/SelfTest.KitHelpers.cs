@@ -92,7 +92,7 @@ namespace Sledding.Dev
             yield return Shot("kit_loop_rider");
         }
 
-        // Stage: builds a small run of kit pieces — a straight plate, a curve after it, a wedge beside the curve, a
+        // Builds a small run of kit pieces — a straight plate, a curve after it, a wedge beside the curve, a
         // bank and a wall on its edge — records what they are, takes the player far away and back, and checks every
         // one is still there, in the same place, the same shape, the same slope.
         private IEnumerator KitPersist(Player p, Vector3 c)

@@ -19,11 +19,11 @@ namespace Sledding.Dev
             only = Var("KIT");
             var clip = Physics.GetIgnoreLayerCollision(LayerMask.NameToLayer("vehicle"), LayerMask.NameToLayer("piece_nonsolid"));
             Check(clip, $"kit: sleds pass through the layer of the side parts' backs (vehicle/piece_nonsolid ignored: {clip})");
-            if (IsToolSelected("run")) yield return StartCoroutine(Safe(KitRun(p, spot)));
-            if (IsToolSelected("loop")) yield return StartCoroutine(Safe(KitLoop(p, spot)));
-            if (IsToolSelected("jitter")) yield return StartCoroutine(Safe(KitJitter(p, spot)));
-            if (IsToolSelected("persist")) yield return StartCoroutine(Safe(KitPersist(p, spot)));
-            if (IsToolSelected("show")) yield return StartCoroutine(Safe(KitShow(p, spot)));
+            if (IsKitPartSelected("run")) yield return StartCoroutine(Safe(KitRun(p, spot)));
+            if (IsKitPartSelected("loop")) yield return StartCoroutine(Safe(KitLoop(p, spot)));
+            if (IsKitPartSelected("jitter")) yield return StartCoroutine(Safe(KitJitter(p, spot)));
+            if (IsKitPartSelected("persist")) yield return StartCoroutine(Safe(KitPersist(p, spot)));
+            if (IsKitPartSelected("show")) yield return StartCoroutine(Safe(KitShow(p, spot)));
             // The grand segment runs only when "grand" is named in the KIT selection.
             if (only.Contains("grand")) yield return StartCoroutine(Safe(KitGrand(p, spot)));
         }
@@ -80,7 +80,7 @@ namespace Sledding.Dev
             Check(Vector3.Distance(gp, end) > 0.3f && Mathf.Abs(Mathf.DeltaAngle(gy, 90f)) < 1f, $"kit turn: turned a quarter, the plate stands free beside the run, turned so (yaw {gy:0})");
             yield return StartCoroutine(Ghost(beyond, 8, -1, 20, (x, y, j) => { gp = x; gy = y; gj = j; }));
 
-            // This is only recorded here. It is checked at 84, together with the rejoin at the
+            // This is only recorded here. It is checked below, together with the rejoin at the
             // start.
             bool freeAtEnd = Vector3.Distance(gp, end) > 0.3f && Mathf.Abs(Mathf.DeltaAngle(gy, 180f)) < 1f;
             var before = start - plate.transform.forward * 1.2f;
@@ -93,7 +93,7 @@ namespace Sledding.Dev
             var aside = spot + new Vector3(8f, 0f, -7f);
             aside.y = ZoneSystem.instance.GetGroundHeight(aside);
             // The ghost first stands off the run, turned 5 steps. The next call then comes to the
-            // end already turned off it, and the check at 93 expects the hammer to have turned
+            // end already turned off it, and the check below expects the hammer to have turned
             // back to step 0.
             yield return StartCoroutine(Ghost(aside, 5, -1, 10, (x, y, j) => { }));
             yield return StartCoroutine(Ghost(beyond, 5, -1, 20, (x, y, j) => { gp = x; gy = y; gj = j; }));
@@ -111,7 +111,7 @@ namespace Sledding.Dev
             _report.Add($"kit turn one step: ghost {Vector3.Distance(gp, end):0.00} m from the end, yaw {gy:0.0}");
             Check(Vector3.Distance(gp, end) > 0.3f && Mathf.Abs(Mathf.DeltaAngle(gy, 22.5f)) < 1f, $"kit turn: one step of the wheel at the end sets the plate free, turned that step (yaw {gy:0.0})");
             // This counts only the ghost's children tagged "snappoint". With no ghost it is 0, and
-            // the check at 110 then fails, since it needs at least one point.
+            // the check below then fails, since it needs at least one point.
             int points = p.m_placementGhost != null ? p.m_placementGhost.GetComponentsInChildren<Transform>().Count(t => t.CompareTag("snappoint")) : 0;
             float worstJitter = 0f, worstGap = 0f;
             var lines = new List<string>();
