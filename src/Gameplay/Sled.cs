@@ -769,20 +769,20 @@ namespace Sledding.Gameplay
             {
                 case Fx.Thump:
                     if (snowy) Puff(at, strength);
-                    Effects.Play("sfx_snow_hit_transient", at);
+                    Effects.Play(Effects.SoftLand, at);
                     return;
                 case Fx.Hard:
                     if (snowy) Puff(at, strength);
-                    Effects.Play("sfx_cart_hit", at);
+                    Effects.Play(Effects.HardHit, at);
                     return;
                 case Fx.Crash:
-                    Effects.Play("vfx_SawDust", at);
-                    Effects.Play("sfx_cart_hit", at);
+                    Effects.Play(Effects.Splinters, at);
+                    Effects.Play(Effects.HardHit, at);
                     return;
                 case Fx.Break:
                     if (snowy) Puff(at, 1f);
-                    Effects.Play("vfx_SawDust", at);
-                    Effects.Play("sfx_wood_destroyed", at);
+                    Effects.Play(Effects.Splinters, at);
+                    Effects.Play(Effects.BreakSound, at);
                     Player local = Player.m_localPlayer;
                     if (local != null && Vector3.Distance(local.transform.position, at) < 12f)
                         local.Message(MessageHud.MessageType.Center, "$sled_msg_broke", 0, null, false);

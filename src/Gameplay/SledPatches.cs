@@ -89,8 +89,8 @@ namespace Sledding.Gameplay
             private static void Postfix()
             {
                 // If the instance is null here, these RPCs stay unregistered for that session.
-                ZRoutedRpc.instance?.Register<long, Vector3, float>("Sledding_Eject", Sled.RPC_Eject);
-                ZRoutedRpc.instance?.Register<long>("Sledding_Unseat", Sled.RPC_Unseat);
+                ZRoutedRpc.instance?.Register<long, Vector3, float>(Sled.EjectRpc, Sled.RPC_Eject);
+                ZRoutedRpc.instance?.Register<long>(Sled.UnseatRpc, Sled.RPC_Unseat);
             }
         }
 
