@@ -1293,11 +1293,11 @@ namespace Sledding.Gameplay
             // Brake tracks drag 8 times harder, other runs drag at 0.3, open ground at 1, and air
             // at 0.33.
             float dragScale = Grounded
-                ? (m_onRun ? (m_run != null && m_run.Spec?.Kind == TrackKind.Brake ? 8f : 0.3f) : 1f)
+                ? (m_onRun ? (m_run != null && m_run.Spec?.Kind == TrackKind.Brake ? SledMath.StrawDrag : SledMath.RunDrag) : 1f)
                 : 0.33f;
             bool straw = Grounded && m_surface == Surface.Straw;
             // Straw ignores the spec and skill drag factors. Ducking cuts drag to 75%.
-            float drag = 0.016f * (straw ? 1f : Spec.Drag * SledSkill.Drag(skill)) * (duck ? 0.75f : 1f) * dragScale * (Grounded && !m_onRun ? Spec.OffRun : 1f);
+            float drag = SledMath.Drag * (straw ? 1f : Spec.Drag * SledSkill.Drag(skill)) * (duck ? SledMath.DuckDrag : 1f) * dragScale * (Grounded && !m_onRun ? Spec.OffRun : 1f);
             // Drag is quadratic: its magnitude is drag × speed².
             Vector3 resist = -v * (drag * Speed);
             float top = (m_onRun ? Cfg.RunMaxSpeed.Value * Spec.RunTop : Cfg.MaxSpeed.Value) * (Time.time < m_boostUntil ? 1.15f : 1f);
@@ -1351,13 +1351,13 @@ namespace Sledding.Gameplay
             bool braking = driven && move.z < -0.5f;
             bool pushing = driven && move.z > 0.5f && Push(dt, along, forward);
             float runners = m_surface == Surface.Straw ? 1f : Spec.Runners * (m_onRun ? 1f : Spec.OffRun);
-            float friction = SledMath.RunnerFriction(m_surface, runners) + (braking ? 0.45f : 0f);
+            float friction = SledMath.RunnerFriction(m_surface, runners) + (braking ? SledMath.BrakeFriction : 0f);
             // A sled with no rider and no rope counts as parked. It holds on slopes up to 38°,
             // whatever its runners.
             bool parked = !HasRider && m_joint == null;
             // A ridden sled holds on a slope only while its pull down the slope is within 1.6
             // times the runner friction.
-            float hold = parked ? ParkedHold : friction * 1.6f;
+            float hold = parked ? ParkedHold : friction * SledMath.StaticFactor;
             // A parked sled slides with at least the holding friction, so it cannot creep on a
             // slope it would hold on.
             if (parked) friction = Mathf.Max(friction, ParkedHold * 1.05f);
