@@ -2478,7 +2478,7 @@ namespace Sledding.Gameplay
                 // to 50%. Passengers and pulled riders get a quarter.
                 gain = SledSkill.RideGain(m_gainGround > 0f ? m_gainDist / m_gainGround : 0f) * m_gainGround;
                 if (m_gainGround > 0f) gain *= 1f + 0.5f * Mathf.Clamp01(m_gainRun / m_gainGround);
-                if (seat != 0 || IsPulled) gain *= 0.25f;
+                if (seat != 0 || IsPulled) gain *= SledSkill.PassengerShare;
             }
             m_gainDist = m_gainTime = m_gainGround = m_gainRun = 0f;
             if (gain > 0f) SleddingSkill.Raise(gain);
@@ -2488,9 +2488,9 @@ namespace Sledding.Gameplay
         {
             // Only the local driver gains, after 0.7 s or more airtime with a clean, upright
             // landing that is not pulled.
-            if (air < 0.7f || l.SledDamage > 0f || l.Breaks || IsPulled || transform.up.y < 0.7f) return;
+            if (air < SledSkill.JumpAir || l.SledDamage > 0f || l.Breaks || IsPulled || transform.up.y < 0.7f) return;
             Player local = Player.m_localPlayer;
-            if (local != null && SeatUser(0) == Uid(local) && IsLocalRider()) SleddingSkill.Raise(2f);
+            if (local != null && SeatUser(0) == Uid(local) && IsLocalRider()) SleddingSkill.Raise(SledSkill.JumpGain);
         }
 
         #endregion
