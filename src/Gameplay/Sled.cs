@@ -1755,18 +1755,18 @@ namespace Sledding.Gameplay
                    && SledTrack.Of(below.collider) != null;
         }
 
-        private bool Push(float dt, float vl, Vector3 f)
+        private bool Push(float dt, float along, Vector3 forward)
         {
             Player local = Player.m_localPlayer;
             if (local == null) return false;
-            float accel = SledMath.PushAccel(vl, 4.5f, 6.5f);
+            float accel = SledMath.PushAccel(along, 4.5f, 6.5f);
             // Past the push speed range, pushing still counts as pushing but costs no stamina.
             if (accel <= 0f) return true;
             float stamina = Cfg.PushStamina.Value * dt;
             // Out of stamina, this returns false and the sled is treated as not pushing.
             if (stamina > 0f && !local.HaveStamina(stamina)) return false;
             if (stamina > 0f) local.UseStamina(stamina);
-            m_body.AddForce(f * accel, ForceMode.Acceleration);
+            m_body.AddForce(forward * accel, ForceMode.Acceleration);
             return true;
         }
 
