@@ -118,8 +118,8 @@ namespace Sledding.Visual
             lay.Tow = new Vector3(0f, bowY, tip + 0.02f);
             set.Emit(root.transform, "bow");
 
-            // rx is passed for the parameter named gx, so rails stand 1 cm outside the runner
-            // centre lines; Cowl and GreatBox also receive rx there.
+            // Given rx, the rails stand 1 cm outside the runner centre lines; Cowl and GreatBox
+            // also take rx.
             if (st.Rails) Rails(set, st, rx, -halfL + 0.12f, zf - 0.12f);
 
             // -------- backrest - a laid-back board on two posts with a top rail -------- //
@@ -257,14 +257,14 @@ namespace Sledding.Visual
                 // Unity's == reports a destroyed material as null, so a lost copy is rebuilt on
                 // next access.
                 if (_paint != null) return _paint;
-                Texture2D blue = new Texture2D(4, 4) { name = "Sled_BobPaint" };
+                Texture2D grey = new Texture2D(4, 4) { name = "Sled_BobPaint" };
                 Color[] px = new Color[16];
                 for (int i = 0; i < px.Length; i++) px[i] = new Color(0.820f, 0.820f, 0.820f);
-                blue.SetPixels(px);
-                blue.Apply();
+                grey.SetPixels(px);
+                grey.Apply();
                 // Kept from unloading by Unity's unused-asset cleanup, since only this static
                 // field references it.
-                _paint = new Material(Mats.Iron) { name = "Sled_BobPaint", hideFlags = HideFlags.DontUnloadUnusedAsset, mainTexture = blue, color = Color.white };
+                _paint = new Material(Mats.Iron) { name = "Sled_BobPaint", hideFlags = HideFlags.DontUnloadUnusedAsset, mainTexture = grey, color = Color.white };
                 // The iron's normal map would otherwise show through the plain grey.
                 if (_paint.HasProperty("_BumpMap")) _paint.SetTexture("_BumpMap", null);
                 return _paint;
@@ -277,10 +277,10 @@ namespace Sledding.Visual
         /// and closes off towards the front; the crown rises in a hump after u=0.68 and drops past u=0.85. Two raked iron
         /// handles stand at the back.
         /// </remarks>
-        private static void Cowl(PartSet set, Style st, float gx, float halfL, float zf)
+        private static void Cowl(PartSet set, Style st, float rx, float halfL, float zf)
         {
             const float bottom = 0.05f, rim = 0.52f;
-            float wMax = gx + 0.26f, z0 = -halfL + 0.06f, z1 = halfL + BarH;
+            float wMax = rx + 0.26f, z0 = -halfL + 0.06f, z1 = halfL + BarH;
             Vector3 P(float u, float a)
             {
                 float z = Mathf.Lerp(z0, z1, u);
@@ -340,12 +340,12 @@ namespace Sledding.Visual
         }
 
         /// <summary>Side rails: a top rail on each side carried by three posts with round fittings.</summary>
-        private static void Rails(PartSet set, Style st, float gx, float z0, float z1)
+        private static void Rails(PartSet set, Style st, float rx, float z0, float z1)
         {
             float top = st.Deck + 0.13f;
             foreach (int side in new[] { -1, 1 })
             {
-                float x = side * (gx + 0.01f);
+                float x = side * (rx + 0.01f);
                 MeshKit.Cylinder(set[st.Frame], new Vector3(x, top, z0), new Vector3(x, top, z1), 0.018f, 8, true, 1f, 2f);
                 for (int i = 0; i < 3; i++)
                 {
@@ -371,7 +371,7 @@ namespace Sledding.Visual
         }
 
         /// <summary>The great box: side walls, a back wall and a cross wall on the deck, plus two curved handle bars at the front.</summary>
-        private static void GreatBox(PartSet set, Style st, SledSpec spec, float gx, float halfL, float zf, float top)
+        private static void GreatBox(PartSet set, Style st, SledSpec spec, float rx, float halfL, float zf, float top)
         {
             const float h = 0.22f;
             float u = spec.Width * 0.5f - 0.02f, b = -halfL + 0.05f, f = zf - 0.20f;
@@ -402,7 +402,7 @@ namespace Sledding.Visual
                     float th = Mathf.Lerp(0, 250f, i / 9f) * Mathf.Deg2Rad, r = 0.075f * (1f - 0.35f * i / 9f);
                     bar.Add(new Vector3(0, arc.y + r * Mathf.Sin(th), arc.x + r * Mathf.Cos(th)));
                 }
-                set.Push(new Vector3(side * gx, 0, 0), Quaternion.identity);
+                set.Push(new Vector3(side * rx, 0, 0), Quaternion.identity);
                 Sweep(set[st.Frame], bar, 0.055f, 0.06f, 2f);
                 MeshKit.Box(set[st.Fitting], new Vector3(0, top + 0.02f, zf - 0.02f), new Vector3(0.068f, 0.05f, 0.075f), Quaternion.Euler(-20, 0, 0), 4);
                 set.Pop();
