@@ -128,7 +128,7 @@ namespace Sledding
             string slopeDe = s.Slope0 == 0f ? "eben" : $"{s.Slope0}° Gefälle";
             // Straight, crest and dip pieces whose slope never goes downhill are
             // named as uphill stretches.
-            bool flat = (s.Kind == Core.TrackKind.Straight || s.Kind == Core.TrackKind.Crest || s.Kind == Core.TrackKind.Dip)
+            bool uphill = (s.Kind == Core.TrackKind.Straight || s.Kind == Core.TrackKind.Crest || s.Kind == Core.TrackKind.Dip)
                         && System.Math.Max(s.Slope0, s.Slope1) <= 0f && System.Math.Min(s.Slope0, s.Slope1) < 0f;
             switch (s.Kind)
             {
@@ -170,14 +170,14 @@ namespace Sledding
                     de = "vom Feld in die " + (s.IsBroad ? "breite Bahn, " : "Bahn, ") + slopeDe;
                     break;
             }
-            // The uphill wording replaces anything set above, though the kinds tested in flat
+            // The uphill wording replaces anything set above, though the kinds tested in uphill
             // never appear in that switch. Slopes 0 and -8 give "uphill, steeper, 0° to 8°".
             // Slopes -10 and -10 give "uphill, 10°". Slopes -8 and -3 give "uphill, flattening, 8°
-            // to 3°". Two level ends (0 and 0) are not flat, because the lower slope must be below
+            // to 3°". Two level ends (0 and 0) are not uphill, because the lower slope must be below
             // zero, so they fall back to the old wording.
-            if (flat)
+            if (uphill)
             {
-                // In the flat case both slopes are at or below zero, so their absolute values are
+                // In the uphill case both slopes are at or below zero, so their absolute values are
                 // the climbing angles.
                 float a = System.Math.Abs(s.Slope0), b = System.Math.Abs(s.Slope1);
                 if (a == b)
