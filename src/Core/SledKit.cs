@@ -151,8 +151,8 @@ namespace Sledding.Core
             // Filled on first lookup. The null check comes first because TryGetValue throws on a
             // null key.
             if (ById.Count == 0) foreach (var s in All) ById[s.Id] = s;
-            KitShape s2;
-            return id != null && ById.TryGetValue(id, out s2) ? s2 : null;
+            KitShape found;
+            return id != null && ById.TryGetValue(id, out found) ? found : null;
         }
     }
 

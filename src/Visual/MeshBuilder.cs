@@ -175,8 +175,8 @@ namespace Sledding.Visual
                 if (b.IsEmpty) continue;
                 // For example, "Sled_Wood" becomes "Wood". A borrowed name such as "wood_beam"
                 // stays as it is, and a null material gives "Mat".
-                var mat2 = mat != null ? mat.name.Replace("Sled_", "") : "Mat";
-                var go = new GameObject(name + "_" + mat2);
+                var matName = mat != null ? mat.name.Replace("Sled_", "") : "Mat";
+                var go = new GameObject(name + "_" + matName);
                 // Identity local transform, so mesh coordinates are in the parent's space.
                 go.transform.SetParent(parent, false);
                 go.AddComponent<MeshFilter>().sharedMesh = b.ToMesh(go.name);
