@@ -31,7 +31,7 @@ namespace Sledding.Core
         public static readonly float[] LaneOffsets = { -4f, 0f, 4f };
 
         /// <summary>The joint that the run's ends offer unless a piece says otherwise.</summary>
-        public static class End { public const Gauge A = Gauge.Single; }
+        public static class End { public const Gauge Default = Gauge.Single; }
 
         private const float Bank = 0.75f, Fold = 72f;
         private const double Deg = Math.PI / 180.0;

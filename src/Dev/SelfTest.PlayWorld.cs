@@ -185,7 +185,7 @@ namespace Sledding.Dev
                 yield return null;
                 foreach (var spec in TrackSpec.All)
                 {
-                    if (spec.In != TrackSpec.End.A) continue;
+                    if (spec.In != TrackSpec.End.Default) continue;
                     // The flag stops the copy from registering as a network object. It is switched
                     // off right after, or every later spawn would skip its network setup too.
                     ZNetView.m_forceDisableInit = true;
