@@ -254,8 +254,8 @@ public static class RaceProps
         // a dark board under the top, a little larger than it
         Box(wood, new Vector3(0f, Y * 0.4f, lz * 0.5f), new Vector3(hw * 2f + 0.08f, Y, lz + 0.08f), Quaternion.identity, 2f);
 
-        Part(root.transform, "top", top.ToMesh("sledpad_top_" + kind), TrackMats.Pad(kind), shineOn: true);
-        Part(root.transform, "board", wood.ToMesh("sledpad_board_" + kind), Mats.DarkWood, shineOn: true);
+        Part(root.transform, "top", top.ToMesh("sledpad_top_" + kind), TrackMats.Pad(kind), castShadows: true);
+        Part(root.transform, "board", wood.ToMesh("sledpad_board_" + kind), Mats.DarkWood, castShadows: true);
         return root;
     }
 
@@ -285,8 +285,8 @@ public static class RaceProps
         Box(straw, new Vector3(0f, 0.42f, 0f), new Vector3(1.6f, 0.84f, 0.9f), Quaternion.identity, RaceProps.WallHeight);
         foreach (float x in new[] { -0.45f, 0.45f })
             Box(rope, new Vector3(x, 0.42f, 0f), new Vector3(0.05f, 0.88f, 0.94f), Quaternion.identity, 2f);
-        Part(root.transform, "straw", straw.ToMesh("sledprop_bale_straw"), TrackMats.Straw, shineOn: true);
-        Part(root.transform, "rope", rope.ToMesh("sledprop_bale_rope"), Mats.Rope, shineOn: true);
+        Part(root.transform, "straw", straw.ToMesh("sledprop_bale_straw"), TrackMats.Straw, castShadows: true);
+        Part(root.transform, "rope", rope.ToMesh("sledprop_bale_rope"), Mats.Rope, castShadows: true);
         return root;
     }
 
@@ -318,9 +318,9 @@ public static class RaceProps
             new Vector2(0f, 1f), new Vector2(0f, 0f), new Vector2(1f, 1f / 2f), Vector3.forward);
         var swing = Child(root.transform, "swing");
         Part(swing, "pole", pole.ToMesh(PolePrefab), Mats.Moving(Mats.DarkWood),
-             shineOn: true);
+             castShadows: true);
         Part(swing, "flag", flag.ToMesh("sledprop_flag"), Mats.Moving(TrackMats.StartBanner),
-             shineOn: true);
+             castShadows: true);
         return root;
     }
 
@@ -357,8 +357,8 @@ public static class RaceProps
         foreach (float y in new[] { 2.1f - BoardHeight * 0.5f - 0.04f, 2.1f + BoardHeight * 0.5f + 0.04f })
             Box(posts, new Vector3(0f, y, -0.03f), new Vector3(BoardWidth + 0.1f, 0.08f, 0.1f),
                 Quaternion.identity, 2f);
-        Part(root.transform, "posts", posts.ToMesh("sledrace_board_dark"), Mats.DarkWood, shineOn: true);
-        Part(root.transform, "board", face.ToMesh("sledrace_board_wood"), Mats.Wood, shineOn: true);
+        Part(root.transform, "posts", posts.ToMesh("sledrace_board_dark"), Mats.DarkWood, castShadows: true);
+        Part(root.transform, "board", face.ToMesh("sledrace_board_wood"), Mats.Wood, castShadows: true);
         return root;
     }
 
@@ -393,8 +393,8 @@ public static class RaceProps
             Cylinder(i % 2 == 0 ? red : white, new Vector3(0f, y0, 0f), new Vector3(0f, y1, 0f),
                 BumperR, 16, band == Bands - 1, 1f);
         }
-        Part(root.transform, "red", red.ToMesh("sledprop_bumper_red"), TrackMats.Pad(2), shineOn: true);
-        Part(root.transform, "white", white.ToMesh("sledprop_bumper_white"), TrackMats.Pad(6), shineOn: true);
+        Part(root.transform, "red", red.ToMesh("sledprop_bumper_red"), TrackMats.Pad(2), castShadows: true);
+        Part(root.transform, "white", white.ToMesh("sledprop_bumper_white"), TrackMats.Pad(6), castShadows: true);
         return root;
     }
 
@@ -420,7 +420,7 @@ public static class RaceProps
         // 10.4 long: the travel plus one wall length, 2.4.
         Box(rail, new Vector3(0f, 0.01f, 0f), new Vector3(RaceProps.WallTravel + 2.4f, 0.02f, 0.3f),
             Quaternion.identity, 2f);
-        Part(root.transform, "rail", rail.ToMesh("sledprop_wall_rail"), Mats.DarkWood, shineOn: true);
+        Part(root.transform, "rail", rail.ToMesh("sledprop_wall_rail"), Mats.DarkWood, castShadows: true);
         var mover = Child(root.transform, "mover");
         var straw = new MeshBuilder();
         var frame = new MeshBuilder();
@@ -430,8 +430,8 @@ public static class RaceProps
         foreach (float x in new[] { -RaceProps.WallLength * 0.5f, RaceProps.WallLength * 0.5f })
             Box(frame, new Vector3(x, RaceProps.WallHeight * 0.5f + 0.05f, 0f),
                 new Vector3(0.1f, RaceProps.WallHeight + 0.1f, 0.51f), Quaternion.identity, 2f);
-        Part(mover, "pad", straw.ToMesh("sledprop_wall_pad"), Mats.Moving(TrackMats.Straw), shineOn: true);
-        Part(mover, "frame", frame.ToMesh("sledprop_wall_frame"), Mats.Moving(Mats.DarkWood), shineOn: true);
+        Part(mover, "pad", straw.ToMesh("sledprop_wall_pad"), Mats.Moving(TrackMats.Straw), castShadows: true);
+        Part(mover, "frame", frame.ToMesh("sledprop_wall_frame"), Mats.Moving(Mats.DarkWood), castShadows: true);
         return root;
     }
 
@@ -457,7 +457,7 @@ public static class RaceProps
         root.SetActive(false);
         var post = new MeshBuilder();
         Cylinder(post, Vector3.zero, new Vector3(0f, 1.3f, 0f), 0.22f, 12);
-        Part(root.transform, "post", post.ToMesh("sledprop_spinner_post"), Mats.DarkWood, shineOn: true);
+        Part(root.transform, "post", post.ToMesh("sledprop_spinner_post"), Mats.DarkWood, castShadows: true);
         var mover = Child(root.transform, "mover");
         var arm = new MeshBuilder();
         // The arm is 5.2 long, 2.6 on each side, and spans 0.5 to 1.0 in height, below the top of
@@ -465,7 +465,7 @@ public static class RaceProps
         Box(arm, new Vector3(0f, RaceProps.PadHalf, 0f),
             new Vector3(RaceProps.SpinnerArm * 2f, 0.5f, RaceProps.BumperR),
             Quaternion.identity, RaceProps.WallHeight);
-        Part(mover, "arm", arm.ToMesh("sledprop_spinner_arm"), Mats.Moving(TrackMats.Straw), shineOn: true);
+        Part(mover, "arm", arm.ToMesh("sledprop_spinner_arm"), Mats.Moving(TrackMats.Straw), castShadows: true);
         return root;
     }
 

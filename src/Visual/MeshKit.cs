@@ -147,14 +147,14 @@ namespace Sledding.Visual
                 }
         }
 
-        /// <summary>A child object showing <paramref name="mesh"/>; it casts shadows only when <paramref name="shineOn"/>.</summary>
-        public static MeshRenderer Part(Transform parent, string name, Mesh mesh, Material material, bool shineOn = false)
+        /// <summary>A child object showing <paramref name="mesh"/>; it casts shadows only when <paramref name="castShadows"/>.</summary>
+        public static MeshRenderer Part(Transform parent, string name, Mesh mesh, Material material, bool castShadows = false)
         {
             Transform t = Child(parent, name);
             t.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer r = t.gameObject.AddComponent<MeshRenderer>();
             r.sharedMaterial = material;
-            r.shadowCastingMode = shineOn ? ShadowCastingMode.On : ShadowCastingMode.Off;
+            r.shadowCastingMode = castShadows ? ShadowCastingMode.On : ShadowCastingMode.Off;
             r.receiveShadows = true;
             return r;
         }
