@@ -84,7 +84,7 @@ namespace Sledding.Gameplay
 
         // The sled's routed RPCs are registered once ZRoutedRpc.instance exists.
         [HarmonyPatch(typeof(ZNet), "Awake")]
-        private static class RegisterEject
+        private static class RegisterRoutedRpcs
         {
             private static void Postfix()
             {
