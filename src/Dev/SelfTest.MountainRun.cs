@@ -253,8 +253,8 @@ public partial class SelfTest : MonoBehaviour
         // Lifts the sled 25 m straight up with the rider still attached and at rest.
         body.position = at + Vector3.up * 25f; body.linearVelocity = Vector3.zero;
         yield return new WaitForSeconds(0.3f);
-        // RPC_SledEject's wire shape: the rider's uid, the velocity impulse and the fall damage.
-        ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Sledding_Eject",
+        // Sled.RPC_Eject's wire shape: the rider's uid, the velocity impulse and the fall damage.
+        ZRoutedRpc.instance.InvokeRoutedRPC(0L, Sled.EjectRpc,
             Sled.Uid(p), Vector3.zero, 0f);
         var end = Time.time + 6f;
         // Waits at most 6 s. It leaves early only once the rider is detached and on the ground and
