@@ -172,7 +172,7 @@ namespace Sledding.Track.Kit
                 return g;
             }
             // angle is keyed to whole degrees and du to 0.1.
-            string key = $"side|{s.Id}|{a0:0.#}|{u:0.##}|{du:0.#}|{side}|{kind}|{angle:0}|{baseAt.x:0.##}|{baseAt.y:0.##}|{je(rampStart)}|{je(rampEnd)}";
+            string key = $"side|{s.Id}|{a0:0.#}|{u:0.##}|{du:0.#}|{side}|{kind}|{angle:0}|{baseAt.x:0.##}|{baseAt.y:0.##}|{KeyPart(rampStart)}|{KeyPart(rampEnd)}";
             if (Cache.TryGetValue(key, out Meshes got) && got.Snow != null) return got;
 
             List<Vector2> rel = Profile(kind, angle);
@@ -198,7 +198,7 @@ namespace Sledding.Track.Kit
             }
             int n = Steps(s);
             float H = 4f;
-            bool concave = kind == KitKind.Divider;
+            bool divider = kind == KitKind.Divider;
             for (int i = 0; i < n; i++)
             {
                 float s0 = i / (float)n, s1 = (i + 1) / (float)n;
@@ -228,7 +228,7 @@ namespace Sledding.Track.Kit
                     MeshKit.QuadN(col, A, B, C, D, outW, outW, outWn, outWn, uv0, uv1, uv2, uv3, outW);
                     Vector3 ia = Pt(f0, u0, side, q0[k]), ib = Pt(f0, u0, side, q0[k + 1]);
                     Vector3 ibn = Pt(f1, u1, side, q1[k + 1]), ian = Pt(f1, u1, side, q1[k]);
-                    if (concave)
+                    if (divider)
                     {
                         // A divider's back face is snow too, and collides.
                         MeshKit.QuadN(snow, ia, ib, ibn, ian, -outW, -outW, -outWn, -outWn, uv0, uv1, uv2, uv3, -outW);
@@ -243,7 +243,7 @@ namespace Sledding.Track.Kit
                     len += seg;
                 }
                 // A side standing at the floor's level gets a wood seal along its base.
-                if (baseAt.y < 0.01f && !concave)
+                if (baseAt.y < 0.01f && !divider)
                 {
                     Vector2 f = p0[0];
                     Vector2 tan = (p0[1] - p0[0]).normalized;
@@ -252,8 +252,8 @@ namespace Sledding.Track.Kit
                     Vector3 o1 = -Dir(f1, side, outS) * WallThick;
                     Vector3 id0 = Pt(f0, u + du * s0, side, f) + o0;
                     Vector3 id1 = Pt(f1, u + du * s1, side, p1[0]) + o1;
-                    Vector3 uvv0 = V(f0.U) * Thick, uvv1 = V(f1.U) * Thick, nrm = V(f0.R) * side;
-                    MeshKit.QuadN(wood, id0, id0 - uvv0, id1 - uvv1, id1, nrm, nrm, nrm, nrm,
+                    Vector3 up0 = V(f0.U) * Thick, up1 = V(f1.U) * Thick, nrm = V(f0.R) * side;
+                    MeshKit.QuadN(wood, id0, id0 - up0, id1 - up1, id1, nrm, nrm, nrm, nrm,
                         new Vector2(s0 * H, 0), new Vector2(s0 * H, Thick), new Vector2(s1 * H, Thick), new Vector2(s1 * H, 0), nrm);
                 }
                 // The side's rim along its top edge, in wood and in the collider.
@@ -264,12 +264,12 @@ namespace Sledding.Track.Kit
                 Vector2 onrm = new Vector2(-bn.y, bn.x);
                 Vector3 tp0 = Pt(f0, u + du * s0, side, top);
                 Vector3 tp1 = Pt(f1, u + du * s1, side, p1[p1.Count - 1]);
-                Vector3 img0 = -Dir(f0, side, onrm) * WallThick;
-                Vector3 img1 = -Dir(f1, side, onrm) * WallThick;
+                Vector3 back0 = -Dir(f0, side, onrm) * WallThick;
+                Vector3 back1 = -Dir(f1, side, onrm) * WallThick;
                 Vector3 out0 = Dir(f0, side, bn), out1 = Dir(f1, side, bn);
-                MeshKit.QuadN(wood, tp0, tp0 + img0, tp1 + img1, tp1, out0, out0, out1, out1,
+                MeshKit.QuadN(wood, tp0, tp0 + back0, tp1 + back1, tp1, out0, out0, out1, out1,
                     new Vector2(s0 * H, 0), new Vector2(s0 * H, WallThick), new Vector2(s1 * H, WallThick), new Vector2(s1 * H, 0), out0);
-                MeshKit.QuadN(col, tp0, tp0 + img0, tp1 + img1, tp1, out0, out0, out1, out1,
+                MeshKit.QuadN(col, tp0, tp0 + back0, tp1 + back1, tp1, out0, out0, out1, out1,
                     new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0), out0);
             }
             var m = new Meshes
@@ -299,6 +299,6 @@ namespace Sledding.Track.Kit
         }
 
         // A nullable point as part of a cache key.
-        internal static string je(Vector2? v) => v.HasValue ? $"{v.Value.x:0.##},{v.Value.y:0.##}" : "-";
+        internal static string KeyPart(Vector2? v) => v.HasValue ? $"{v.Value.x:0.##},{v.Value.y:0.##}" : "-";
     }
 }
