@@ -126,13 +126,13 @@ namespace Sledding.Track.Kit
             }
             else
             {
-                Vector2 bz = BaseAt();
+                Vector2 baseAt = BaseAt();
                 Vector2? from = RampFoot(0), to = RampFoot(1);
                 // The side key also holds the base and ramp feet, which depend on neighbouring
                 // pieces, so a neighbour change forces a new mesh.
-                key = Shape.Id + "|" + A0 + "|" + U0 + "|" + Du + "|" + Side + "|" + bz + "|" + from + "|" + to;
+                key = Shape.Id + "|" + A0 + "|" + U0 + "|" + Du + "|" + Side + "|" + baseAt + "|" + from + "|" + to;
                 if (key == m_built) return;
-                m = KitModel.Side(Shape, A0, U0, Side, m_kind, m_angle, bz, Du, from, to);
+                m = KitModel.Side(Shape, A0, U0, Side, m_kind, m_angle, baseAt, Du, from, to);
                 // Clearing the collider first makes it re-read the mesh even if the same mesh
                 // object is assigned again.
                 if (m_outer != null) { m_outer.sharedMesh = null; m_outer.sharedMesh = m.Outer; }
@@ -388,10 +388,10 @@ namespace Sledding.Track.Kit
                     // the middle of the floor at this step
                     float center = EdgeU(-1, v) + WidthAt(v) * .5f;
                     KitFrame F = Shape.FrameAt(A0, v);
-                    KitVec R1 = F.At(center, 0);
+                    KitVec mid = F.At(center, 0);
                     s[i] = new SledTrack.Sample
                     {
-                        P = new Vector3((float)R1.X, (float)R1.Y, (float)R1.Z),
+                        P = new Vector3((float)mid.X, (float)mid.Y, (float)mid.Z),
                         F = new Vector3((float)F.F.X, (float)F.F.Y, (float)F.F.Z),
                         R = new Vector3((float)F.R.X, (float)F.R.Y, (float)F.R.Z),
                         N = new Vector3((float)F.U.X, (float)F.U.Y, (float)F.U.Z),
@@ -419,13 +419,13 @@ namespace Sledding.Track.Kit
         public void EndPose(out Vector3 pos, out Quaternion rot, out float a1)
         {
             KitVec end;
-            double h, active;
-            Shape.End(A0, out end, out h, out active);
+            double h, endA;
+            Shape.End(A0, out end, out h, out endA);
             Vector3 e = new Vector3((float)end.X, (float)end.Y, (float)end.Z);
             pos = transform.TransformPoint(e);
             // The end yaw h is added to this piece's rotation, so the pose is in world space.
             rot = transform.rotation * Quaternion.Euler(0, (float)h, 0);
-            a1 = (float)KitShape.Wrap(active);
+            a1 = (float)KitShape.Wrap(endA);
         }
 
         public Surface Surface => m_kind == KitKind.Straw ? Surface.Straw : Surface.Run;
