@@ -21,11 +21,11 @@ namespace Sledding.Track.Kit
             { "sledkit_startblock_1", "sledkit_startblock_2", "sledkit_startblock_3", "sledkit_startblock_4" };
 
         /// <summary>One straight plate (the matching kit wall) at a world point, then marked as kit.</summary>
-        private static void Build(string prefab, Vector3 pos, Quaternion rot,
+        private static void Build(string name, Vector3 pos, Quaternion rot,
             string shape, float a0, float u0, int side, int level, float du)
         {
-            var prefab2 = ZNetScene.instance.GetPrefab(prefab);
-            if (prefab2 == null) { return; }
+            var prefab = ZNetScene.instance.GetPrefab(name);
+            if (prefab == null) { return; }
             // This is filled in before PlacePiece, so it already holds this plate's shape, offsets
             // and time when the piece is placed.
             KitPiece.s_pending = new KitPiece.Pending
@@ -34,7 +34,7 @@ namespace Sledding.Track.Kit
                 Side = side, Level = level, Du = du, At = Time.time
             };
             var player = Player.m_localPlayer;
-            var piece = prefab2.GetComponent<Piece>();
+            var piece = prefab.GetComponent<Piece>();
             if (player != null && piece != null) { player.PlacePiece(piece, pos, rot, false, false); }
         }
 
@@ -91,22 +91,23 @@ namespace Sledding.Track.Kit
             var gate = ZNetScene.instance.GetPrefab(KitGate.Prefabs[0]);
             // The gate is centred on the last floor plate built at the last row's start. If that
             // plate is missing, no gate is placed.
-            var row0 = KitPiece.Built.LastOrDefault(k => k != null && k.IsFloor && (k.transform.position - rowPos).sqrMagnitude < 0.01f);
-            if (gate != null && row0 != null)                 {
+            var lastPlate = KitPiece.Built.LastOrDefault(k => k != null && k.IsFloor && (k.transform.position - rowPos).sqrMagnitude < 0.01f);
+            if (gate != null && lastPlate != null)
+            {
                 // The temporary copy only serves to let KitGate.Align compute the gate's pose. Its
                 // network init is turned off while it is created, and turned back on at once so
                 // later instantiations behave normally.
                 ZNetView.m_forceDisableInit = true;
-                var model = UnityEngine.Object.Instantiate(gate, row0.Middle, Quaternion.identity);
+                var model = UnityEngine.Object.Instantiate(gate, lastPlate.Middle, Quaternion.identity);
                 ZNetView.m_forceDisableInit = false;
                 KitGate.Align(model.transform, model.GetComponent<KitGate>());
                 var gatePos = model.transform.position;
                 var gateRot = model.transform.rotation;
                 UnityEngine.Object.Destroy(model);
-                var prefab = gate.GetComponent<Piece>();
-                if (player != null && prefab != null)
+                var piece = gate.GetComponent<Piece>();
+                if (player != null && piece != null)
                 {
-                    player.PlacePiece(prefab, gatePos, gateRot, false, false);
+                    player.PlacePiece(piece, gatePos, gateRot, false, false);
                 }
             }
 
@@ -133,8 +134,8 @@ namespace Sledding.Track.Kit
                 // Only untapered floor plates count as open ends. Distance is measured to the
                 // middle of the plate's far edge, within 3 units.
                 if (k == null || !k.IsFloor || k.m_taperL != 0f || k.m_taperR != 0f) { continue; }
-                var din = Vector3.Distance(p, k.World(1f, k.EdgeU(-1, 1f) + k.m_width * 0.5f, 0f));
-                if (din < gap) { gap = din; trail = k; }
+                var d = Vector3.Distance(p, k.World(1f, k.EdgeU(-1, 1f) + k.m_width * 0.5f, 0f));
+                if (d < gap) { gap = d; trail = k; }
             }
             // the block's offset is taken from the clicked piece, which yaw may rotate: place by
             // the yaw, then pick up the plate on that side of the click
