@@ -274,7 +274,6 @@ internal static class KitPlacement
             }
             foreach (int side in new[] { -1, 1 })
             {
-                _ = plate.EdgeU(side, 0f);
                 // A new side goes one level above the highest already on this edge, 0 on a bare
                 // edge.
                 int level = 0;
