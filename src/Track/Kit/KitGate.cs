@@ -206,7 +206,7 @@ namespace Sledding.Track.Kit
                 Kind kind = (Kind)i;
                 bool portal = kind == Kind.PortalIn || kind == Kind.PortalOut;
                 GameObject model = new GameObject(Prefabs[i] + "_model");
-                // The model stays inactive while it hangs unparented and is switched on at 207,
+                // The model stays inactive while it hangs unparented and is switched on below,
                 // once it sits under the prefab.
                 model.SetActive(false);
                 MeshRenderer frame = MeshKit.Part(model.transform, "frame", new Mesh(), Mats.DarkWood, true);
@@ -283,7 +283,7 @@ namespace Sledding.Track.Kit
                 // This must follow setting m_frame and m_cloth and adding SledGate or SledPortal,
                 // so the default meshes and the trigger width are built. A half of 3.4 leaves the
                 // outer banners, which reach ±2.85, inside the posts.
-                gate.Span(Top, "-2,0,2"); // the default row: three plates abreast, a banner over each
+                gate.Span(3.4f, "-2,0,2"); // the default row: three plates abreast, a banner over each
                 // The icon is rendered after Span, so it shows the default three-lane gate.
                 cp.Piece.m_icon = Pieces.RenderIcon(model, Quaternion.Euler(14f, 0f, 0f) * Quaternion.Euler(0f, 200f, 0f));
                 // A blank station means the piece can be built without any crafting station.
