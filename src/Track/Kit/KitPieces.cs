@@ -139,10 +139,10 @@ namespace Sledding.Track.Kit
             }
             // Curves and side parts are seen from 35° above. Straight flat plates are seen from
             // 30° above.
-            var icon = shape.Turn != 0 || !floor ? Quaternion.Euler(35, 0, 0) * Quaternion.Euler(0, 205, 0)
+            var view = shape.Turn != 0 || !floor ? Quaternion.Euler(35, 0, 0) * Quaternion.Euler(0, 205, 0)
                 : shape.Bend != 0 ? Quaternion.Euler(8, 0, 0) * Quaternion.Euler(0, 270, 0)  //up-ramps and down-ramps read as a slope from the side
                 : Quaternion.Euler(30, 0, 0) * Quaternion.Euler(0, 220, 0);
-            var icon2d = Pieces.RenderIcon(root, icon);
+            var icon = Pieces.RenderIcon(root, view);
             // The plate is destroyed right after rendering, so it never becomes part of the placed
             // piece.
             if (plate != null) UnityEngine.Object.DestroyImmediate(plate);  //the plate only serves the icon
@@ -154,7 +154,7 @@ namespace Sledding.Track.Kit
                 PieceTable = "Hammer",
                 Category = e.Category,
                 CraftingStation = (Cfg.TrackStation.Value ?? "").Trim(),
-                Icon = icon2d
+                Icon = icon
             };
             foreach (var r in Pieces.ParseRecipe(floor ? PlateRecipe : SideRecipe))
                 pieceConfig.AddRequirement(r);
@@ -321,9 +321,9 @@ namespace Sledding.Track.Kit
                                 "Eine halb so breite Bodenplatte (1 m) für Breiten dazwischen. " + KitDesc("de"));
                             break;
                         }
-                        ShapeName(s, out var en1, out var de1);
-                        en = "Run floor: " + en1;
-                        de = "Bahnboden: " + de1;
+                        ShapeName(s, out var shapeEn, out var shapeDe);
+                        en = "Run floor: " + shapeEn;
+                        de = "Bahnboden: " + shapeDe;
                         yield return (e.Prefab, en, de);
                         // Only loop pieces have a drift. They get their own text, and all other
                         // plates get the shared one.
@@ -354,17 +354,17 @@ namespace Sledding.Track.Kit
                 return;
             }
             // A falling slope is printed positive, so a Bend of -10 reads "falling 10°".
-            var up = s.Bend > 0 ? "rising " + Deg(s.Bend) + "°" : s.Bend < 0 ? "falling " + Deg(-s.Bend) + "°" : "";
-            var upDe = s.Bend > 0 ? "steigend " + DegDe(s.Bend) + "°" : s.Bend < 0 ? "fallend " + DegDe(-s.Bend) + "°" : "";
+            var slope = s.Bend > 0 ? "rising " + Deg(s.Bend) + "°" : s.Bend < 0 ? "falling " + Deg(-s.Bend) + "°" : "";
+            var slopeDe = s.Bend > 0 ? "steigend " + DegDe(s.Bend) + "°" : s.Bend < 0 ? "fallend " + DegDe(-s.Bend) + "°" : "";
             if (s.Turn == 0)
             {
-                en = s.Bend == 0 ? "straight" : up;
-                de = s.Bend == 0 ? "gerade" : upDe;
+                en = s.Bend == 0 ? "straight" : slope;
+                de = s.Bend == 0 ? "gerade" : slopeDe;
                 return;
             }
             // A negative Turn is a left curve. The angle is printed without its sign.
-            en = "curve " + (s.Turn < 0 ? "left" : "right") + " " + Deg(Math.Abs(s.Turn)) + "°" + (s.Bend != 0 ? ", " + up : "");
-            de = "Kurve " + (s.Turn < 0 ? "links" : "rechts") + " " + DegDe(Math.Abs(s.Turn)) + "°" + (s.Bend != 0 ? ", " + upDe : "");
+            en = "curve " + (s.Turn < 0 ? "left" : "right") + " " + Deg(Math.Abs(s.Turn)) + "°" + (s.Bend != 0 ? ", " + slope : "");
+            de = "Kurve " + (s.Turn < 0 ? "links" : "rechts") + " " + DegDe(Math.Abs(s.Turn)) + "°" + (s.Bend != 0 ? ", " + slopeDe : "");
         }
 
         //The closing text every floor plate's description shares, in English or German.
