@@ -56,9 +56,9 @@ namespace Sledding.Track
         {
             get
             {
-                var me = GetComponent<ZNetView>();
+                var nv = GetComponent<ZNetView>();
                 // A piece without a ZNetView, or with no ZDO yet, is the build preview.
-                return me == null || me.GetZDO() == null;
+                return nv == null || nv.GetZDO() == null;
             }
         }
 
@@ -369,9 +369,9 @@ namespace Sledding.Track
                 Icon = icon
             };
             foreach (var rc in Pieces.ParseRecipe(recipe)) cfg.AddRequirement(rc);
-            var useKit = Cfg.ClassicRunPieces.Value;
-            var cp = useKit ? new CustomPiece(Prefab, "wood_beam", cfg) : null;
-            var prefab = useKit ? cp.PiecePrefab : Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(Prefab, "wood_beam");
+            var inHammer = Cfg.ClassicRunPieces.Value;
+            var cp = inHammer ? new CustomPiece(Prefab, "wood_beam", cfg) : null;
+            var prefab = inHammer ? cp.PiecePrefab : Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(Prefab, "wood_beam");
             if (prefab == null)
             {
                 UnityEngine.Object.Destroy(model);
@@ -412,7 +412,7 @@ namespace Sledding.Track
             cw.m_wood = wood;
             cw.m_dark = dark;
             cw.m_collider = col;
-            if (useKit)
+            if (inHammer)
             {
                 // A blank station setting means no crafting station is needed.
                 if (string.IsNullOrWhiteSpace(station)) cp.Piece.m_craftingStation = null;
