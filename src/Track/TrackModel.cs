@@ -418,11 +418,11 @@ namespace Sledding.Track
             var pts = Snow(in sc);
             for (int k = 0; k + 1 < pts.Count; k++)
                 Quad(mb, in sc, pts[k].P, pts[k + 1].P, new(pts[k + 1].P.x, -Floor), new(pts[k].P.x, -Floor), face);
-            float aw, a2;
-            var l = Edge(in sc, -1, out aw);
-            var r = Edge(in sc, 1, out a2);
-            Quad(mb, in sc, new(l.x - Wall, l.y + aw), new(l.x, l.y + aw), new(l.x, -Floor), new(l.x - Wall, -Floor), face);
-            Quad(mb, in sc, new(r.x, r.y + a2), new(r.x + Wall, r.y + a2), new(r.x + Wall, -Floor), new(r.x, -Floor), face);
+            float ll, rl;
+            var l = Edge(in sc, -1, out ll);
+            var r = Edge(in sc, 1, out rl);
+            Quad(mb, in sc, new(l.x - Wall, l.y + ll), new(l.x, l.y + ll), new(l.x, -Floor), new(l.x - Wall, -Floor), face);
+            Quad(mb, in sc, new(r.x, r.y + rl), new(r.x + Wall, r.y + rl), new(r.x + Wall, -Floor), new(r.x, -Floor), face);
             Quad(mb, in sc, new(l.x - Wall, -Floor), new(r.x + Wall, -Floor), new(r.x + Wall, -Skirt), new(l.x - Wall, -Skirt), face);
         }
 

@@ -190,13 +190,13 @@ namespace Sledding.Track
             for (int i = tf.childCount - 1; i >= 0; i--) UnityEngine.Object.DestroyImmediate(tf.GetChild(i).gameObject);
             foreach (UnityEngine.Collider c in prefab.GetComponents<UnityEngine.Collider>()) UnityEngine.Object.DestroyImmediate(c);
 
-            UnityEngine.GameObject mesh = model.Root;
+            UnityEngine.GameObject root = model.Root;
             // false keeps the model's local pose as it was built.
-            mesh.transform.SetParent(tf, false);
-            mesh.SetActive(true);
+            root.transform.SetParent(tf, false);
+            root.SetActive(true);
             // The model takes the prefab's layer so layer-masked raycasts against pieces also hit
             // it.
-            SetLayer(mesh, prefab.layer);
+            SetLayer(root, prefab.layer);
 
             UnityEngine.MeshCollider col = prefab.AddComponent<UnityEngine.MeshCollider>();
             col.sharedMesh = model.Collision;
@@ -215,9 +215,9 @@ namespace Sledding.Track
             if (wnt != null)
             {
                 // One model for every wear state, so damage never swaps the look.
-                wnt.m_new = mesh;
-                wnt.m_worn = mesh;
-                wnt.m_broken = mesh;
+                wnt.m_new = root;
+                wnt.m_worn = root;
+                wnt.m_broken = root;
                 wnt.m_health = 600f;
                 wnt.m_noRoofWear = true;
                 // Destruction spawns no fragments.
