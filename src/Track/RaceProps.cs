@@ -282,7 +282,7 @@ public static class RaceProps
         root.SetActive(false);
         var straw = new MeshBuilder();
         var rope = new MeshBuilder();
-        Box(straw, new Vector3(0f, 0.42f, 0f), new Vector3(1.6f, 0.84f, 0.9f), Quaternion.identity, RaceProps.WallHeight);
+        Box(straw, new Vector3(0f, 0.42f, 0f), new Vector3(1.6f, 0.84f, 0.9f), Quaternion.identity, 1.2f);
         foreach (float x in new[] { -0.45f, 0.45f })
             Box(rope, new Vector3(x, 0.42f, 0f), new Vector3(0.05f, 0.88f, 0.94f), Quaternion.identity, 2f);
         Part(root.transform, "straw", straw.ToMesh("sledprop_bale_straw"), TrackMats.Straw, castShadows: true);
@@ -351,7 +351,7 @@ public static class RaceProps
             new Vector3(BoardWidth, BoardHeight, 0.08f), Quaternion.identity, 2f);
         // a slanted cap over the top, and a rule above and below the face
         Box(posts, new Vector3(0f, 3.3f, 0f),
-            new Vector3(3.6f, 0.08f, RaceProps.WallThick), Quaternion.Euler(-8f, 0f, 0f), 2f);
+            new Vector3(3.6f, 0.08f, 0.45f), Quaternion.Euler(-8f, 0f, 0f), 2f);
         // The rules are centred at 1.06 and 3.14 and are 0.08 thick, so they meet the face's
         // bottom and top edges.
         foreach (float y in new[] { 2.1f - BoardHeight * 0.5f - 0.04f, 2.1f + BoardHeight * 0.5f + 0.04f })
@@ -401,7 +401,7 @@ public static class RaceProps
     private static void SetupBumper(GameObject prefab)
     {
         var box = prefab.AddComponent<CapsuleCollider>();
-        box.center = new Vector3(0f, RaceProps.PadHalf, 0f);
+        box.center = new Vector3(0f, 0.75f, 0f);
         // A capsule's height includes its caps. Centred at 0.75 and 2.2 high, it spans -0.35 to
         // 1.85, taller than the 1.5 post.
         box.radius = BumperR; box.height = 2.2f;
@@ -462,9 +462,9 @@ public static class RaceProps
         var arm = new MeshBuilder();
         // The arm is 5.2 long, 2.6 on each side, and spans 0.5 to 1.0 in height, below the top of
         // the 1.3 post.
-        Box(arm, new Vector3(0f, RaceProps.PadHalf, 0f),
-            new Vector3(RaceProps.SpinnerArm * 2f, 0.5f, RaceProps.BumperR),
-            Quaternion.identity, RaceProps.WallHeight);
+        Box(arm, new Vector3(0f, 0.75f, 0f),
+            new Vector3(RaceProps.SpinnerArm * 2f, 0.5f, 0.35f),
+            Quaternion.identity, 1.2f);
         Part(mover, "arm", arm.ToMesh("sledprop_spinner_arm"), Mats.Moving(TrackMats.Straw), castShadows: true);
         return root;
     }
@@ -475,8 +475,8 @@ public static class RaceProps
         // Matches the post cylinder: 0 to 1.3 high with a radius of 0.22.
         post.center = new Vector3(0f, 0.65f, 0f); post.radius = 0.22f; post.height = 1.3f;
         var mover = prefab.transform.Find("sledprop_spinner_model/mover");
-        AddMoving(prefab, mover, new Vector3(0f, RaceProps.PadHalf, 0f),
-            new Vector3(RaceProps.SpinnerArm * 2f, 0.5f, RaceProps.BumperR));
+        AddMoving(prefab, mover, new Vector3(0f, 0.75f, 0f),
+            new Vector3(RaceProps.SpinnerArm * 2f, 0.5f, 0.35f));
         prefab.AddComponent<SledProp>().m_kind = SledProp.Kind.Spinner;
     }
 
