@@ -247,8 +247,8 @@ public static class RaceProps
         var a = new Vector3(-hw, Y, 0f);
         var b = new Vector3(hw, Y, 0f);
         var c = new Vector3(hw, Y, lz);
-        var dd = new Vector3(-hw, Y, lz);
-        QuadN(top, dd, c, b, a, Vector3.up, Vector3.up, Vector3.up, Vector3.up,
+        var d = new Vector3(-hw, Y, lz);
+        QuadN(top, d, c, b, a, Vector3.up, Vector3.up, Vector3.up, Vector3.up,
             new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f), new Vector2(0f, 0f),
             Vector3.up);
         // a dark board under the top, a little larger than it
@@ -418,7 +418,7 @@ public static class RaceProps
         root.SetActive(false);
         var rail = new MeshBuilder();
         // 10.4 long: the travel plus one wall length, 2.4.
-        Box(rail, new Vector3(0f, 0.01f, 0f), new Vector3(RaceProps.WallTravel + 2.4f, 0.02f, 0.3f),
+        Box(rail, new Vector3(0f, 0.01f, 0f), new Vector3(RaceProps.WallTravel + RaceProps.WallLength, 0.02f, 0.3f),
             Quaternion.identity, 2f);
         Part(root.transform, "rail", rail.ToMesh("sledprop_wall_rail"), Mats.DarkWood, castShadows: true);
         var mover = Child(root.transform, "mover");
@@ -444,7 +444,7 @@ public static class RaceProps
             new Vector3(RaceProps.WallLength, RaceProps.WallHeight, RaceProps.WallThick));
         // a trigger on the ground under the whole travel
         SoftCollider(prefab, new Vector3(0f, 0.1f, 0f),
-            new Vector3(RaceProps.WallTravel + 2.4f, 0.2f, 0.4f));
+            new Vector3(RaceProps.WallTravel + RaceProps.WallLength, 0.2f, 0.4f));
         prefab.AddComponent<SledProp>().m_kind = SledProp.Kind.Wall;
     }
 

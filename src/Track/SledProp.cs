@@ -66,14 +66,14 @@ public class SledProp : MonoBehaviour
         if (m_kind == Kind.Wall)
         {
             // The wall slides ±4 m along its local x and takes 6 s for one full cycle.
-            float x = (float)((t / 6.0 + m_phase) % 1.0) * Mathf.PI * 2f;
+            float x = (float)((t / RaceProps.WallPeriod + m_phase) % 1.0) * Mathf.PI * 2f;
             m_mover.MovePosition(
                 transform.TransformPoint(new Vector3(Mathf.Sin(x) * 4f, 0f, 0f)));
         }
         else
         {
             // The spinner makes one full turn every 5 s.
-            float deg = (float)((t / 5.0 + m_phase) % 1.0) * 360f;
+            float deg = (float)((t / RaceProps.SpinnerPeriod + m_phase) % 1.0) * 360f;
             m_mover.MoveRotation(transform.rotation * Quaternion.Euler(0f, deg, 0f));
         }
     }
