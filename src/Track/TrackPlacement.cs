@@ -237,7 +237,7 @@ namespace Sledding.Track
                 SledTrack run = SledTrack.Of(h.collider);
                 // The ghost's own collider is skipped so a run being placed does not land on
                 // itself.
-                if (run == null || (UnityEngine.Object)run.transform == (UnityEngine.Object)ghost) continue;
+                if (run == null || run.transform == ghost) continue;
                 // The first hit is always taken, then only nearer ones.
                 if (track != null && h.distance >= best.distance) continue;
                 track = run;
@@ -271,10 +271,10 @@ namespace Sledding.Track
             // m behind the hit.
             ghost.SetPositionAndRotation(best.point - facing * (along * 0.5f),
                 UnityEngine.Quaternion.LookRotation(facing, normal));
-            // The pad conforms only to a kit that is a floor; the cast uses Unity's equality, so a
-            // destroyed kit counts as none.
+            // The pad conforms only to a kit that is a floor; Unity's equality makes a destroyed
+            // kit count as none.
             if (pad != null) Track.Kit.KitConform.Apply(ghost.gameObject,
-                (UnityEngine.Object)track.m_kit != null && track.m_kit.IsFloor ? track.m_kit : null);
+                track.m_kit != null && track.m_kit.IsFloor ? track.m_kit : null);
             return true;
         }
 
