@@ -192,7 +192,7 @@ namespace Sledding.Track
                     // A comma-separated list of "user:id" pairs. An empty track name only matches
                     // gates with no name.
                     return string.Join(",", all.Where(z => z.IsValid() && hashes.Contains(z.GetPrefab()) &&
-                        Clean(z.GetString("sg_track", "")) == track).Select(z => Id(z.m_uid)));
+                        Clean(z.GetString(SledGate.KeyTrack, "")) == track).Select(z => Id(z.m_uid)));
                 }
                 case Ask.Exit:
                 {
@@ -201,7 +201,7 @@ namespace Sledding.Track
                     if (track.Length == 0) return "";
                     var exits = new HashSet<int>(ExitPrefabs.Select(Hash));
                     var z = all.FirstOrDefault(o => o.IsValid() && exits.Contains(o.GetPrefab()) &&
-                        Clean(o.GetString("sg_track", "")) == track);
+                        Clean(o.GetString(SledGate.KeyTrack, "")) == track);
                     if (z == null) return "";
                     var p = z.GetPosition();
                     // The format is "x;y;z;yaw;user:id", for example "12.5;30;-4.25;90;123:45".
@@ -216,17 +216,17 @@ namespace Sledding.Track
                     foreach (var zdo in all)
                     {
                         if (!zdo.IsValid() || !finish.Contains(zdo.GetPrefab())) continue;
-                        var t = Clean(zdo.GetString("sg_track", ""));
+                        var t = Clean(zdo.GetString(SledGate.KeyTrack, ""));
                         // An empty track name asks for every track.
                         if (track.Length > 0 && t != track) continue;
                         if (!byTrack.TryGetValue(t, out var list))
                             byTrack[t] = list = new List<SledGate.Result>();
-                        list.AddRange(SledGate.Results(zdo.GetString("sg_top", "")));
+                        list.AddRange(SledGate.Results(zdo.GetString(SledGate.KeyTop, "")));
                     }
                     var rows = new List<string>();
                     foreach (var kv in byTrack.OrderBy(e => e.Key, StringComparer.OrdinalIgnoreCase))
                         rows.Add(kv.Key.Replace("\t", " ") + "\t" +
-                            SledGate.Join(kv.Value.OrderBy(r => r.Seconds).Take(10)));
+                            SledGate.Join(kv.Value.OrderBy(r => r.Seconds).Take(SledGate.TopCount)));
                     return string.Join("\n", rows);
                 }
             }

@@ -51,7 +51,7 @@ public class SledPortal : MonoBehaviour, Hoverable, Interactable, TextReceiver
         {
             if (m_nview == null || !m_nview.IsValid())
                 return "";
-            return RaceDirectory.Clean(m_nview.GetZDO().GetString("sg_track", ""));
+            return RaceDirectory.Clean(m_nview.GetZDO().GetString(SledGate.KeyTrack, ""));
         }
     }
 
@@ -99,7 +99,7 @@ public class SledPortal : MonoBehaviour, Hoverable, Interactable, TextReceiver
     {
         // Only the owner writes the name. It is cleaned both when sent and when stored.
         if (m_nview.IsOwner())
-            m_nview.GetZDO().Set("sg_track", RaceDirectory.Clean(name));
+            m_nview.GetZDO().Set(SledGate.KeyTrack, RaceDirectory.Clean(name));
     }
 
     public string GetText() => Track;
