@@ -347,9 +347,9 @@ namespace Sledding.Track
         {
             if (m_nview != null && m_nview.IsValid()) LapKey();
             if (m_bar == null) return;
-            bool up = Barred;
-            m_barCollider.enabled = up;
-            m_barLift = Mathf.MoveTowards(m_barLift, up ? 0 : 1, Time.deltaTime / (up ? 1.2f : 0.45f));
+            bool down = Barred;
+            m_barCollider.enabled = down;
+            m_barLift = Mathf.MoveTowards(m_barLift, down ? 0 : 1, Time.deltaTime / (down ? 1.2f : 0.45f));
             PlaceBar();
             Announce();
         }
@@ -373,7 +373,7 @@ namespace Sledding.Track
             m_shown = second;
             string text = null;
             if (until <= 0) text = second == 0 ? "$sledrace_go" : null;
-            else if (second <= 5) text = "<size=150%>" + second + "</size>";
+            else if (second <= Countdown) text = "<size=150%>" + second + "</size>";
             else if (second % 5 == 0 || second == Mathf.CeilToInt(Late)) text = Lang.T("sledrace_lining_up", second);
             if (text != null) MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, Localization.instance.Localize(text), 0, null, false, true);
         }
