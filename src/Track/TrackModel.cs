@@ -349,15 +349,14 @@ namespace Sledding.Track
             {
                 foreach (var sec in new[] { secs[0], hEnd })
                 {
-                    var s2 = sec;
-                    var l = Edge(in s2, -1, out float ll);
-                    var r = Edge(in s2, 1, out float rl);
+                    var l = Edge(in sec, -1, out float ll);
+                    var r = Edge(in sec, 1, out float rl);
                     // Each end gets four points: the two floor corners at lift height and the two
                     // outer shell top corners.
-                    Snaps.Add(P(in s2, -s2.Pr.FloorHalf, s2.Pr.Lift));
-                    Snaps.Add(P(in s2, s2.Pr.FloorHalf, s2.Pr.Lift));
-                    Snaps.Add(P(in s2, l.x - Wall, l.y + ll));
-                    Snaps.Add(P(in s2, r.x + Wall, r.y + rl));
+                    Snaps.Add(P(in sec, -sec.Pr.FloorHalf, sec.Pr.Lift));
+                    Snaps.Add(P(in sec, sec.Pr.FloorHalf, sec.Pr.Lift));
+                    Snaps.Add(P(in sec, l.x - Wall, l.y + ll));
+                    Snaps.Add(P(in sec, r.x + Wall, r.y + rl));
                 }
             }
         }
